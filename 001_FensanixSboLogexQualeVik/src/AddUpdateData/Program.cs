@@ -19,6 +19,7 @@ using Fensanix.Sbo.Logex.QualeVik;
 using Fensanix.Sbo.Logex.QualeVik.BusinessObjects;
 using Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing;
 using Fensanix.Sbo.Logex.QualeVik.Generators.ReplenishmentGenerator;
+using SboCommands = Fensanix.Sbo.Logex.QualeVik.SboCommands;
 
 namespace AddUpdateData
 {

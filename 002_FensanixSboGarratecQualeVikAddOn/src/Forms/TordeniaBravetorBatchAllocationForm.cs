@@ -8,7 +8,7 @@ using Fensanix.Foundation.SboGui.Attributes;
 using Fensanix.Foundation.SboGui.Controls;
 using Fensanix.Foundation.WinGui;
 using Fensanix.Foundation.Data.Sbo;
-using Fensanix.Sbo.Garratec.QualeVik.Providers;
+using Fensanix.Sbo.Logex.QualeVik.Providers;
 
 namespace Fensanix.Sbo.Garratec.QualeVik.AddOnPlugin.Forms
 {

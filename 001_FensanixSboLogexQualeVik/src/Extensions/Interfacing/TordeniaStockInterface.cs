@@ -16,6 +16,7 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
     using Foundation.Utilities;
     using Sbo.Logex.Data;
     using Sbo.Logex.Data.Extensions.Interfacing;
+    using SboCommands = Fensanix.Sbo.Logex.QualeVik.SboCommands;
 
     /// <summary>
     /// Exports the stock as XML files for the logistics interface

@@ -13,13 +13,13 @@ using Fensanix.Foundation.Data.Sbo;
 using Fensanix.Foundation.Data.Sbo.BusinessObjects;
 using Fensanix.Foundation.Data.Sbo.Utilities;
 using Fensanix.Foundation.Diagnostics;
-using Fensanix.Sbo.Garratec.Data.DataObjects;
-using Fensanix.Sbo.Garratec.Data.DataObjects.Interfacing;
-using Fensanix.Sbo.Garratec.Data.Extensions.Interfacing;
-using Fensanix.Sbo.Garratec.Data.Providers;
+using Fensanix.Sbo.Logex.Data.DataObjects;
+using Fensanix.Sbo.Logex.Data.DataObjects.Interfacing;
+using Fensanix.Sbo.Logex.Data.Extensions.Interfacing;
+using Fensanix.Sbo.Logex.Data.Providers;
 
 
-namespace Fensanix.Sbo.Garratec.QualeVik.Extensions.Interfacing
+namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
 {
     public class SboSalesDeliveryInterface : ISboSalesDeliveryInterface
     {

@@ -1,0 +1,4 @@
+-- CMR number and carrier of a logistic unit.
+ALTER TABLE [TORDENIA_LUID] ADD [MOV_CMR] VARCHAR(50)
+GO
+ALTER TABLE [TORDENIA_LUID] ADD [MOV_Carrier] VARCHAR(50)
