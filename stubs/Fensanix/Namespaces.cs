@@ -1,43 +1,43 @@
-// Stand-in namespaces of the maker's framework (declared so that the code's usings resolve).
-namespace Fensanix.Foundation { }
-namespace Fensanix.Foundation.Collections { }
-namespace Fensanix.Foundation.Convertors { }
-namespace Fensanix.Foundation.Core { }
-namespace Fensanix.Foundation.Data { }
-namespace Fensanix.Foundation.Data.Common.BusinessObjects.Definitions { }
-namespace Fensanix.Foundation.Data.Sbo { }
-namespace Fensanix.Foundation.Data.Sbo.Attributes { }
-namespace Fensanix.Foundation.Data.Sbo.BusinessObjects { }
-namespace Fensanix.Foundation.Data.Sbo.BusinessObjects.Convertors { }
-namespace Fensanix.Foundation.Data.Sbo.BusinessObjects.Definitions { }
-namespace Fensanix.Foundation.Data.Sbo.BusinessObjects.Definitions.Tables { }
-namespace Fensanix.Foundation.Data.Sbo.BusinessObjects.Generics { }
-namespace Fensanix.Foundation.Data.Sbo.DataObjects { }
-namespace Fensanix.Foundation.Data.Sbo.Providers { }
-namespace Fensanix.Foundation.Data.Sbo.Providers.Filtering { }
-namespace Fensanix.Foundation.Data.Sbo.Providers.Generics { }
-namespace Fensanix.Foundation.Data.Sbo.Utilities { }
-namespace Fensanix.Foundation.Data.SqlClient { }
-namespace Fensanix.Foundation.Data.Utilities { }
-namespace Fensanix.Foundation.Diagnostics { }
-namespace Fensanix.Foundation.Reflection { }
-namespace Fensanix.Foundation.Resources { }
-namespace Fensanix.Foundation.SboGui { }
-namespace Fensanix.Foundation.SboGui.Attributes { }
-namespace Fensanix.Foundation.SboGui.Controls { }
-namespace Fensanix.Foundation.SboGui.Utilities { }
-namespace Fensanix.Foundation.Utilities { }
-namespace Fensanix.Foundation.WinGui { }
-namespace Fensanix.Sbo.Logex.Data { }
-namespace Fensanix.Sbo.Logex.Data.BusinessObjects { }
-namespace Fensanix.Sbo.Logex.Data.BusinessObjects.Convertors { }
-namespace Fensanix.Sbo.Logex.Data.BusinessObjects.Definitions.Tables { }
-namespace Fensanix.Sbo.Logex.Data.DataObjects { }
-namespace Fensanix.Sbo.Logex.Data.DataObjects.Interfacing { }
-namespace Fensanix.Sbo.Logex.Data.Extensions.Interfacing { }
-namespace Fensanix.Sbo.Logex.Data.Generators.ReplenishmentGenerators { }
-namespace Fensanix.Sbo.Logex.Data.Providers { }
-namespace Fensanix.Sbo.Logex.Data.SearchObjects { }
-namespace Fensanix.Sbo.Logex.Data.SearchParams { }
-namespace Fensanix.Sbo.Logex.Data.ViewObjects { }
-namespace SAPbouiCOM { }
+// Stand-in namespaces of the maker's framework (the code imports them; a namespace exists only with a type in it).
+namespace Fensanix.Foundation { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Collections { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Convertors { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Core { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Data { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Data.Common.BusinessObjects.Definitions { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Data.Sbo { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Data.Sbo.Attributes { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Data.Sbo.BusinessObjects { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Data.Sbo.BusinessObjects.Convertors { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Data.Sbo.BusinessObjects.Definitions { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Data.Sbo.BusinessObjects.Definitions.Tables { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Data.Sbo.BusinessObjects.Generics { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Data.Sbo.DataObjects { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Data.Sbo.Providers { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Data.Sbo.Providers.Filtering { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Data.Sbo.Providers.Generics { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Data.Sbo.Utilities { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Data.SqlClient { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Data.Utilities { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Diagnostics { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Reflection { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Resources { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.SboGui { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.SboGui.Attributes { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.SboGui.Controls { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.SboGui.Utilities { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.Utilities { internal static class NamespaceMarker { } }
+namespace Fensanix.Foundation.WinGui { internal static class NamespaceMarker { } }
+namespace Fensanix.Sbo.Logex.Data { internal static class NamespaceMarker { } }
+namespace Fensanix.Sbo.Logex.Data.BusinessObjects { internal static class NamespaceMarker { } }
+namespace Fensanix.Sbo.Logex.Data.BusinessObjects.Convertors { internal static class NamespaceMarker { } }
+namespace Fensanix.Sbo.Logex.Data.BusinessObjects.Definitions.Tables { internal static class NamespaceMarker { } }
+namespace Fensanix.Sbo.Logex.Data.DataObjects { internal static class NamespaceMarker { } }
+namespace Fensanix.Sbo.Logex.Data.DataObjects.Interfacing { internal static class NamespaceMarker { } }
+namespace Fensanix.Sbo.Logex.Data.Extensions.Interfacing { internal static class NamespaceMarker { } }
+namespace Fensanix.Sbo.Logex.Data.Generators.ReplenishmentGenerators { internal static class NamespaceMarker { } }
+namespace Fensanix.Sbo.Logex.Data.Providers { internal static class NamespaceMarker { } }
+namespace Fensanix.Sbo.Logex.Data.SearchObjects { internal static class NamespaceMarker { } }
+namespace Fensanix.Sbo.Logex.Data.SearchParams { internal static class NamespaceMarker { } }
+namespace Fensanix.Sbo.Logex.Data.ViewObjects { internal static class NamespaceMarker { } }
+namespace SAPbouiCOM { internal static class NamespaceMarker { } }

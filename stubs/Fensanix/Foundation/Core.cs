@@ -13,6 +13,18 @@ namespace Fensanix.Foundation
     }
 }
 
+namespace Fensanix.Foundation
+{
+    public static class Validate
+    {
+        public static void IsNotNull(object value, string name)
+        {
+            if (value == null)
+                throw new ArgumentNullException(name);
+        }
+    }
+}
+
 namespace Fensanix.Foundation.Collections
 {
     /// <summary>A dictionary whose indexer gives the default value for a missing key.</summary>
