@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using Fensanix.Foundation.Data;
+using Fensanix.Foundation.Data.SqlClient;
 
 namespace Fensanix.Sbo.Logex.QualeVik
 {
@@ -48,9 +49,38 @@ namespace Fensanix.Sbo.Logex.QualeVik
 
         public static string GetQueryGetPurchaseDeliveryDataFromINVD(int docEntry, int lineNum, CultureInfo cultureInfo) => throw new NotImplementedException();
 
-        public static string GetQueryGetLocationsToReplenish() => throw new NotImplementedException();
-        public static string GetQueryGetNotPickedReplenishOrders(string itemCode, string destinationCode, CultureInfo cultureInfo) => throw new NotImplementedException();
-        public static string GetQueryInventoryForFEFOReplenishment(string replenishStorLocCode, string tordeniaWarehouseCode, string itemCode, Collection<string> qualityStatusCodes, string orderBy, int? itriKey, DbTool dbTool) => throw new NotImplementedException();
+        /// <summary>Every row of the replenish view: per location and item its settings, stock, open order quantity and quantity to replenish.</summary>
+        public static string GetQueryGetLocationsToReplenish() =>
+            "SELECT * FROM " + SqlCommandHelper.EscapeTableName(Fensanix.Sbo.Logex.Data.ViewObjects.Definitions.Views.TordeniaBravetorLocationsToReplenishViewDefinition.NAME) +
+            " ORDER BY [StorLocCode], [ItemCode]";
+
+        /// <summary>The replenishment move orders (DocEntry, MoveOrderStatus) with a line of the item to the location that is not picked yet, oldest first.</summary>
+        public static string GetQueryGetNotPickedReplenishOrders(string itemCode, string destinationCode, CultureInfo cultureInfo) =>
+            "SELECT DISTINCT [h].[DocEntry], [h].[MoveOrderStatus] FROM [TORDENIA_MOHE] [h] INNER JOIN [TORDENIA_MOLI] [l] ON [l].[DocEntry] = [h].[DocEntry]" +
+            " WHERE [h].[MoveOrderType] = " + SqlCommandHelper.FormatAndEscapeColumnValue("MoveOrderStorageLocationReplenish", cultureInfo) +
+            " AND [l].[MoveOrderLineStatus] = 'N' AND [l].[ItemCode] = " + SqlCommandHelper.FormatAndEscapeColumnValue(itemCode, cultureInfo) +
+            " AND [l].[DestinationStorageLocationCode] = " + SqlCommandHelper.FormatAndEscapeColumnValue(destinationCode, cultureInfo) +
+            " ORDER BY [h].[DocEntry]";
+
+        /// <summary>
+        /// The item's stock in the given statuses (and batch key) on the warehouse's other locations, those blocked for
+        /// replenishment left out, first expiring batch first (no best-before date last).
+        /// </summary>
+        public static string GetQueryInventoryForFEFOReplenishment(string replenishStorLocCode, string tordeniaWarehouseCode, string itemCode, Collection<string> qualityStatusCodes, string orderBy, int? itriKey, DbTool dbTool)
+        {
+            CultureInfo c = CultureInfo.InvariantCulture;
+            return "SELECT [i].[ItemCode], [m].[ItemName], [m].[InventoryUom] AS [Uom], [i].[StorLocCode], [i].[QualityStatusCode]," +
+                " [i].[ItemTransactionalInfoKey] AS [ItemTransactionalKey], [t].[BatchNumber], [i].[LogUnitIdentKey] AS [LUID], [i].[Quantity]" +
+                " FROM [TORDENIA_INVE] [i] INNER JOIN [TORDENIA_OSE] [o] ON [o].[Code] = [i].[StorLocCode]" +
+                " LEFT JOIN [OITM] [m] ON [m].[ItemCode] = [i].[ItemCode] LEFT JOIN [TORDENIA_ITRI] [t] ON [t].[InternalKey] = [i].[ItemTransactionalInfoKey]" +
+                " WHERE [i].[ItemCode] = " + SqlCommandHelper.FormatAndEscapeColumnValue(itemCode, c) +
+                " AND [o].[TordeniaWhsCode] = " + SqlCommandHelper.FormatAndEscapeColumnValue(tordeniaWarehouseCode, c) +
+                " AND [i].[StorLocCode] <> " + SqlCommandHelper.FormatAndEscapeColumnValue(replenishStorLocCode, c) +
+                " AND [i].[QualityStatusCode] IN (" + SqlCommandHelper.FormatAndEscapeColumnValues(qualityStatusCodes, c) + ") AND [i].[Quantity] > 0" +
+                " AND [i].[StorLocCode] NOT IN (SELECT [Code] FROM " + SqlCommandHelper.EscapeTableName(BusinessObjects.Definitions.Tables.TordeniaBlockReplenishmentTableMOV.NAME) + ")" +
+                (itriKey == null ? "" : " AND [i].[ItemTransactionalInfoKey] = " + SqlCommandHelper.FormatAndEscapeColumnValue(itriKey, c)) +
+                " ORDER BY CASE WHEN [t].[BestBeforeDate] IS NULL THEN 1 ELSE 0 END, [t].[BestBeforeDate], [t].[BatchNumber], [i].[StorLocCode], [i].[LogUnitIdentKey]";
+        }
 
         public static string GetQueryGetDataFromView(int docEntry, string viewName, CultureInfo cultureInfo) => throw new NotImplementedException();
     }

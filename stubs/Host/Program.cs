@@ -2,11 +2,14 @@
 using System;
 using System.IO;
 using System.Linq;
+using Fensanix.Foundation.Collections;
 using Fensanix.Foundation.Data.Sbo;
+using Fensanix.Foundation.Diagnostics;
 using Fensanix.Foundation.SboGui;
 using Fensanix.Sbo.Garratec.QualeVik.AddOnPlugin;
 using Fensanix.Sbo.Logex.Data.BusinessObjects;
 using Fensanix.Sbo.Logex.Data.Extensions.Interfacing;
+using Fensanix.Sbo.Logex.Data.Generators.ReplenishmentGenerators;
 using Fensanix.Sbo.Logex.Data.Providers;
 using SAPbouiCOM;
 
@@ -31,8 +34,12 @@ namespace Host
                 case "import":
                     Import(rest);
                     return 0;
+                case "replenish":
+                    LogProvider.SetConsoleAppender("WARN");
+                    Replenish(rest);
+                    return 0;
                 default:
-                    Console.WriteLine("usage: Host addon [menu <UID>] | export <extension code> <key...> | import <extension code> <folder>");
+                    Console.WriteLine("usage: Host addon [menu <UID>] | export <extension code> <key...> | import <extension code> <folder> | replenish [location codes...]");
                     return 1;
             }
         }
@@ -174,6 +181,28 @@ namespace Host
                         Console.WriteLine($"{file}: error: {ex.Message}");
                     }
                 }
+            }
+        }
+
+        /// <summary>
+        /// As the WMS service runs the replenishment generator MOV_RPGE: created with the connection, given the
+        /// extension's parameters by general parameter code (each value through its convertor) and the locations.
+        /// </summary>
+        public static void Replenish(string[] locationCodes)
+        {
+            using (SboConnection conn = OpenConnection())
+            {
+                TordeniaExtension extension = new TordeniaExtensionProvider(conn).GetBO("MOV_RPGE") ?? throw new ArgumentException("Extension MOV_RPGE is not registered");
+                var generator = (IReplenishmentGenerator)Activator.CreateInstance(Type.GetType(extension.Type, true), conn);
+                var parameters = new TordeniaDictionary<string, TordeniaParameterValue>();
+                foreach (TordeniaExtensionParameter p in new TordeniaExtensionParameterProvider(conn).GetParametersOfExtension(extension.Code))
+                    parameters[p.GeneralParameterCode ?? p.Code] = new TordeniaParameterValue { Code = p.Code, ConvertorCode = p.ConvertorCode,
+                        Value = new TordeniaConvertorProvider(conn).GetConvertor(p.ConvertorCode).ConvertStringToObject(p.DefaultValue) };
+                generator.CreateReplenishOrders(parameters, locationCodes.ToList());
+                using (var rs = Fensanix.Foundation.Data.Sbo.Utilities.SboRecordsetHelper.RunQuery(null, "SELECT [l].* FROM [TORDENIA_MOLI] [l] INNER JOIN [TORDENIA_MOHE] [h]" +
+                    " ON [h].[DocEntry] = [l].[DocEntry] WHERE [h].[MoveOrderStatus] = 'N' AND [l].[MoveOrderLineStatus] = 'N' ORDER BY [l].[DocEntry], [l].[LineNum]", conn))
+                    for (; !rs.EoF; rs.MoveNext())
+                        Console.WriteLine($"Open move order {rs["DocEntry"]}: {rs["Quantity"]} {rs["ItemCode"]} from {rs["SourceStorageLocationCode"]} to {rs["DestinationStorageLocationCode"]}");
             }
         }
     }

@@ -196,7 +196,8 @@ namespace Fensanix.Sbo.Logex.Data.BusinessObjects
     {
         public string Code { get; set; }
         public string ConvertorCode { get; set; }
-        public string Value { get; set; }
+        /// <summary>The value as its convertor gives it, or the stored text.</summary>
+        public object Value { get; set; }
     }
 
     // ---- Interface monitor: one row per interfaced document, with a line per attempt ----

@@ -135,20 +135,23 @@ namespace Fensanix.Sbo.Logex.Data.Providers
 
     public static class TordeniaParameterValueProvider
     {
-        /// <summary>The parameter's value converted to T; the default when the parameter is missing or empty.</summary>
+        /// <summary>The parameter's value as T (converted from its text when it is not a T); the default when the parameter is missing or empty.</summary>
         public static T GetParameterValue<T>(IDictionary<string, TordeniaParameterValue> parameters, string parameterCode, T defaultValue)
         {
             TordeniaParameterValue parameter;
-            if (parameters == null || !parameters.TryGetValue(parameterCode, out parameter) || parameter == null || string.IsNullOrEmpty(parameter.Value))
+            if (parameters == null || !parameters.TryGetValue(parameterCode, out parameter) || parameter == null || parameter.Value == null || parameter.Value as string == "")
                 return defaultValue;
+            if (parameter.Value is T typed)
+                return typed;
+            string text = Convert.ToString(parameter.Value, CultureInfo.InvariantCulture);
             Type type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
             if (type == typeof(string))
-                return (T)(object)parameter.Value;
+                return (T)(object)text;
             if (type == typeof(bool))
-                return (T)(object)ToBoolean(parameter.Value);
+                return (T)(object)ToBoolean(text);
             if (type.IsEnum)
-                return (T)Enum.Parse(type, parameter.Value, true);
-            return (T)Convert.ChangeType(parameter.Value, type, CultureInfo.InvariantCulture);
+                return (T)Enum.Parse(type, text, true);
+            return (T)Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
 
         /// <summary>Y, True and 1 are true; anything else is false.</summary>

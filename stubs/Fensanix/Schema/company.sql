@@ -62,6 +62,7 @@ CREATE TABLE [USER_PERMISSION] ([Code] VARCHAR(50) PRIMARY KEY
 -- The ERP's tables
 CREATE TABLE [OITM] ([ItemCode] VARCHAR(50) PRIMARY KEY
     , [ItemName] VARCHAR(200)
+    , [InventoryUom] VARCHAR(20)
 );
 CREATE TABLE [OCRD] ([CardCode] VARCHAR(15) PRIMARY KEY
     , [CardName] VARCHAR(100)
@@ -177,3 +178,15 @@ CREATE TABLE [TORDENIA_ITEM_PACKING] ([ItemCode] VARCHAR(50)
     , [QuantityPerPacking] REAL
 );
 CREATE UNIQUE INDEX [TORDENIA_ITEM_PACKING_KEY] ON [TORDENIA_ITEM_PACKING] ([ItemCode], [PackingCode]);
+-- The warehouse structure: warehouses, zones and storage locations, each with the WMS warehouse it lies in; a
+-- warehouse row also names the ERP warehouse it stands for.
+CREATE TABLE [TORDENIA_OSE] ([Code] VARCHAR(50) PRIMARY KEY
+    , [TordeniaWhsCode] VARCHAR(20)
+    , [SboWhsCode] VARCHAR(8)
+);
+-- Move-order priorities; new move orders get the default one.
+CREATE TABLE [TORDENIA_PRIORITY] ([Code] VARCHAR(20) PRIMARY KEY
+    , [Sequence] INTEGER
+    , [IsDefault] VARCHAR(1)
+);
+INSERT INTO [TORDENIA_PRIORITY] VALUES ('NORMAL', 50, 'Y');
