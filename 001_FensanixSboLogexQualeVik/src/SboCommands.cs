@@ -46,7 +46,14 @@ namespace Fensanix.Sbo.Logex.QualeVik
         public static string GetDefaultContactPerson(string cardCode, CultureInfo cultureInfo) => throw new NotImplementedException();
         public static string GetQueryGetWarehouseCodeForItem(string itemCode, DbTool dbTool) => throw new NotImplementedException();
 
-        public static string GetQueryGetPurchaseDeliveryDataFromINVD(int docEntry, int lineNum, CultureInfo cultureInfo) => throw new NotImplementedException();
+        /// <summary>The stock a purchase delivery line brought in (one row per batch and logistic unit), with its batch and WMS warehouse.</summary>
+        public static string GetQueryGetPurchaseDeliveryDataFromINVD(int docEntry, int lineNum, CultureInfo cultureInfo) =>
+            "SELECT [d].[ItemCode], [d].[Quantity], [d].[QuantityPerUom], [d].[ItemTransactionalInfoKey], [i].[BatchNumber], [d].[LogUnitIdentKey], [d].[StorLocCode], [o].[TordeniaWhsCode]" +
+            " FROM [TORDENIA_INVD] [d] LEFT JOIN [TORDENIA_ITRI] [i] ON [i].[InternalKey] = [d].[ItemTransactionalInfoKey]" +
+            " LEFT JOIN [TORDENIA_OSE] [o] ON [o].[Code] = [d].[StorLocCode]" +
+            " WHERE [d].[BaseType] = '20' AND [d].[BaseEntry] = " + Fensanix.Foundation.Data.SqlClient.SqlCommandHelper.FormatAndEscapeColumnValue(docEntry, cultureInfo) +
+            " AND [d].[BaseLine] = " + Fensanix.Foundation.Data.SqlClient.SqlCommandHelper.FormatAndEscapeColumnValue(lineNum, cultureInfo) +
+            " ORDER BY [d].[InternalKey]";
 
         public static string GetQueryGetLocationsToReplenish() => throw new NotImplementedException();
         public static string GetQueryGetNotPickedReplenishOrders(string itemCode, string destinationCode, CultureInfo cultureInfo) => throw new NotImplementedException();

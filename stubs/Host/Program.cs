@@ -160,6 +160,17 @@ namespace Host
                         files = ((ISboIncomingPaymentInterface)instance).GetFiles(args[1]);
                         import = file => ((ISboIncomingPaymentInterface)instance).ImportIncomingPayment(file, conn);
                         break;
+                    case "IPSTKQSC":
+                        var qsChange = (ITordeniaStockQSChangeInterface)instance;
+                        qsChange.ImportStockQSChange(new StockQSChangeImportHandler(args[1], qsChange, conn));
+                        return;
+                    case "IPMXSN":
+                        var serials = (ITordeniaSerialNumberInterface)instance;
+                        var parameters = ExtensionParameters(args[0], conn);
+                        files = new[] { args[1] };
+                        import = file => serials.CanImportSerialNumbers(parameters, args[2], conn) &&
+                            serials.ImportSerialNumbers(parameters, file, args[2], int.Parse(args[3]), int.Parse(args[4]), conn);
+                        break;
                     default:
                         throw new ArgumentException($"Extension type {extension.ExtensionTypeCode} cannot import");
                 }

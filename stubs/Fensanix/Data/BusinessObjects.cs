@@ -144,6 +144,17 @@ namespace Fensanix.Foundation.Data.Sbo.Providers
             }
         }
 
+        /// <summary>The query's rows in a typed view object.</summary>
+        protected T Query<T>(string sql, params object[] values) where T : SboRecordsetWrapper, new()
+        {
+            using (DbCommand command = Connection.CreateCommand("SELECT 1"))
+            {
+                var parameters = values.Select((v, i) => Parameter(command, "@p" + i, v)).ToArray();
+                command.Parameters.Clear();
+                return Utilities.SboRecordsetHelper.RunQuery<T>(null, sql, Connection, parameters);
+            }
+        }
+
         /// <summary>The objects of type T whose rows the query (selecting every column of T's table) returns.</summary>
         protected List<T> QueryBOs<T>(string sql, params object[] values) where T : new()
         {

@@ -94,6 +94,11 @@ namespace Fensanix.Sbo.Logex.Data
 
         /// <summary>The items on a logistic unit (SSCC), with their batch; item and batch filter when given.</summary>
         public static string GetProductOnSSCC(string itemCode, string batchNumber, int? luid, DbTool dbTool) =>
-            throw new NotImplementedException();
+            "SELECT [v].[ItemCode], [i].[BatchNumber], [v].[QualityStatusCode], [v].[Quantity] FROM [TORDENIA_INVE] [v]" +
+            " LEFT JOIN [TORDENIA_ITRI] [i] ON [i].[InternalKey] = [v].[ItemTransactionalInfoKey]" +
+            " WHERE [v].[LogUnitIdentKey] = " + SqlCommandHelper.FormatAndEscapeColumnValue(luid, CultureInfo.InvariantCulture) +
+            (itemCode == null ? "" : " AND [v].[ItemCode] = " + SqlCommandHelper.FormatAndEscapeColumnValue(itemCode, CultureInfo.InvariantCulture)) +
+            (batchNumber == null ? "" : " AND [i].[BatchNumber] = " + SqlCommandHelper.FormatAndEscapeColumnValue(batchNumber, CultureInfo.InvariantCulture)) +
+            " ORDER BY [v].[InternalKey]";
     }
 }

@@ -233,10 +233,34 @@ namespace Fensanix.Sbo.Logex.Data.Providers
         public T GetFreeStock<T>(GetFreeStockParams parameters) where T : SboRecordsetWrapper, new() =>
             throw new NotImplementedException("Free stock is not yet part of the stand-in");
 
-        /// <summary>Stock in first-expired-first-out order for the given items, batches and statuses. Not yet in the stand-in.</summary>
+        /// <summary>
+        /// Stock rows of the given warehouse, location, items, batches, best-before date, logistic units and statuses (a null
+        /// filter takes all), first expiring first. The stand-in keeps no lockings, so no stock is left out as locked.
+        /// </summary>
         public TordeniaInventoryView GetInventoryForFEFO(string tordeniaWhsCode, string storLocCode, Collection<string> itemCodes, Collection<string> batchNumbers,
-            DateTime? bestBeforeDate, Collection<int> logisticUnitIdentKeys, string[] qualityStatusCodes, string orderBy, bool includeLockedStock) =>
-            throw new NotImplementedException("Stock in FEFO order is not yet part of the stand-in");
+            DateTime? bestBeforeDate, Collection<int> logisticUnitIdentKeys, string[] qualityStatusCodes, string orderBy, bool includeLockedStock)
+        {
+            var filter = new SboQueryFilter().Condition("[v].[Quantity] > 0");
+            if (tordeniaWhsCode != null)
+                filter.Equal("[o].[TordeniaWhsCode]", tordeniaWhsCode);
+            if (storLocCode != null)
+                filter.Equal("[v].[StorLocCode]", storLocCode);
+            if (itemCodes != null)
+                filter.In("[v].[ItemCode]", itemCodes);
+            if (batchNumbers != null)
+                filter.In("[i].[BatchNumber]", batchNumbers);
+            if (bestBeforeDate != null)
+                filter.Condition($"date([i].[BestBeforeDate]) = '{bestBeforeDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}'");
+            if (logisticUnitIdentKeys != null)
+                filter.In("[v].[LogUnitIdentKey]", logisticUnitIdentKeys.Cast<object>());
+            if (qualityStatusCodes != null)
+                filter.In("[v].[QualityStatusCode]", qualityStatusCodes);
+            return Query<TordeniaInventoryView>("SELECT [v].[ItemCode], [m].[ItemName], [v].[StorLocCode], [v].[QualityStatusCode], [i].[BatchNumber]," +
+                " [v].[ItemTransactionalInfoKey] AS [ItemTransactionalKey], [v].[LogUnitIdentKey] AS [LUID], [v].[Quantity], [v].[Uom]" +
+                " FROM [TORDENIA_INVE] [v] LEFT JOIN [TORDENIA_ITRI] [i] ON [i].[InternalKey] = [v].[ItemTransactionalInfoKey]" +
+                " LEFT JOIN [OITM] [m] ON [m].[ItemCode] = [v].[ItemCode] LEFT JOIN [TORDENIA_OSE] [o] ON [o].[Code] = [v].[StorLocCode]" + filter.Where +
+                " ORDER BY CASE WHEN [i].[BestBeforeDate] IS NULL THEN 1 ELSE 0 END, [i].[BestBeforeDate], [v].[InternalKey]", filter.Values);
+        }
 
         /// <summary>The logistic unit holds only this item, exactly the given quantity of it.</summary>
         public bool IsFullMonoPallet(int logisticUnitIdentKey, string itemCode, double quantity)
@@ -293,8 +317,41 @@ namespace Fensanix.Sbo.Logex.Data.Providers
         /// <summary>A new line added to the move (saved with it by AddBO). The flag is not used by the stand-in.</summary>
         public TordeniaMoveLine GetNewAddedLine(TordeniaMove move, bool copyDefaults) => (TordeniaMoveLine)GetNewAddedLineObject(move);
 
-        /// <summary>Adds the move and its lines; returns the new DocEntry.</summary>
-        public int AddBO(TordeniaMove move, bool fromInterface) => AddBO(move);
+        /// <summary>
+        /// Adds the move and its lines, and moves the stock of each line from its source (location, logistic unit, quality
+        /// status) to its destination; returns the new DocEntry. Throws when a source holds less than its line moves.
+        /// </summary>
+        public int AddBO(TordeniaMove move, bool fromInterface)
+        {
+            int docEntry = AddBO(move);
+            foreach (TordeniaMoveLine line in move.Lines)
+            {
+                double quantity = line.Quantity * line.QuantityPerUom;
+                ChangeStock(line, line.SourceStorageLocationCode, line.SourceLogisticUnitIdentKey, line.SourceQualityStatusCode, -quantity);
+                ChangeStock(line, line.DestinationStorageLocationCode, line.DestinationLogisticUnitIdentKey, line.DestinationQualityStatusCode, quantity);
+            }
+            return docEntry;
+        }
+
+        /// <summary>Adds the quantity to the stock row of the line's item and batch on the location, unit and status; a row left empty is removed.</summary>
+        private void ChangeStock(TordeniaMoveLine line, string storLocCode, int? logisticUnitIdentKey, string qualityStatusCode, double quantity)
+        {
+            var filter = new SboQueryFilter().Equal("[ItemCode]", line.ItemCode).Equal("[ItemTransactionalInfoKey]", line.ItemTransactionalInfoKey)
+                .Equal("[StorLocCode]", storLocCode).Equal("[LogUnitIdentKey]", logisticUnitIdentKey).Equal("[QualityStatusCode]", qualityStatusCode);
+            using (ISboRecordset rs = Query($"SELECT [InternalKey], [Quantity] FROM [TORDENIA_INVE]{filter.Where}", filter.Values))
+            {
+                double left = SboQuantity.Add(rs.EoF ? 0 : rs.GetTypedValue<double>("Quantity"), quantity);
+                if (SboQuantity.Compare(left, 0) < 0)
+                    throw new FensanixException($"Not enough stock of item {line.ItemCode} on location {storLocCode} in quality status {qualityStatusCode} to move {-quantity}");
+                if (rs.EoF)
+                    Execute("INSERT INTO [TORDENIA_INVE] ([ItemCode], [StorLocCode], [QualityStatusCode], [ItemTransactionalInfoKey], [LogUnitIdentKey], [Quantity], [Uom])" +
+                        " VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6)", line.ItemCode, storLocCode, qualityStatusCode, line.ItemTransactionalInfoKey, logisticUnitIdentKey, left, line.Uom);
+                else if (SboQuantity.Compare(left, 0) == 0)
+                    Execute("DELETE FROM [TORDENIA_INVE] WHERE [InternalKey] = @p0", rs.GetTypedValue<int>("InternalKey"));
+                else
+                    Execute("UPDATE [TORDENIA_INVE] SET [Quantity] = @p0 WHERE [InternalKey] = @p1", left, rs.GetTypedValue<int>("InternalKey"));
+            }
+        }
     }
 
     public class TordeniaMoveOrderProvider : SboProvider<TordeniaMoveOrder>

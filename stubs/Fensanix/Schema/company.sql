@@ -62,6 +62,9 @@ CREATE TABLE [USER_PERMISSION] ([Code] VARCHAR(50) PRIMARY KEY
 -- The ERP's tables
 CREATE TABLE [OITM] ([ItemCode] VARCHAR(50) PRIMARY KEY
     , [ItemName] VARCHAR(200)
+    , [HasSapSerialNumber] VARCHAR(1)
+    , [HasSerialNumber] VARCHAR(1)
+    , [TrackLocationSerialNumber] VARCHAR(1)
 );
 CREATE TABLE [OCRD] ([CardCode] VARCHAR(15) PRIMARY KEY
     , [CardName] VARCHAR(100)
@@ -126,6 +129,7 @@ CREATE TABLE [TORDENIA_INVE] ([InternalKey] INTEGER PRIMARY KEY
     , [ItemTransactionalInfoKey] INTEGER
     , [LogUnitIdentKey] INTEGER
     , [Quantity] REAL
+    , [Uom] VARCHAR(20)
 );
 -- Replenishment settings of an item on a storage location.
 CREATE TABLE [TORDENIA_LOCATION_ITEM] ([StorLocCode] VARCHAR(50)
@@ -177,3 +181,57 @@ CREATE TABLE [TORDENIA_ITEM_PACKING] ([ItemCode] VARCHAR(50)
     , [QuantityPerPacking] REAL
 );
 CREATE UNIQUE INDEX [TORDENIA_ITEM_PACKING_KEY] ON [TORDENIA_ITEM_PACKING] ([ItemCode], [PackingCode]);
+-- Warehouse structure: warehouses, zones and storage locations, each with the WMS warehouse it lies in.
+CREATE TABLE [TORDENIA_OSE] ([Code] VARCHAR(50) PRIMARY KEY
+    , [TordeniaWhsCode] VARCHAR(20)
+    , [SboWhsCode] VARCHAR(8)
+);
+-- Moves (header, lines): stock moved between locations, logistic units or quality statuses.
+CREATE TABLE [TORDENIA_MVHE] ([DocEntry] INTEGER PRIMARY KEY
+    , [DocDate] DATETIME
+);
+CREATE TABLE [TORDENIA_MVLI] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [ItemCode] VARCHAR(50)
+    , [Quantity] REAL
+    , [QuantityPerUom] REAL
+    , [Uom] VARCHAR(20)
+    , [ItemTransactionalInfoKey] INTEGER
+    , [SrcQualityStatusCode] VARCHAR(20)
+    , [SrcLogUnitIdentKey] INTEGER
+    , [SrcStorLocCode] VARCHAR(50)
+    , [DestQualityStatusCode] VARCHAR(20)
+    , [DestLogUnitIdentKey] INTEGER
+    , [DestStorLocCode] VARCHAR(50)
+    , [ReasonCode] VARCHAR(20)
+    , [ReasonFreeText] VARCHAR(254)
+);
+CREATE UNIQUE INDEX [TORDENIA_MVLI_KEY] ON [TORDENIA_MVLI] ([DocEntry], [LineNum]);
+-- Inventory detail: the stock a document line (BaseType, BaseEntry, BaseLine) brought in.
+CREATE TABLE [TORDENIA_INVD] ([InternalKey] INTEGER PRIMARY KEY
+    , [BaseType] VARCHAR(20)
+    , [BaseEntry] INTEGER
+    , [BaseLine] INTEGER
+    , [ItemCode] VARCHAR(50)
+    , [ItemTransactionalInfoKey] INTEGER
+    , [LogUnitIdentKey] INTEGER
+    , [StorLocCode] VARCHAR(50)
+    , [Quantity] REAL
+    , [QuantityPerUom] REAL
+);
+-- Serial numbers (InStock Y/N) and their links to document lines.
+CREATE TABLE [TORDENIA_SERIAL_NUMBER] ([InternalKey] INTEGER PRIMARY KEY
+    , [SerialNumber] VARCHAR(100)
+    , [ItemCode] VARCHAR(50)
+    , [ItemTransactionalInfoKey] INTEGER
+    , [LogUnitIdentKey] INTEGER
+    , [Information1] VARCHAR(254)
+    , [Information2] VARCHAR(254)
+    , [InStock] VARCHAR(1)
+);
+CREATE TABLE [TORDENIA_SERIAL_NUMBER_LINK] ([InternalKey] INTEGER PRIMARY KEY
+    , [SerialKey] INTEGER
+    , [BaseType] VARCHAR(20)
+    , [BaseEntry] INTEGER
+    , [BaseLine] INTEGER
+);
