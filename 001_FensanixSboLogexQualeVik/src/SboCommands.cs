@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using Fensanix.Foundation.Data;
+using Fensanix.Foundation.Data.SqlClient;
 
 namespace Fensanix.Sbo.Logex.QualeVik
 {
@@ -52,6 +53,8 @@ namespace Fensanix.Sbo.Logex.QualeVik
         public static string GetQueryGetNotPickedReplenishOrders(string itemCode, string destinationCode, CultureInfo cultureInfo) => throw new NotImplementedException();
         public static string GetQueryInventoryForFEFOReplenishment(string replenishStorLocCode, string tordeniaWarehouseCode, string itemCode, Collection<string> qualityStatusCodes, string orderBy, int? itriKey, DbTool dbTool) => throw new NotImplementedException();
 
-        public static string GetQueryGetDataFromView(int docEntry, string viewName, CultureInfo cultureInfo) => throw new NotImplementedException();
+        public static string GetQueryGetDataFromView(int docEntry, string viewName, CultureInfo cultureInfo) =>
+            "SELECT * FROM " + SqlCommandHelper.EscapeTableName(viewName) +
+            " WHERE " + SqlCommandHelper.EscapeColumnName("DocEntry") + " = " + SqlCommandHelper.FormatAndEscapeColumnValue(docEntry, cultureInfo);
     }
 }

@@ -8,6 +8,7 @@ using Fensanix.Sbo.Garratec.QualeVik.AddOnPlugin;
 using Fensanix.Sbo.Logex.Data.BusinessObjects;
 using Fensanix.Sbo.Logex.Data.Extensions.Interfacing;
 using Fensanix.Sbo.Logex.Data.Providers;
+using Fensanix.Sbo.Logex.QualeVik.Providers;
 using SAPbouiCOM;
 
 namespace Host
@@ -31,6 +32,12 @@ namespace Host
                 case "import":
                     Import(rest);
                     return 0;
+                case "picklist":
+                    return PickList(rest);
+                case "awb":
+                    return Awb(rest);
+                case "serialisation":
+                    return Serialisation(rest);
                 default:
                     Console.WriteLine("usage: Host addon [menu <UID>] | export <extension code> <key...> | import <extension code> <folder>");
                     return 1;
@@ -175,6 +182,45 @@ namespace Host
                     }
                 }
             }
+        }
+
+        /// <summary>As the WMS host when a pick list is packed: the despatch (DSP) or packing (PCF) file, as a first run.</summary>
+        public static int PickList(string[] args) =>
+            Monitored(conn => new PmxgeneralProviderQualeVik(conn).ExportDSPOrPCFFile(int.Parse(args[1]), null, args[0], conn));
+
+        /// <summary>As the WMS host when a delivery is made: the air-waybill file, as a first run.</summary>
+        public static int Awb(string[] args) =>
+            Monitored(conn => new PmxgeneralProviderQualeVik(conn).ExportAWBFile(int.Parse(args[0]), null, conn));
+
+        /// <summary>As the WMS host: the serialisation file of a pick list, as a first run.</summary>
+        public static int Serialisation(string[] args) =>
+            Monitored(conn => new TordeniaInterfacingProviderQualeVik(conn).Export(int.Parse(args[0]), null));
+
+        /// <summary>Runs the export and prints the interface-monitor entry it made; 0 when that entry is OK.</summary>
+        private static int Monitored(Action<TordeniaDbConnection> export)
+        {
+            using (SboConnection conn = OpenConnection())
+            {
+                int before = LastMonitorEntry(conn);
+                export(conn);
+                int last = LastMonitorEntry(conn);
+                if (last == before)
+                {
+                    Console.WriteLine("No monitor entry: nothing to export");
+                    return 1;
+                }
+                TordeniaInterfaceMonitor entry = new TordeniaInterfaceMonitorProvider(conn).GetBO(last);
+                Console.WriteLine($"Monitor entry {entry.DocEntry}: {entry.InterfaceStatusCode} {entry.FileName}");
+                foreach (TordeniaInterfaceMonitorLine line in entry.Lines)
+                    Console.WriteLine($"  {line.LineNum} {line.CreateDateTime:yyyy-MM-dd HH:mm:ss} {line.ProcessTypeCode} {line.Message?.Split('\n')[0]}");
+                return entry.InterfaceStatus == TordeniaInterfaceMonitorStatus.OK ? 0 : 1;
+            }
+        }
+
+        private static int LastMonitorEntry(TordeniaDbConnection conn)
+        {
+            using (var rs = Fensanix.Foundation.Data.Sbo.Utilities.SboRecordsetHelper.RunQuery(null, "SELECT MAX([DocEntry]) AS [DocEntry] FROM [TORDENIA_INTF_MONITOR]", conn))
+                return rs.GetTypedValue<int>("DocEntry");
         }
     }
 }

@@ -243,6 +243,7 @@ namespace AddUpdateData
                     RunViewSqlScript("TORDENIA_MOV_LOCATION_TO_REPLENISH.sql", tordeniaDataConnectionSqlDirect);
                     RunViewSqlScript("TORDENIA_MOV_ALTERNATE_PACKING.sql", tordeniaDataConnectionSqlDirect);
                     RunViewSqlScript("TORDENIA_MOV_COMPONENT_SALES_DELIVERY_ITEM.sql", tordeniaDataConnectionSqlDirect);
+                    RunViewSqlScript("TORDENIA_MOV_PICKLIST_SER.sql", tordeniaDataConnectionSqlDirect);
                 }
                 scope.Complete();
                 Console.WriteLine("Done ...");

@@ -58,6 +58,24 @@ CREATE TABLE [USER_PERMISSION] ([Code] VARCHAR(50) PRIMARY KEY
     , [ParentCode] VARCHAR(50)
     , [IsFolder] VARCHAR(1)
 );
+-- Interface monitor: one entry per interfaced document, with a line per attempt.
+CREATE TABLE [TORDENIA_INTF_MONITOR] ([DocEntry] INTEGER PRIMARY KEY
+    , [InterfaceStatus] VARCHAR(2)
+    , [Direction] VARCHAR(3)
+    , [InterfaceTypeCode] VARCHAR(20)
+    , [LinkedDocEntry] INTEGER
+    , [NumberOfRetries] INTEGER
+    , [FileName] VARCHAR(254)
+);
+CREATE TABLE [TORDENIA_INTF_MONITOR_LINE] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [CreateDateTime] DATETIME
+    , [ProcessType] VARCHAR(5)
+    , [Message] TEXT
+);
+CREATE UNIQUE INDEX [TORDENIA_INTF_MONITOR_LINE_KEY] ON [TORDENIA_INTF_MONITOR_LINE] ([DocEntry], [LineNum]);
+-- The host's standard configs: IM_O_PTH is the folder of the despatch and air-waybill files.
+INSERT INTO [TORDENIA_CONFIG] VALUES ('IM_O_PTH', 'Output path', 'CONVSTR', 'Y', 'C:\Fensanix\Interface\Out');
 
 -- The ERP's tables
 CREATE TABLE [OITM] ([ItemCode] VARCHAR(50) PRIMARY KEY
@@ -66,15 +84,25 @@ CREATE TABLE [OITM] ([ItemCode] VARCHAR(50) PRIMARY KEY
 CREATE TABLE [OCRD] ([CardCode] VARCHAR(15) PRIMARY KEY
     , [CardName] VARCHAR(100)
     , [CardType] VARCHAR(1)
+    , [GlblLocNum] VARCHAR(50)
 );
 CREATE TABLE [ORDR] ([DocEntry] INTEGER PRIMARY KEY
     , [DocNum] INTEGER
     , [CardCode] VARCHAR(15)
+    , [ObjType] VARCHAR(20) DEFAULT '17'
+    , [CardName] VARCHAR(100)
+    , [NumAtCard] VARCHAR(100)
+    , [DocDate] DATETIME
+    , [DocDueDate] DATETIME
+    , [CntctCode] INTEGER
+    , [U_TORDENIA_DR_COLLI] INTEGER
 );
 CREATE TABLE [RDR1] ([DocEntry] INTEGER
     , [LineNum] INTEGER
     , [ItemCode] VARCHAR(50)
     , [Quantity] REAL
+    , [ObjType] VARCHAR(20) DEFAULT '17'
+    , [FreeTxt] VARCHAR(100)
 );
 CREATE UNIQUE INDEX [RDR1_KEY] ON [RDR1] ([DocEntry], [LineNum]);
 CREATE TABLE [POR1] ([DocEntry] INTEGER
@@ -86,6 +114,14 @@ CREATE UNIQUE INDEX [POR1_KEY] ON [POR1] ([DocEntry], [LineNum]);
 CREATE TABLE [ODLN] ([DocEntry] INTEGER PRIMARY KEY
     , [DocNum] INTEGER
     , [CardCode] VARCHAR(15)
+    , [CardName] VARCHAR(100)
+    , [NumAtCard] VARCHAR(100)
+    , [DocDate] DATETIME
+    , [DocDueDate] DATETIME
+    , [U_TORDENIA_MOV_TXT01] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT02] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT04] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT05] VARCHAR(50)
 );
 -- KitLineNum: on a kit component line, the LineNum of its kit (sales item) line in the same delivery.
 CREATE TABLE [DLN1] ([DocEntry] INTEGER
@@ -101,6 +137,24 @@ CREATE TABLE [OBTN] ([AbsEntry] INTEGER PRIMARY KEY
     , [ItemCode] VARCHAR(50)
     , [DistNumber] VARCHAR(36)
     , [ExpDate] DATETIME
+);
+CREATE TABLE [RDR12] ([DocEntry] INTEGER PRIMARY KEY
+    , [StreetB] VARCHAR(100)
+    , [StreetS] VARCHAR(100)
+    , [StreetNoB] VARCHAR(100)
+    , [StreetNoS] VARCHAR(100)
+    , [CityB] VARCHAR(100)
+    , [CityS] VARCHAR(100)
+    , [ZipCodeB] VARCHAR(20)
+    , [ZipCodeS] VARCHAR(20)
+    , [CountryB] VARCHAR(3)
+    , [CountryS] VARCHAR(3)
+    , [GlbLocNumB] VARCHAR(50)
+    , [GlbLocNumS] VARCHAR(50)
+);
+CREATE TABLE [OCPR] ([CntctCode] INTEGER PRIMARY KEY
+    , [CardCode] VARCHAR(15)
+    , [Name] VARCHAR(50)
 );
 
 -- The WMS's tables
@@ -177,3 +231,52 @@ CREATE TABLE [TORDENIA_ITEM_PACKING] ([ItemCode] VARCHAR(50)
     , [QuantityPerPacking] REAL
 );
 CREATE UNIQUE INDEX [TORDENIA_ITEM_PACKING_KEY] ON [TORDENIA_ITEM_PACKING] ([ItemCode], [PackingCode]);
+-- Pick list proposal lines: the document line (BaseType, BaseEntry, BaseLine) a pick list line comes from.
+CREATE TABLE [TORDENIA_PLPL] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [BaseType] VARCHAR(20)
+    , [BaseEntry] INTEGER
+    , [BaseLine] INTEGER
+);
+CREATE UNIQUE INDEX [TORDENIA_PLPL_KEY] ON [TORDENIA_PLPL] ([DocEntry], [LineNum]);
+-- Move lines (the picked stock).
+CREATE TABLE [TORDENIA_MVLI] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [ItemCode] VARCHAR(50)
+    , [Dscription] VARCHAR(200)
+    , [Quantity] REAL
+    , [QuantityPerUom] REAL
+    , [Uom] VARCHAR(20)
+    , [ItemTransactionalInfoKey] INTEGER
+    , [SrcQualityStatusCode] VARCHAR(20)
+    , [SrcLogUnitIdentKey] INTEGER
+    , [SrcStorLocCode] VARCHAR(50)
+    , [DestQualityStatusCode] VARCHAR(20)
+    , [DestLogUnitIdentKey] INTEGER
+    , [DestStorLocCode] VARCHAR(50)
+    , [ReasonCode] VARCHAR(20)
+    , [ReasonFreeText] VARCHAR(254)
+);
+CREATE UNIQUE INDEX [TORDENIA_MVLI_KEY] ON [TORDENIA_MVLI] ([DocEntry], [LineNum]);
+-- Link of a pick list line to the move line that picked it.
+CREATE TABLE [TORDENIA_LPLM] ([PickListDocEntry] INTEGER
+    , [PickListLineNum] INTEGER
+    , [MoveDocEntry] INTEGER
+    , [MoveLineNum] INTEGER
+);
+-- Serial numbers (InStock Y/N) and their links to document lines.
+CREATE TABLE [TORDENIA_SERIAL_NUMBER] ([InternalKey] INTEGER PRIMARY KEY
+    , [SerialNumber] VARCHAR(50)
+    , [ItemCode] VARCHAR(50)
+    , [ItemTransactionalInfoKey] INTEGER
+    , [LogUnitIdentKey] INTEGER
+    , [Information1] VARCHAR(100)
+    , [Information2] VARCHAR(100)
+    , [InStock] VARCHAR(1)
+);
+CREATE TABLE [TORDENIA_SERIAL_NUMBER_LINK] ([InternalKey] INTEGER PRIMARY KEY
+    , [SerialKey] INTEGER
+    , [BaseType] VARCHAR(20)
+    , [BaseEntry] INTEGER
+    , [BaseLine] INTEGER
+);
