@@ -89,6 +89,8 @@ namespace Fensanix.Sbo.Logex.QualeVik
                 " ORDER BY CASE WHEN [t].[BestBeforeDate] IS NULL THEN 1 ELSE 0 END, [t].[BestBeforeDate], [t].[BatchNumber], [i].[StorLocCode], [i].[LogUnitIdentKey]";
         }
 
-        public static string GetQueryGetDataFromView(int docEntry, string viewName, CultureInfo cultureInfo) => throw new NotImplementedException();
+        public static string GetQueryGetDataFromView(int docEntry, string viewName, CultureInfo cultureInfo) =>
+            "SELECT * FROM " + SqlCommandHelper.EscapeTableName(viewName) +
+            " WHERE " + SqlCommandHelper.EscapeColumnName("DocEntry") + " = " + SqlCommandHelper.FormatAndEscapeColumnValue(docEntry, cultureInfo);
     }
 }
