@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using Fensanix.Foundation.Data;
+using Fensanix.Foundation.Data.SqlClient;
 
 namespace Fensanix.Sbo.Logex.QualeVik
 {
@@ -22,16 +23,49 @@ namespace Fensanix.Sbo.Logex.QualeVik
         public static string GetQueryGetWhsTransferData(int docEntry, string fromWhsColumn, string toWhsColumn, CultureInfo cultureInfo) => throw new NotImplementedException();
         public static string GetQueryGetSalesReturnData(int docEntry, CultureInfo cultureInfo) => throw new NotImplementedException();
 
-        public static string GetQueryGetPurchaseDeliveryExportFlag(int docEntry, CultureInfo cultureInfo) => throw new NotImplementedException();
-        public static string GetQueryGetPurchaseDeliveryData(int deliveryDocEntry, int? lineNum, CultureInfo cultureInfo) => throw new NotImplementedException();
-        public static string CheckExportSalesDeliveryNoteNeeded(int docEntry, CultureInfo cultureInfo) => throw new NotImplementedException();
-        public static string GetQueryGetScheduledDate(string numAtCard, CultureInfo cultureInfo) => throw new NotImplementedException();
+        /// <summary>The vendor's "export the PGR at put-away" flag (U_TORDENIA_MOV_EPGR) of the purchase delivery.</summary>
+        public static string GetQueryGetPurchaseDeliveryExportFlag(int docEntry, CultureInfo cultureInfo) =>
+            "SELECT [c].[U_TORDENIA_MOV_EPGR] FROM [OPDN] [d] INNER JOIN [OCRD] [c] ON [c].[CardCode] = [d].[CardCode] WHERE [d].[DocEntry] = " +
+            SqlCommandHelper.FormatAndEscapeColumnValue(docEntry, cultureInfo);
+        /// <summary>One row per line of the purchase delivery (one line when lineNum is given), with its header and the item's manufacturer.</summary>
+        public static string GetQueryGetPurchaseDeliveryData(int deliveryDocEntry, int? lineNum, CultureInfo cultureInfo) =>
+            "SELECT [d].[DocNum], [d].[NumAtCard], [d].[CardCode], [d].[DocDate], [d].[Comments], [l].[LineNum], [l].[ItemCode], [l].[Dscription], [l].[Quantity]," +
+            " [l].[unitMsr], [l].[WhsCode], [l].[U_TORDENIA_QUAN], [l].[U_TORDENIA_BATC], [l].[U_TORDENIA_BAT2], [l].[U_TORDENIA_BBDT], [l].[U_TORDENIA_QYSC]," +
+            " [l].[U_TORDENIA_DR_SAL_LINENUM], [m].[FirmName] FROM [OPDN] [d] INNER JOIN [PDN1] [l] ON [l].[DocEntry] = [d].[DocEntry]" +
+            " LEFT JOIN [OITM] [i] ON [i].[ItemCode] = [l].[ItemCode] LEFT JOIN [OMRC] [m] ON [m].[FirmCode] = [i].[FirmCode]" +
+            " WHERE [d].[DocEntry] = " + SqlCommandHelper.FormatAndEscapeColumnValue(deliveryDocEntry, cultureInfo) +
+            (lineNum == null ? "" : " AND [l].[LineNum] = " + SqlCommandHelper.FormatAndEscapeColumnValue(lineNum.Value, cultureInfo)) +
+            " ORDER BY [l].[LineNum]";
+        /// <summary>A row when the delivery's customer sends its DSP file after delivery (U_TORDENIA_MOV_SDSP); none otherwise.</summary>
+        public static string CheckExportSalesDeliveryNoteNeeded(int docEntry, CultureInfo cultureInfo) =>
+            "SELECT [d].[DocEntry] FROM [ODLN] [d] INNER JOIN [OCRD] [c] ON [c].[CardCode] = [d].[CardCode] WHERE [d].[DocEntry] = " +
+            SqlCommandHelper.FormatAndEscapeColumnValue(docEntry, cultureInfo) +
+            " AND [c].[U_TORDENIA_MOV_SDSP] = " + SqlCommandHelper.FormatAndEscapeColumnValue("AFTER_DELIVERY", cultureInfo);
+        /// <summary>The due date of the sales orders with this customer reference, the first order first.</summary>
+        public static string GetQueryGetScheduledDate(string numAtCard, CultureInfo cultureInfo) =>
+            "SELECT [DocDueDate] FROM [ORDR] WHERE [NumAtCard] = " + SqlCommandHelper.FormatAndEscapeColumnValue(numAtCard, cultureInfo) + " ORDER BY [DocEntry]";
         public static string GetQueryGetNumberOfColli(int docEntry, CultureInfo cultureInfo) => throw new NotImplementedException();
-        public static string GetLogUnitSupplierLogisticUnitID(IEnumerable<int> luids, CultureInfo cultureInfo) => throw new NotImplementedException();
-        public static string GetQueryGetSalesDeliveryHeaderData(int docEntry, CultureInfo cultureInfo) => throw new NotImplementedException();
-        public static string GetQueryGetInitator(string initiatorCode, CultureInfo cultureInfo) => throw new NotImplementedException();
-        public static string GetQueryGetSalesOrderLineData(int docEntry, int lineNum, CultureInfo cultureInfo) => throw new NotImplementedException();
-        public static string GetQueryGetSalesDeliveryLineData(int docEntry, int lineNum, CultureInfo cultureInfo) => throw new NotImplementedException();
+        /// <summary>The supplier's pallet ID of each of the logistic units.</summary>
+        public static string GetLogUnitSupplierLogisticUnitID(IEnumerable<int> luids, CultureInfo cultureInfo) =>
+            "SELECT [InternalKey], [SupplierLogisticUnitID] FROM [TORDENIA_LUID] WHERE [InternalKey] IN (" +
+            SqlCommandHelper.FormatAndEscapeColumnValues(luids, cultureInfo) + ")";
+        /// <summary>The delivery's customer name, ship-to address and shipping type name.</summary>
+        public static string GetQueryGetSalesDeliveryHeaderData(int docEntry, CultureInfo cultureInfo) =>
+            "SELECT [d].[CardName], [a].[StreetS], [a].[StreetNoS], [a].[ZipCodeS], [a].[CityS], [a].[CountryS], [s].[TrnspName] FROM [ODLN] [d]" +
+            " LEFT JOIN [DLN12] [a] ON [a].[DocEntry] = [d].[DocEntry] LEFT JOIN [OSHP] [s] ON [s].[TrnspCode] = [d].[TrnspCode]" +
+            " WHERE [d].[DocEntry] = " + SqlCommandHelper.FormatAndEscapeColumnValue(docEntry, cultureInfo);
+        /// <summary>The initiator (principal): the business partner with this code, its name and its two flags.</summary>
+        public static string GetQueryGetInitator(string initiatorCode, CultureInfo cultureInfo) =>
+            "SELECT [CardCode], [CardName], [U_TORDENIA_DR_MNGD_BP], [U_TORDENIA_DR_SND_SOC] FROM [OCRD] WHERE [CardCode] = " +
+            SqlCommandHelper.FormatAndEscapeColumnValue(initiatorCode, cultureInfo);
+        /// <summary>The sales order line (BaseEntry, BaseLine) a delivery line was made from; no row when it was not made from an order.</summary>
+        public static string GetQueryGetSalesOrderLineData(int docEntry, int lineNum, CultureInfo cultureInfo) =>
+            "SELECT [BaseEntry], [BaseLine] FROM [DLN1] WHERE [DocEntry] = " + SqlCommandHelper.FormatAndEscapeColumnValue(docEntry, cultureInfo) +
+            " AND [LineNum] = " + SqlCommandHelper.FormatAndEscapeColumnValue(lineNum, cultureInfo) + " AND [BaseType] = " + SqlCommandHelper.FormatAndEscapeColumnValue(17, cultureInfo);
+        /// <summary>The delivery line (BaseEntry, BaseLine) an invoice line was made from; no row when it was not made from a delivery.</summary>
+        public static string GetQueryGetSalesDeliveryLineData(int docEntry, int lineNum, CultureInfo cultureInfo) =>
+            "SELECT [BaseEntry], [BaseLine] FROM [INV1] WHERE [DocEntry] = " + SqlCommandHelper.FormatAndEscapeColumnValue(docEntry, cultureInfo) +
+            " AND [LineNum] = " + SqlCommandHelper.FormatAndEscapeColumnValue(lineNum, cultureInfo) + " AND [BaseType] = " + SqlCommandHelper.FormatAndEscapeColumnValue(15, cultureInfo);
 
         public static string GetBusinessPartnerData(string cardCode, string cardType, List<string> cardCodes, CultureInfo cultureInfo) => throw new NotImplementedException();
         public static string GetAddress(string cardCode, string cardType, List<string> cardCodes, CultureInfo cultureInfo) => throw new NotImplementedException();

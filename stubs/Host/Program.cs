@@ -6,6 +6,7 @@ using Fensanix.Foundation.Data.Sbo;
 using Fensanix.Foundation.SboGui;
 using Fensanix.Sbo.Garratec.QualeVik.AddOnPlugin;
 using Fensanix.Sbo.Logex.Data.BusinessObjects;
+using Fensanix.Sbo.Logex.Data.DataObjects.Interfacing;
 using Fensanix.Sbo.Logex.Data.Extensions.Interfacing;
 using Fensanix.Sbo.Logex.Data.Providers;
 using SAPbouiCOM;
@@ -82,6 +83,10 @@ namespace Host
         /// <summary>The value of a config, e.g. the output folder IM_O_CP.</summary>
         public static string Config(string code, TordeniaDbConnection conn) => new TordeniaConfigProvider(conn).GetBO(code)?.ConfigValue;
 
+        /// <summary>The data object of the document, loaded as the interface service loads it.</summary>
+        public static T Load<T>(string docEntry, TordeniaDbConnection conn) where T : class, new() =>
+            new DocumentLoader(conn).Load<T>(int.Parse(docEntry)) ?? throw new ArgumentException($"Document {docEntry} not found");
+
         /// <summary>Writes the file under a .tmp name and moves it into the folder, as the project's own providers do.</summary>
         public static string WriteFile(string folder, string fileName, byte[] bytes)
         {
@@ -122,6 +127,25 @@ namespace Host
                         break;
                     case "ISBOSR2":
                         exported = ((ISboSalesReturn2Interface)instance).Export(int.Parse(args[1]), out bytes, out fileName, conn);
+                        break;
+                    case "ISBOPDLN":
+                        exported = ((ISboPurchaseDeliveryInterface)instance).Export(Load<SboPurchaseDeliveryData>(args[1], conn), out bytes, out fileName, conn);
+                        break;
+                    case "ISBOSDLN":
+                        exported = ((ISboSalesDeliveryInterface)instance).Export(Load<SboSalesDeliveryData>(args[1], conn), out bytes, out fileName, conn);
+                        break;
+                    case "ISBOSDL2":
+                        folder = new TordeniaExtensionParameterProvider(conn).GetBO("SD2-EP").DefaultValue;
+                        exported = ((ISboSalesDelivery2Interface)instance).Export(Load<SboSalesDeliveryData>(args[1], conn), out bytes, out fileName, conn);
+                        break;
+                    case "ISBOSINV":
+                        exported = ((ISboSalesInvoiceInterface)instance).Export(Load<SboSalesInvoiceData>(args[1], conn), out bytes, out fileName, conn);
+                        break;
+                    case "ISBOSCN":
+                        exported = ((ISboSalesCreditNoteInterface)instance).Export(Load<SboSalesCreditNoteData>(args[1], conn), out bytes, out fileName, conn);
+                        break;
+                    case "ISBOSRDR":
+                        exported = ((ISboSalesOrderInterface)instance).Export(Load<SboSalesOrderData>(args[1], conn), out bytes, out fileName, conn);
                         break;
                     default:
                         throw new ArgumentException($"Extension type {extension.ExtensionTypeCode} cannot export");

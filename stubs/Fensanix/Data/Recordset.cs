@@ -42,7 +42,8 @@ namespace Fensanix.Foundation.Data.Sbo.BusinessObjects
                 for (int i = 0; i < row.Length; i++)
                 {
                     object value;
-                    try { value = reader.GetValue(i); }
+                    // The driver gives REAL columns as float: read them again as the double SQLite keeps.
+                    try { value = reader.GetValue(i); if (value is float) value = reader.GetDouble(i); }
                     catch (FormatException) { value = reader.GetString(i); }
                     catch (InvalidCastException) { value = reader.GetString(i); }
                     row[i] = value is DBNull ? null : value;

@@ -62,6 +62,10 @@ CREATE TABLE [USER_PERMISSION] ([Code] VARCHAR(50) PRIMARY KEY
 -- The ERP's tables
 CREATE TABLE [OITM] ([ItemCode] VARCHAR(50) PRIMARY KEY
     , [ItemName] VARCHAR(200)
+    , [FirmCode] INTEGER
+    , [HasBatchNumber] VARCHAR(1) DEFAULT 'N'
+    , [HasSecondBatchNumber] VARCHAR(1) DEFAULT 'N'
+    , [HasBestBeforeDate] VARCHAR(1) DEFAULT 'N'
 );
 CREATE TABLE [OCRD] ([CardCode] VARCHAR(15) PRIMARY KEY
     , [CardName] VARCHAR(100)
@@ -70,11 +74,22 @@ CREATE TABLE [OCRD] ([CardCode] VARCHAR(15) PRIMARY KEY
 CREATE TABLE [ORDR] ([DocEntry] INTEGER PRIMARY KEY
     , [DocNum] INTEGER
     , [CardCode] VARCHAR(15)
+    , [NumAtCard] VARCHAR(100)
+    , [DocDate] DATETIME
+    , [DocDueDate] DATETIME
 );
 CREATE TABLE [RDR1] ([DocEntry] INTEGER
     , [LineNum] INTEGER
     , [ItemCode] VARCHAR(50)
     , [Quantity] REAL
+    , [Dscription] VARCHAR(200)
+    , [unitMsr] VARCHAR(100)
+    , [PriceBefDi] REAL
+    , [DiscPrcnt] REAL
+    , [VatPrcnt] REAL
+    , [U_TORDENIA_BATC] VARCHAR(254)
+    , [U_TORDENIA_BBDT] VARCHAR(254)
+    , [U_TORDENIA_SPNR] VARCHAR(254)
 );
 CREATE UNIQUE INDEX [RDR1_KEY] ON [RDR1] ([DocEntry], [LineNum]);
 CREATE TABLE [POR1] ([DocEntry] INTEGER
@@ -86,6 +101,26 @@ CREATE UNIQUE INDEX [POR1_KEY] ON [POR1] ([DocEntry], [LineNum]);
 CREATE TABLE [ODLN] ([DocEntry] INTEGER PRIMARY KEY
     , [DocNum] INTEGER
     , [CardCode] VARCHAR(15)
+    , [CardName] VARCHAR(100)
+    , [NumAtCard] VARCHAR(100)
+    , [DocDate] DATETIME
+    , [DocDueDate] DATETIME
+    , [TrnspCode] INTEGER
+    , [U_TORDENIA_DR_NAM2] VARCHAR(100)
+    , [U_TORDENIA_DR_ADR2] VARCHAR(254)
+    , [U_TORDENIA_DR_EREM] VARCHAR(254)
+    , [U_MOV_SIS_TRACKNR] VARCHAR(100)
+    , [U_MOV_SIS_CARRIER] VARCHAR(100)
+    , [U_TORDENIA_MOV_TXT01] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT02] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT03] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT04] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT05] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT06] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT07] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT08] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT09] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT10] VARCHAR(50)
 );
 -- KitLineNum: on a kit component line, the LineNum of its kit (sales item) line in the same delivery.
 CREATE TABLE [DLN1] ([DocEntry] INTEGER
@@ -95,6 +130,19 @@ CREATE TABLE [DLN1] ([DocEntry] INTEGER
     , [ItemCode] VARCHAR(50)
     , [Quantity] REAL
     , [KitLineNum] INTEGER
+    , [Dscription] VARCHAR(200)
+    , [unitMsr] VARCHAR(100)
+    , [FreeTxt] VARCHAR(100)
+    , [BaseType] INTEGER
+    , [BaseEntry] INTEGER
+    , [BaseLine] INTEGER
+    , [U_TORDENIA_QUAN] VARCHAR(254)
+    , [U_TORDENIA_BATC] VARCHAR(254)
+    , [U_TORDENIA_BAT2] VARCHAR(254)
+    , [U_TORDENIA_BBDT] VARCHAR(254)
+    , [U_TORDENIA_LUID] VARCHAR(254)
+    , [U_TORDENIA_DR_SAL_LINENUM] INTEGER
+    , [U_TORDENIA_DR_BAT_LINENUM] INTEGER
 );
 CREATE UNIQUE INDEX [DLN1_KEY] ON [DLN1] ([DocEntry], [LineNum]);
 CREATE TABLE [OBTN] ([AbsEntry] INTEGER PRIMARY KEY
@@ -103,6 +151,157 @@ CREATE TABLE [OBTN] ([AbsEntry] INTEGER PRIMARY KEY
     , [ExpDate] DATETIME
 );
 
+-- Ship-to address of a delivery.
+CREATE TABLE [DLN12] ([DocEntry] INTEGER PRIMARY KEY
+    , [StreetS] VARCHAR(100)
+    , [StreetNoS] VARCHAR(100)
+    , [ZipCodeS] VARCHAR(20)
+    , [CityS] VARCHAR(100)
+    , [CountryS] VARCHAR(3)
+);
+CREATE TABLE [OSHP] ([TrnspCode] INTEGER PRIMARY KEY
+    , [TrnspName] VARCHAR(40)
+);
+-- Payment terms and contact persons.
+CREATE TABLE [OCTG] ([GroupNum] INTEGER PRIMARY KEY
+    , [PymntGroup] VARCHAR(100)
+);
+CREATE TABLE [OCPR] ([CntctCode] INTEGER PRIMARY KEY
+    , [CardCode] VARCHAR(15)
+    , [Name] VARCHAR(50)
+);
+-- Manufacturers (the vendor code of a goods receipt).
+CREATE TABLE [OMRC] ([FirmCode] INTEGER PRIMARY KEY
+    , [FirmName] VARCHAR(100)
+);
+CREATE TABLE [OPDN] ([DocEntry] INTEGER PRIMARY KEY
+    , [DocNum] INTEGER
+    , [CardCode] VARCHAR(15)
+    , [NumAtCard] VARCHAR(100)
+    , [DocDate] DATETIME
+    , [Comments] VARCHAR(254)
+);
+CREATE TABLE [PDN1] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [ItemCode] VARCHAR(50)
+    , [Dscription] VARCHAR(200)
+    , [Quantity] REAL
+    , [unitMsr] VARCHAR(100)
+    , [WhsCode] VARCHAR(8)
+    , [U_TORDENIA_QUAN] VARCHAR(254)
+    , [U_TORDENIA_BATC] VARCHAR(254)
+    , [U_TORDENIA_BAT2] VARCHAR(254)
+    , [U_TORDENIA_BBDT] VARCHAR(254)
+    , [U_TORDENIA_QYSC] VARCHAR(254)
+    , [U_TORDENIA_DR_SAL_LINENUM] INTEGER
+);
+CREATE UNIQUE INDEX [PDN1_KEY] ON [PDN1] ([DocEntry], [LineNum]);
+-- Sales invoices and credit notes, with their ship-to (S) and bill-to (B) addresses.
+CREATE TABLE [OINV] ([DocEntry] INTEGER PRIMARY KEY
+    , [DocNum] INTEGER
+    , [CardCode] VARCHAR(15)
+    , [CardName] VARCHAR(100)
+    , [CntctCode] INTEGER
+    , [NumAtCard] VARCHAR(100)
+    , [DocDate] DATETIME
+    , [DocDueDate] DATETIME
+    , [DocCur] VARCHAR(3)
+    , [LicTradNum] VARCHAR(32)
+    , [GroupNum] INTEGER
+    , [Comments] VARCHAR(254)
+    , [DocTotal] REAL
+    , [VatSum] REAL
+    , [DiscSum] REAL
+    , [U_TORDENIA_DR_IMSC] VARCHAR(15)
+);
+CREATE TABLE [INV1] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [ItemCode] VARCHAR(50)
+    , [Dscription] VARCHAR(200)
+    , [unitMsr] VARCHAR(100)
+    , [Quantity] REAL
+    , [PriceBefDi] REAL
+    , [DiscPrcnt] REAL
+    , [Price] REAL
+    , [LineTotal] REAL
+    , [VatPrcnt] REAL
+    , [VatSum] REAL
+    , [BaseType] INTEGER
+    , [BaseEntry] INTEGER
+    , [BaseLine] INTEGER
+    , [BaseRef] VARCHAR(16)
+    , [U_TORDENIA_QUAN] VARCHAR(254)
+    , [U_TORDENIA_BATC] VARCHAR(254)
+    , [U_TORDENIA_BBDT] VARCHAR(254)
+    , [U_TORDENIA_QYSC] VARCHAR(254)
+    , [U_TORDENIA_RSNC] VARCHAR(254)
+    , [U_TORDENIA_DR_SAL_LINENUM] INTEGER
+    , [U_TORDENIA_DR_BAT_LINENUM] INTEGER
+);
+CREATE UNIQUE INDEX [INV1_KEY] ON [INV1] ([DocEntry], [LineNum]);
+CREATE TABLE [INV12] ([DocEntry] INTEGER PRIMARY KEY
+    , [StreetS] VARCHAR(100)
+    , [ZipCodeS] VARCHAR(20)
+    , [CityS] VARCHAR(100)
+    , [CountryS] VARCHAR(3)
+    , [StreetB] VARCHAR(100)
+    , [ZipCodeB] VARCHAR(20)
+    , [CityB] VARCHAR(100)
+    , [CountryB] VARCHAR(3)
+);
+CREATE TABLE [ORIN] ([DocEntry] INTEGER PRIMARY KEY
+    , [DocNum] INTEGER
+    , [CardCode] VARCHAR(15)
+    , [CardName] VARCHAR(100)
+    , [CntctCode] INTEGER
+    , [NumAtCard] VARCHAR(100)
+    , [DocDate] DATETIME
+    , [DocDueDate] DATETIME
+    , [DocCur] VARCHAR(3)
+    , [LicTradNum] VARCHAR(32)
+    , [GroupNum] INTEGER
+    , [Comments] VARCHAR(254)
+    , [DocTotal] REAL
+    , [VatSum] REAL
+    , [DiscSum] REAL
+    , [U_TORDENIA_DR_IMSC] VARCHAR(15)
+);
+CREATE TABLE [RIN1] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [ItemCode] VARCHAR(50)
+    , [Dscription] VARCHAR(200)
+    , [unitMsr] VARCHAR(100)
+    , [Quantity] REAL
+    , [PriceBefDi] REAL
+    , [DiscPrcnt] REAL
+    , [Price] REAL
+    , [LineTotal] REAL
+    , [VatPrcnt] REAL
+    , [VatSum] REAL
+    , [BaseType] INTEGER
+    , [BaseEntry] INTEGER
+    , [BaseLine] INTEGER
+    , [BaseRef] VARCHAR(16)
+    , [NoInvtryMv] VARCHAR(1) DEFAULT 'N'
+    , [U_TORDENIA_QUAN] VARCHAR(254)
+    , [U_TORDENIA_BATC] VARCHAR(254)
+    , [U_TORDENIA_BBDT] VARCHAR(254)
+    , [U_TORDENIA_QYSC] VARCHAR(254)
+    , [U_TORDENIA_RSNC] VARCHAR(254)
+    , [U_TORDENIA_DR_SAL_LINENUM] INTEGER
+    , [U_TORDENIA_DR_BAT_LINENUM] INTEGER
+);
+CREATE UNIQUE INDEX [RIN1_KEY] ON [RIN1] ([DocEntry], [LineNum]);
+CREATE TABLE [RIN12] ([DocEntry] INTEGER PRIMARY KEY
+    , [StreetS] VARCHAR(100)
+    , [ZipCodeS] VARCHAR(20)
+    , [CityS] VARCHAR(100)
+    , [CountryS] VARCHAR(3)
+    , [StreetB] VARCHAR(100)
+    , [ZipCodeB] VARCHAR(20)
+    , [CityB] VARCHAR(100)
+    , [CountryB] VARCHAR(3)
+);
 -- The WMS's tables
 CREATE TABLE [TORDENIA_INLD] ([InternalKey] INTEGER PRIMARY KEY
     , [ItemCode] VARCHAR(50)
@@ -177,3 +376,19 @@ CREATE TABLE [TORDENIA_ITEM_PACKING] ([ItemCode] VARCHAR(50)
     , [QuantityPerPacking] REAL
 );
 CREATE UNIQUE INDEX [TORDENIA_ITEM_PACKING_KEY] ON [TORDENIA_ITEM_PACKING] ([ItemCode], [PackingCode]);
+-- Serial numbers (InStock Y/N) and their links to document lines (BaseType = the document's object type).
+CREATE TABLE [TORDENIA_SERIAL_NUMBER] ([InternalKey] INTEGER PRIMARY KEY
+    , [SerialNumber] VARCHAR(100)
+    , [ItemCode] VARCHAR(50)
+    , [ItemTransactionalInfoKey] INTEGER
+    , [LogUnitIdentKey] INTEGER
+    , [Information1] VARCHAR(254)
+    , [Information2] VARCHAR(254)
+    , [InStock] VARCHAR(1)
+);
+CREATE TABLE [TORDENIA_SERIAL_NUMBER_LINK] ([InternalKey] INTEGER PRIMARY KEY
+    , [SerialKey] INTEGER
+    , [BaseType] VARCHAR(20)
+    , [BaseEntry] INTEGER
+    , [BaseLine] INTEGER
+);
