@@ -120,6 +120,9 @@ namespace Host
                     case "ISBOWT":
                         exported = ((ISboWarehouseTransferInterface)instance).Export(int.Parse(args[1]), out bytes, out fileName, conn);
                         break;
+                    case "ISBOSR":
+                        exported = ((ISboSalesReturnInterface)instance).Export(new Fensanix.Sbo.Logex.Data.DataObjects.Interfacing.SboSalesReturnData { DocEntry = int.Parse(args[1]) }, out bytes, out fileName, conn);
+                        break;
                     case "ISBOSR2":
                         exported = ((ISboSalesReturn2Interface)instance).Export(int.Parse(args[1]), out bytes, out fileName, conn);
                         break;

@@ -62,6 +62,8 @@ CREATE TABLE [USER_PERMISSION] ([Code] VARCHAR(50) PRIMARY KEY
 -- The ERP's tables
 CREATE TABLE [OITM] ([ItemCode] VARCHAR(50) PRIMARY KEY
     , [ItemName] VARCHAR(200)
+    , [CardCode] VARCHAR(15)
+    , [FirmCode] INTEGER
 );
 CREATE TABLE [OCRD] ([CardCode] VARCHAR(15) PRIMARY KEY
     , [CardName] VARCHAR(100)
@@ -101,6 +103,118 @@ CREATE TABLE [OBTN] ([AbsEntry] INTEGER PRIMARY KEY
     , [ItemCode] VARCHAR(50)
     , [DistNumber] VARCHAR(36)
     , [ExpDate] DATETIME
+);
+-- Manufacturers; an item's FirmCode names its maker (the plant).
+CREATE TABLE [OMRC] ([FirmCode] INTEGER PRIMARY KEY
+    , [FirmName] VARCHAR(100)
+);
+-- Goods issues, goods receipts and warehouse transfers with their lines; the U_TORDENIA_* line fields are the WMS's
+-- '|'-separated parts of a line (quantity, batch, best-before date yyyyMMdd, quality status) and its reason code.
+CREATE TABLE [OIGE] ([DocEntry] INTEGER PRIMARY KEY
+    , [DocNum] INTEGER
+    , [DocDate] DATETIME
+);
+CREATE TABLE [IGE1] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [ItemCode] VARCHAR(50)
+    , [Dscription] VARCHAR(200)
+    , [Quantity] REAL
+    , [unitMsr] VARCHAR(100)
+    , [WhsCode] VARCHAR(8)
+    , [U_TORDENIA_QUAN] VARCHAR(254)
+    , [U_TORDENIA_BATC] VARCHAR(254)
+    , [U_TORDENIA_BBDT] VARCHAR(254)
+    , [U_TORDENIA_QYSC] VARCHAR(254)
+    , [U_TORDENIA_RSNC] VARCHAR(254)
+);
+CREATE UNIQUE INDEX [IGE1_KEY] ON [IGE1] ([DocEntry], [LineNum]);
+CREATE TABLE [OIGN] ([DocEntry] INTEGER PRIMARY KEY
+    , [DocNum] INTEGER
+    , [DocDate] DATETIME
+);
+CREATE TABLE [IGN1] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [ItemCode] VARCHAR(50)
+    , [Dscription] VARCHAR(200)
+    , [Quantity] REAL
+    , [unitMsr] VARCHAR(100)
+    , [WhsCode] VARCHAR(8)
+    , [U_TORDENIA_QUAN] VARCHAR(254)
+    , [U_TORDENIA_BATC] VARCHAR(254)
+    , [U_TORDENIA_BBDT] VARCHAR(254)
+    , [U_TORDENIA_QYSC] VARCHAR(254)
+    , [U_TORDENIA_RSNC] VARCHAR(254)
+);
+CREATE UNIQUE INDEX [IGN1_KEY] ON [IGN1] ([DocEntry], [LineNum]);
+CREATE TABLE [OWTR] ([DocEntry] INTEGER PRIMARY KEY
+    , [DocNum] INTEGER
+    , [DocDueDate] DATETIME
+);
+CREATE TABLE [WTR1] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [ItemCode] VARCHAR(50)
+    , [Dscription] VARCHAR(200)
+    , [Quantity] REAL
+    , [unitMsr] VARCHAR(100)
+    , [FromWhsCod] VARCHAR(8)
+    , [WhsCode] VARCHAR(8)
+    , [U_TORDENIA_QUAN] VARCHAR(254)
+    , [U_TORDENIA_BATC] VARCHAR(254)
+    , [U_TORDENIA_BBDT] VARCHAR(254)
+    , [U_TORDENIA_QYSC] VARCHAR(254)
+    , [U_TORDENIA_RSNC] VARCHAR(254)
+);
+CREATE UNIQUE INDEX [WTR1_KEY] ON [WTR1] ([DocEntry], [LineNum]);
+-- Sales returns and their lines.
+CREATE TABLE [ORDN] ([DocEntry] INTEGER PRIMARY KEY
+    , [DocNum] INTEGER
+    , [CardCode] VARCHAR(15)
+    , [NumAtCard] VARCHAR(100)
+    , [DocDate] DATETIME
+    , [DocDueDate] DATETIME
+    , [Comments] VARCHAR(254)
+    , [DiscSum] REAL
+    , [VatSum] REAL
+    , [DocTotal] REAL
+    , [U_TORDENIA_DR_IMSC] VARCHAR(15)
+    , [U_TORDENIA_MOV_TRAC] VARCHAR(13)
+    , [U_TORDENIA_MOV_TXT01] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT02] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT03] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT04] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT05] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT06] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT07] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT08] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT09] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT10] VARCHAR(50)
+);
+CREATE TABLE [RDN1] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [ItemCode] VARCHAR(50)
+    , [Dscription] VARCHAR(200)
+    , [Quantity] REAL
+    , [unitMsr] VARCHAR(100)
+    , [PriceBefDi] REAL
+    , [DiscPrcnt] REAL
+    , [Price] REAL
+    , [LineTotal] REAL
+    , [VatPrcnt] REAL
+    , [VatSum] REAL
+    , [U_TORDENIA_QUAN] VARCHAR(254)
+    , [U_TORDENIA_BATC] VARCHAR(254)
+    , [U_TORDENIA_BBDT] VARCHAR(254)
+    , [U_TORDENIA_QYSC] VARCHAR(254)
+    , [U_TORDENIA_DR_SAL_LINENUM] INTEGER
+    , [U_TORDENIA_DR_BAT_LINENUM] INTEGER
+);
+CREATE UNIQUE INDEX [RDN1_KEY] ON [RDN1] ([DocEntry], [LineNum]);
+-- The batches (OBTN.AbsEntry) a document line moved; ObjType names the document: 59 goods receipt, 60 goods issue,
+-- 67 warehouse transfer.
+CREATE TABLE [DOCUMENT_LINE_BATCH] ([ObjType] VARCHAR(20)
+    , [DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [AbsEntry] INTEGER
 );
 
 -- The WMS's tables
@@ -177,3 +291,9 @@ CREATE TABLE [TORDENIA_ITEM_PACKING] ([ItemCode] VARCHAR(50)
     , [QuantityPerPacking] REAL
 );
 CREATE UNIQUE INDEX [TORDENIA_ITEM_PACKING_KEY] ON [TORDENIA_ITEM_PACKING] ([ItemCode], [PackingCode]);
+-- The warehouse structure: warehouses, zones and storage locations, each with the WMS warehouse it lies in; a
+-- warehouse row also names the ERP warehouse it stands for.
+CREATE TABLE [TORDENIA_OSE] ([Code] VARCHAR(50) PRIMARY KEY
+    , [TordeniaWhsCode] VARCHAR(20)
+    , [SboWhsCode] VARCHAR(8)
+);
