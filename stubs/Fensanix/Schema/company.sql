@@ -70,6 +70,7 @@ CREATE TABLE [OITM] ([ItemCode] VARCHAR(50) PRIMARY KEY
     , [HasBatchNumber] VARCHAR(1) DEFAULT 'N'
     , [HasSecondBatchNumber] VARCHAR(1) DEFAULT 'N'
     , [HasBestBeforeDate] VARCHAR(1) DEFAULT 'N'
+    , [CardCode] VARCHAR(15)
 );
 CREATE TABLE [OCRD] ([CardCode] VARCHAR(15) PRIMARY KEY
     , [CardName] VARCHAR(100)
@@ -497,4 +498,112 @@ CREATE TABLE [RIN12] ([DocEntry] INTEGER PRIMARY KEY
     , [ZipCodeB] VARCHAR(20)
     , [CityB] VARCHAR(100)
     , [CountryB] VARCHAR(3)
+);
+-- Goods issues, goods receipts and warehouse transfers with their lines; the U_TORDENIA_* line fields are the WMS's
+-- '|'-separated parts of a line (quantity, batch, best-before date yyyyMMdd, quality status) and its reason code.
+CREATE TABLE [OIGE] ([DocEntry] INTEGER PRIMARY KEY
+    , [DocNum] INTEGER
+    , [DocDate] DATETIME
+);
+CREATE TABLE [IGE1] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [ItemCode] VARCHAR(50)
+    , [Dscription] VARCHAR(200)
+    , [Quantity] REAL
+    , [unitMsr] VARCHAR(100)
+    , [WhsCode] VARCHAR(8)
+    , [U_TORDENIA_QUAN] VARCHAR(254)
+    , [U_TORDENIA_BATC] VARCHAR(254)
+    , [U_TORDENIA_BBDT] VARCHAR(254)
+    , [U_TORDENIA_QYSC] VARCHAR(254)
+    , [U_TORDENIA_RSNC] VARCHAR(254)
+);
+CREATE UNIQUE INDEX [IGE1_KEY] ON [IGE1] ([DocEntry], [LineNum]);
+CREATE TABLE [OIGN] ([DocEntry] INTEGER PRIMARY KEY
+    , [DocNum] INTEGER
+    , [DocDate] DATETIME
+);
+CREATE TABLE [IGN1] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [ItemCode] VARCHAR(50)
+    , [Dscription] VARCHAR(200)
+    , [Quantity] REAL
+    , [unitMsr] VARCHAR(100)
+    , [WhsCode] VARCHAR(8)
+    , [U_TORDENIA_QUAN] VARCHAR(254)
+    , [U_TORDENIA_BATC] VARCHAR(254)
+    , [U_TORDENIA_BBDT] VARCHAR(254)
+    , [U_TORDENIA_QYSC] VARCHAR(254)
+    , [U_TORDENIA_RSNC] VARCHAR(254)
+);
+CREATE UNIQUE INDEX [IGN1_KEY] ON [IGN1] ([DocEntry], [LineNum]);
+CREATE TABLE [OWTR] ([DocEntry] INTEGER PRIMARY KEY
+    , [DocNum] INTEGER
+    , [DocDueDate] DATETIME
+);
+CREATE TABLE [WTR1] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [ItemCode] VARCHAR(50)
+    , [Dscription] VARCHAR(200)
+    , [Quantity] REAL
+    , [unitMsr] VARCHAR(100)
+    , [FromWhsCod] VARCHAR(8)
+    , [WhsCode] VARCHAR(8)
+    , [U_TORDENIA_QUAN] VARCHAR(254)
+    , [U_TORDENIA_BATC] VARCHAR(254)
+    , [U_TORDENIA_BBDT] VARCHAR(254)
+    , [U_TORDENIA_QYSC] VARCHAR(254)
+    , [U_TORDENIA_RSNC] VARCHAR(254)
+);
+CREATE UNIQUE INDEX [WTR1_KEY] ON [WTR1] ([DocEntry], [LineNum]);
+-- Sales returns and their lines.
+CREATE TABLE [ORDN] ([DocEntry] INTEGER PRIMARY KEY
+    , [DocNum] INTEGER
+    , [CardCode] VARCHAR(15)
+    , [NumAtCard] VARCHAR(100)
+    , [DocDate] DATETIME
+    , [DocDueDate] DATETIME
+    , [Comments] VARCHAR(254)
+    , [DiscSum] REAL
+    , [VatSum] REAL
+    , [DocTotal] REAL
+    , [U_TORDENIA_DR_IMSC] VARCHAR(15)
+    , [U_TORDENIA_MOV_TRAC] VARCHAR(13)
+    , [U_TORDENIA_MOV_TXT01] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT02] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT03] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT04] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT05] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT06] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT07] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT08] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT09] VARCHAR(50)
+    , [U_TORDENIA_MOV_TXT10] VARCHAR(50)
+);
+CREATE TABLE [RDN1] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [ItemCode] VARCHAR(50)
+    , [Dscription] VARCHAR(200)
+    , [Quantity] REAL
+    , [unitMsr] VARCHAR(100)
+    , [PriceBefDi] REAL
+    , [DiscPrcnt] REAL
+    , [Price] REAL
+    , [LineTotal] REAL
+    , [VatPrcnt] REAL
+    , [VatSum] REAL
+    , [U_TORDENIA_QUAN] VARCHAR(254)
+    , [U_TORDENIA_BATC] VARCHAR(254)
+    , [U_TORDENIA_BBDT] VARCHAR(254)
+    , [U_TORDENIA_QYSC] VARCHAR(254)
+    , [U_TORDENIA_DR_SAL_LINENUM] INTEGER
+    , [U_TORDENIA_DR_BAT_LINENUM] INTEGER
+);
+CREATE UNIQUE INDEX [RDN1_KEY] ON [RDN1] ([DocEntry], [LineNum]);
+-- The batches (OBTN.AbsEntry) a document line moved; ObjType names the document: 59 goods receipt, 60 goods issue,
+-- 67 warehouse transfer.
+CREATE TABLE [DOCUMENT_LINE_BATCH] ([ObjType] VARCHAR(20)
+    , [DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [AbsEntry] INTEGER
 );
