@@ -123,12 +123,21 @@ namespace Host
                     case "ISBOSR2":
                         exported = ((ISboSalesReturn2Interface)instance).Export(int.Parse(args[1]), out bytes, out fileName, conn);
                         break;
+                    case "ISBOBP":
+                        exported = ((ISboBusinessPartnerInterface)instance).Export(args.ElementAtOrDefault(1), args.ElementAtOrDefault(2), conn,
+                            files => { foreach (var file in files) WriteFile(folder, file.Key, file.Value); });
+                        break;
+                    case "IPSTOCK":
+                        var stock = (ITordeniaStockInterface)instance;
+                        FileCompleteDelegate write = (name, content, customPath) => WriteFile(customPath ?? folder, name, content);
+                        exported = args.ElementAtOrDefault(1) == "move" ? stock.ExportMove(int.Parse(args[2]), conn, write) : stock.Export(conn, write);
+                        break;
                     default:
                         throw new ArgumentException($"Extension type {extension.ExtensionTypeCode} cannot export");
                 }
-                if (exported)
+                if (exported && fileName != null)
                     WriteFile(folder, fileName, bytes);
-                else
+                else if (!exported)
                     Console.WriteLine("Nothing to export");
                 return exported;
             }

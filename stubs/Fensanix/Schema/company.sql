@@ -62,10 +62,16 @@ CREATE TABLE [USER_PERMISSION] ([Code] VARCHAR(50) PRIMARY KEY
 -- The ERP's tables
 CREATE TABLE [OITM] ([ItemCode] VARCHAR(50) PRIMARY KEY
     , [ItemName] VARCHAR(200)
+    , [CardCode] VARCHAR(15)
+    , [FirmCode] INTEGER
 );
 CREATE TABLE [OCRD] ([CardCode] VARCHAR(15) PRIMARY KEY
     , [CardName] VARCHAR(100)
     , [CardType] VARCHAR(1)
+    , [CntctPrsn] VARCHAR(90)
+    , [frozenFor] VARCHAR(1)
+    , [ListNum] INTEGER
+    , [LicTradNum] VARCHAR(32)
 );
 CREATE TABLE [ORDR] ([DocEntry] INTEGER PRIMARY KEY
     , [DocNum] INTEGER
@@ -102,6 +108,38 @@ CREATE TABLE [OBTN] ([AbsEntry] INTEGER PRIMARY KEY
     , [DistNumber] VARCHAR(36)
     , [ExpDate] DATETIME
 );
+-- Manufacturers (the plant an item is made in), price lists, business partner addresses (AdresType B = bill-to, S = ship-to).
+CREATE TABLE [OMRC] ([FirmCode] INTEGER PRIMARY KEY
+    , [FirmName] VARCHAR(30)
+);
+CREATE TABLE [OPLN] ([ListNum] INTEGER PRIMARY KEY
+    , [ListName] VARCHAR(32)
+);
+CREATE TABLE [CRD1] ([CardCode] VARCHAR(15)
+    , [Address] VARCHAR(50)
+    , [AdresType] VARCHAR(1)
+    , [Street] VARCHAR(100)
+    , [StreetNo] VARCHAR(100)
+    , [City] VARCHAR(100)
+    , [ZipCode] VARCHAR(20)
+    , [Country] VARCHAR(3)
+);
+CREATE UNIQUE INDEX [CRD1_KEY] ON [CRD1] ([CardCode], [Address], [AdresType]);
+CREATE TABLE [OPDN] ([DocEntry] INTEGER PRIMARY KEY
+    , [DocNum] INTEGER
+    , [CardCode] VARCHAR(15)
+    , [NumAtCard] VARCHAR(100)
+    , [DocDate] DATETIME
+    , [Comments] VARCHAR(254)
+);
+CREATE TABLE [PDN1] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [ItemCode] VARCHAR(50)
+    , [Dscription] VARCHAR(200)
+    , [Quantity] REAL
+    , [U_TORDENIA_DR_SAL_LINENUM] INTEGER
+);
+CREATE UNIQUE INDEX [PDN1_KEY] ON [PDN1] ([DocEntry], [LineNum]);
 
 -- The WMS's tables
 CREATE TABLE [TORDENIA_INLD] ([InternalKey] INTEGER PRIMARY KEY
@@ -126,6 +164,7 @@ CREATE TABLE [TORDENIA_INVE] ([InternalKey] INTEGER PRIMARY KEY
     , [ItemTransactionalInfoKey] INTEGER
     , [LogUnitIdentKey] INTEGER
     , [Quantity] REAL
+    , [Uom] VARCHAR(20)
 );
 -- Replenishment settings of an item on a storage location.
 CREATE TABLE [TORDENIA_LOCATION_ITEM] ([StorLocCode] VARCHAR(50)
@@ -177,3 +216,46 @@ CREATE TABLE [TORDENIA_ITEM_PACKING] ([ItemCode] VARCHAR(50)
     , [QuantityPerPacking] REAL
 );
 CREATE UNIQUE INDEX [TORDENIA_ITEM_PACKING_KEY] ON [TORDENIA_ITEM_PACKING] ([ItemCode], [PackingCode]);
+-- Warehouse elements (warehouse, zone, storage location), each with the WMS warehouse it lies in.
+CREATE TABLE [TORDENIA_OSE] ([Code] VARCHAR(50) PRIMARY KEY
+    , [TordeniaWhsCode] VARCHAR(20)
+    , [SboWhsCode] VARCHAR(8)
+);
+-- Serial numbers: one row per item and serial number; InStock Y/N, with the batch (ITRI) and logistic unit it is on.
+CREATE TABLE [TORDENIA_SERIAL_NUMBER] ([InternalKey] INTEGER PRIMARY KEY
+    , [SerialNumber] VARCHAR(50)
+    , [ItemCode] VARCHAR(50)
+    , [ItemTransactionalInfoKey] INTEGER
+    , [LogUnitIdentKey] INTEGER
+    , [Information1] VARCHAR(100)
+    , [Information2] VARCHAR(100)
+    , [InStock] VARCHAR(1)
+);
+-- Moves (header, lines); a line made by a document (e.g. putting away a purchase delivery, BaseType 20) names its line.
+CREATE TABLE [TORDENIA_MVHE] ([DocEntry] INTEGER PRIMARY KEY
+    , [DocDate] DATETIME
+);
+CREATE TABLE [TORDENIA_MVLI] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+    , [ItemCode] VARCHAR(50)
+    , [Quantity] REAL
+    , [QuantityPerUom] REAL
+    , [Uom] VARCHAR(20)
+    , [ItemTransactionalInfoKey] INTEGER
+    , [SrcQualityStatusCode] VARCHAR(20)
+    , [SrcLogUnitIdentKey] INTEGER
+    , [SrcStorLocCode] VARCHAR(50)
+    , [DestQualityStatusCode] VARCHAR(20)
+    , [DestLogUnitIdentKey] INTEGER
+    , [DestStorLocCode] VARCHAR(50)
+    , [ReasonCode] VARCHAR(20)
+    , [ReasonFreeText] VARCHAR(254)
+    , [BaseType] VARCHAR(20)
+    , [BaseEntry] INTEGER
+    , [BaseLine] INTEGER
+);
+CREATE UNIQUE INDEX [TORDENIA_MVLI_KEY] ON [TORDENIA_MVLI] ([DocEntry], [LineNum]);
+-- Reasons a move gives for a quality status change.
+CREATE TABLE [TORDENIA_REASON] ([Code] VARCHAR(20) PRIMARY KEY
+    , [Name] VARCHAR(100)
+);
