@@ -76,6 +76,10 @@ CREATE TABLE [OCRD] ([CardCode] VARCHAR(15) PRIMARY KEY
     , [CardName] VARCHAR(100)
     , [CardType] VARCHAR(1)
     , [GlblLocNum] VARCHAR(50)
+    , [CntctPrsn] VARCHAR(90)
+    , [frozenFor] VARCHAR(1)
+    , [ListNum] INTEGER
+    , [LicTradNum] VARCHAR(32)
 );
 CREATE TABLE [ORDR] ([DocEntry] INTEGER PRIMARY KEY
     , [DocNum] INTEGER
@@ -271,6 +275,9 @@ CREATE TABLE [TORDENIA_MVLI] ([DocEntry] INTEGER
     , [ReasonCode] VARCHAR(20)
     , [ReasonFreeText] VARCHAR(254)
     , [Dscription] VARCHAR(200)
+    , [BaseType] VARCHAR(20)
+    , [BaseEntry] INTEGER
+    , [BaseLine] INTEGER
 );
 CREATE UNIQUE INDEX [TORDENIA_MVLI_KEY] ON [TORDENIA_MVLI] ([DocEntry], [LineNum]);
 -- Inventory detail: the stock a document line (BaseType, BaseEntry, BaseLine) brought in.
@@ -606,4 +613,21 @@ CREATE TABLE [DOCUMENT_LINE_BATCH] ([ObjType] VARCHAR(20)
     , [DocEntry] INTEGER
     , [LineNum] INTEGER
     , [AbsEntry] INTEGER
+);
+CREATE TABLE [OPLN] ([ListNum] INTEGER PRIMARY KEY
+    , [ListName] VARCHAR(32)
+);
+CREATE TABLE [CRD1] ([CardCode] VARCHAR(15)
+    , [Address] VARCHAR(50)
+    , [AdresType] VARCHAR(1)
+    , [Street] VARCHAR(100)
+    , [StreetNo] VARCHAR(100)
+    , [City] VARCHAR(100)
+    , [ZipCode] VARCHAR(20)
+    , [Country] VARCHAR(3)
+);
+CREATE UNIQUE INDEX [CRD1_KEY] ON [CRD1] ([CardCode], [Address], [AdresType]);
+-- Reasons a move gives for a quality status change.
+CREATE TABLE [TORDENIA_REASON] ([Code] VARCHAR(20) PRIMARY KEY
+    , [Name] VARCHAR(100)
 );
