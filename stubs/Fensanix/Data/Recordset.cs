@@ -51,6 +51,13 @@ namespace Fensanix.Foundation.Data.Sbo.BusinessObjects
             }
         }
 
+        /// <summary>Rows made in memory (by a provider that computes its result).</summary>
+        internal void Load(IEnumerable<string> fields, IEnumerable<object[]> rows)
+        {
+            m_fields = fields.ToList();
+            m_rows = rows.ToList();
+        }
+
         public bool EoF => m_position >= m_rows.Count;
         public int RecordCount => m_rows.Count;
         public int FieldCount => m_fields.Count;

@@ -229,9 +229,102 @@ namespace Fensanix.Sbo.Logex.Data.Providers
     {
         public TordeniaInventoryProvider(TordeniaDbConnection conn) : base(conn) { }
 
-        /// <summary>Free stock (stock less its lockings) grouped and ordered as the parameters ask. Batch allocation's work, not yet in the stand-in.</summary>
-        public T GetFreeStock<T>(GetFreeStockParams parameters) where T : SboRecordsetWrapper, new() =>
-            throw new NotImplementedException("Free stock is not yet part of the stand-in");
+        private class FreeStockRow
+        {
+            public string ItemCode, StorLocCode, BatchNumber, QualityStatusCode;
+            public int? LogUnitIdentKey, ItemTransactionalInfoKey;
+            public DateTime? BestBeforeDate;
+            public double Quantity;
+            public long InternalKey;
+        }
+
+        /// <summary>
+        /// Free stock: the item's stock rows (TORDENIA_INVE) in the warehouse with the quality statuses, batch, batch key
+        /// and logistic unit asked, not expired at the date (plus the item's shelf life in days when asked), without
+        /// lost-and-found and disallowed locations when asked, in the order asked; less the lockings (TORDENIA_INLD) of
+        /// that stock, one on a logistic unit from that unit's rows, one without from the batch's rows in that order;
+        /// then summed per grouping level, groups with nothing free left out.
+        /// </summary>
+        public T GetFreeStock<T>(GetFreeStockParams p) where T : SboRecordsetWrapper, new()
+        {
+            var filter = new SboQueryFilter().Equal("[s].[ItemCode]", p.ItemCode).In("[s].[QualityStatusCode]", p.QualityStatusCodes.Cast<object>());
+            if (p.TordeniaWarehouseCode != null)
+                filter.Equal("[o].[TordeniaWhsCode]", p.TordeniaWarehouseCode);
+            if (p.ItemTransactionalInfoKey != null)
+                filter.Equal("[s].[ItemTransactionalInfoKey]", p.ItemTransactionalInfoKey);
+            if (p.LogisticUnitIdentificationKey != null || p.ForceSpecificLogisticUnitIdentificationKey)
+                filter.Equal("[s].[LogUnitIdentKey]", p.LogisticUnitIdentificationKey);
+            if (!string.IsNullOrEmpty(p.BatchNumber))
+                filter.Equal("[i].[BatchNumber]", p.BatchNumber);
+            if (p.ExcludeLostAndFound)
+                filter.Condition("COALESCE([o].[IsLostAndFound], 'N') <> 'Y'");
+            if (p.ExcludeDisallowedLocations)
+                filter.Condition("COALESCE([o].[DisallowAllocation], 'N') <> 'Y'");
+            var rows = new List<FreeStockRow>();
+            using (ISboRecordset rs = Query("SELECT [s].*, [i].[BatchNumber], [i].[BestBeforeDate] FROM [TORDENIA_INVE] [s] INNER JOIN [TORDENIA_OSE] [o] ON [o].[Code] = [s].[StorLocCode]" +
+                " LEFT JOIN [TORDENIA_ITRI] [i] ON [i].[InternalKey] = [s].[ItemTransactionalInfoKey]" + filter.Where, filter.Values))
+            {
+                for (; !rs.EoF; rs.MoveNext())
+                    rows.Add(new FreeStockRow
+                    {
+                        ItemCode = rs.GetTypedValue<string>("ItemCode"),
+                        StorLocCode = rs.GetTypedValue<string>("StorLocCode"),
+                        BatchNumber = rs.GetTypedValue<string>("BatchNumber"),
+                        QualityStatusCode = rs.GetTypedValue<string>("QualityStatusCode"),
+                        LogUnitIdentKey = rs.GetTypedValue<int?>("LogUnitIdentKey"),
+                        ItemTransactionalInfoKey = rs.GetTypedValue<int?>("ItemTransactionalInfoKey"),
+                        BestBeforeDate = rs.GetTypedValue<DateTime?>("BestBeforeDate"),
+                        Quantity = rs.GetTypedValue<double>("Quantity"),
+                        InternalKey = rs.GetTypedValue<long>("InternalKey"),
+                    });
+            }
+
+            if (!p.GetExpiredStock)
+            {
+                int shelfLife = p.AddShelfLifeToDateToGetExpiredStock
+                    ? SystemInt32Convertor.ObjectToIntOrNull(Scalar("SELECT [ShelfLife] FROM [OITM] WHERE [ItemCode] = @p0", p.ItemCode)) ?? 0 : 0;
+                DateTime firstGoodDate = p.DateToGetExpiredStock.Date.AddDays(shelfLife);
+                rows.RemoveAll(r => r.BestBeforeDate != null && r.BestBeforeDate.Value.Date < firstGoodDate);
+            }
+            var ordered = p.OrderBy == SearchObjects.FreeStockOrderBy.QualityStatusMinimumDaysDoc
+                ? rows.OrderBy(r => r.QualityStatusCode, StringComparer.Ordinal).ThenBy(r => r.BestBeforeDate ?? DateTime.MaxValue).ThenBy(r => r.BatchNumber, StringComparer.Ordinal)
+                : rows.OrderBy(r => r.BestBeforeDate ?? DateTime.MaxValue);
+            rows = ordered.ThenBy(r => r.StorLocCode, StringComparer.Ordinal).ThenBy(r => r.LogUnitIdentKey ?? int.MaxValue).ThenBy(r => r.InternalKey).ToList();
+
+            var lockings = new SboQueryFilter().Equal("[ItemCode]", p.ItemCode);
+            if (p.TordeniaWarehouseCode != null)
+                lockings.Equal("[TordeniaWhsCode]", p.TordeniaWarehouseCode);
+            using (ISboRecordset rs = Query("SELECT * FROM [TORDENIA_INLD]" + lockings.Where + " ORDER BY CASE WHEN [LogUnitIdentKey] IS NULL THEN 1 ELSE 0 END, [InternalKey]", lockings.Values))
+            {
+                for (; !rs.EoF; rs.MoveNext())
+                {
+                    double locked = rs.GetTypedValue<double>("Quantity");
+                    int? luid = rs.GetTypedValue<int?>("LogUnitIdentKey");
+                    foreach (FreeStockRow row in rows.Where(r => r.ItemTransactionalInfoKey == rs.GetTypedValue<int?>("ItemTransactionalInfoKey")
+                        && r.QualityStatusCode == rs.GetTypedValue<string>("QualityStatusCode") && (luid == null || r.LogUnitIdentKey == luid)))
+                    {
+                        double taken = Math.Min(locked, row.Quantity);
+                        row.Quantity = SboQuantity.Add(row.Quantity, -taken);
+                        locked = SboQuantity.Add(locked, -taken);
+                    }
+                }
+            }
+
+            Func<FreeStockRow, string> groupKey;
+            switch (p.GroupingLevel)
+            {
+                case InventoryGroupingLevel.Item: groupKey = r => r.QualityStatusCode; break;
+                case InventoryGroupingLevel.StorageLocation: groupKey = r => r.StorLocCode; break;
+                case InventoryGroupingLevel.GroupByStorageLocationAndBatch: groupKey = r => r.StorLocCode + "|" + r.ItemTransactionalInfoKey + "|" + r.QualityStatusCode; break;
+                default: groupKey = r => r.StorLocCode + "|" + r.LogUnitIdentKey + "|" + r.ItemTransactionalInfoKey + "|" + r.QualityStatusCode; break;
+            }
+            var result = new T();
+            result.Load(new[] { "ItemCode", "StorLocCode", "LogUnitIdentKey", "ItemTransactionalInfoKey", "BatchNumber", "BestBeforeDate", "QualityStatusCode", "Quantity" },
+                rows.GroupBy(groupKey).Select(g => new { Row = g.First(), Quantity = g.Aggregate(0.0, (sum, r) => SboQuantity.Add(sum, r.Quantity)) })
+                    .Where(g => SboQuantity.Compare(g.Quantity, 0) > 0)
+                    .Select(g => new object[] { g.Row.ItemCode, g.Row.StorLocCode, g.Row.LogUnitIdentKey, g.Row.ItemTransactionalInfoKey, g.Row.BatchNumber, g.Row.BestBeforeDate, g.Row.QualityStatusCode, g.Quantity }));
+            return result;
+        }
 
         /// <summary>Stock in first-expired-first-out order for the given items, batches and statuses. Not yet in the stand-in.</summary>
         public TordeniaInventoryView GetInventoryForFEFO(string tordeniaWhsCode, string storLocCode, Collection<string> itemCodes, Collection<string> batchNumbers,

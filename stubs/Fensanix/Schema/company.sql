@@ -62,6 +62,7 @@ CREATE TABLE [USER_PERMISSION] ([Code] VARCHAR(50) PRIMARY KEY
 -- The ERP's tables
 CREATE TABLE [OITM] ([ItemCode] VARCHAR(50) PRIMARY KEY
     , [ItemName] VARCHAR(200)
+    , [ShelfLife] INTEGER
 );
 CREATE TABLE [OCRD] ([CardCode] VARCHAR(15) PRIMARY KEY
     , [CardName] VARCHAR(100)
@@ -70,11 +71,17 @@ CREATE TABLE [OCRD] ([CardCode] VARCHAR(15) PRIMARY KEY
 CREATE TABLE [ORDR] ([DocEntry] INTEGER PRIMARY KEY
     , [DocNum] INTEGER
     , [CardCode] VARCHAR(15)
+    , [DocStatus] VARCHAR(1)
 );
 CREATE TABLE [RDR1] ([DocEntry] INTEGER
     , [LineNum] INTEGER
     , [ItemCode] VARCHAR(50)
     , [Quantity] REAL
+    , [LineStatus] VARCHAR(1)
+    , [OpenQty] REAL
+    , [WhsCode] VARCHAR(8)
+    , [ShipDate] DATETIME
+    , [U_TORDENIA_BATC] VARCHAR(36)
 );
 CREATE UNIQUE INDEX [RDR1_KEY] ON [RDR1] ([DocEntry], [LineNum]);
 CREATE TABLE [POR1] ([DocEntry] INTEGER
@@ -107,6 +114,17 @@ CREATE TABLE [OBTN] ([AbsEntry] INTEGER PRIMARY KEY
 CREATE TABLE [TORDENIA_INLD] ([InternalKey] INTEGER PRIMARY KEY
     , [ItemCode] VARCHAR(50)
     , [Quantity] REAL
+    , [BaseType] VARCHAR(20)
+    , [BaseEntry] INTEGER
+    , [BaseLine] INTEGER
+    , [CardCode] VARCHAR(15)
+    , [CardName] VARCHAR(100)
+    , [InventoryLockingLevel] VARCHAR(20)
+    , [InventoryLockStatusCode] VARCHAR(20)
+    , [ItemTransactionalInfoKey] INTEGER
+    , [LogUnitIdentKey] INTEGER
+    , [TordeniaWhsCode] VARCHAR(20)
+    , [QualityStatusCode] VARCHAR(20)
 );
 CREATE TABLE [TORDENIA_LUID] ([InternalKey] INTEGER PRIMARY KEY
     , [SSCC] VARCHAR(50)
@@ -177,3 +195,11 @@ CREATE TABLE [TORDENIA_ITEM_PACKING] ([ItemCode] VARCHAR(50)
     , [QuantityPerPacking] REAL
 );
 CREATE UNIQUE INDEX [TORDENIA_ITEM_PACKING_KEY] ON [TORDENIA_ITEM_PACKING] ([ItemCode], [PackingCode]);
+-- Warehouse structure: one row per element (warehouse, zone, storage location) with the WMS warehouse it lies in; a
+-- warehouse row names the ERP warehouse it stands for. Flags Y/N: lost-and-found location; its stock is not allocated.
+CREATE TABLE [TORDENIA_OSE] ([Code] VARCHAR(50) PRIMARY KEY
+    , [TordeniaWhsCode] VARCHAR(20)
+    , [SboWhsCode] VARCHAR(8)
+    , [IsLostAndFound] VARCHAR(1)
+    , [DisallowAllocation] VARCHAR(1)
+);
