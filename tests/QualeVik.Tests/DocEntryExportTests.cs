@@ -19,7 +19,7 @@ namespace QualeVik.Tests
             Sql(m_db, $"UPDATE [TORDENIA_CONFIG] SET [ConfigValue] = '{m_out}' WHERE [Code] = 'IM_O_CP';" +
                 "INSERT INTO [OMRC] VALUES (1, 'Plant A'), (2, 'Plant B');" +
                 "INSERT INTO [OITM] ([ItemCode], [CardCode], [FirmCode]) VALUES ('A', 'P1', 1), ('B', 'P2', 2);" +
-                "INSERT INTO [TORDENIA_OSE] VALUES ('W1', 'W1', '01'), ('W2', 'W2', '02');" +
+                "INSERT INTO [TORDENIA_OSE] (Code, TordeniaWhsCode, SboWhsCode) VALUES ('W1', 'W1', '01'), ('W2', 'W2', '02');" +
                 "INSERT INTO [OBTN] ([AbsEntry], [DistNumber], [ExpDate]) VALUES (7, 'LOT7', '2026-05-31'), (8, 'LOT8', NULL);");
         }
 

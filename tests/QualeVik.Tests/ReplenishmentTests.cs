@@ -16,7 +16,7 @@ namespace QualeVik.Tests
             string db = NewDataDir();
             RunInstaller();
             Sql(db, "INSERT INTO [OITM] ([ItemCode], [ItemName], [InventoryUom]) VALUES ('A1', 'Apple juice', 'PCS');" +
-                "INSERT INTO [TORDENIA_OSE] VALUES ('W1', 'W1', '01'), ('PICK1', 'W1', NULL), ('PICK2', 'W1', NULL), ('BULK1', 'W1', NULL), ('BULK2', 'W1', NULL), ('BULK3', 'W1', NULL);" +
+                "INSERT INTO [TORDENIA_OSE] (Code, TordeniaWhsCode, SboWhsCode) VALUES ('W1', 'W1', '01'), ('PICK1', 'W1', NULL), ('PICK2', 'W1', NULL), ('BULK1', 'W1', NULL), ('BULK2', 'W1', NULL), ('BULK3', 'W1', NULL);" +
                 "INSERT INTO [TORDENIA_ITRI] VALUES (1, 'A1', 'LATE', NULL, '2031-01-01'), (2, 'A1', 'EARLY', NULL, '2030-01-01'), (3, 'A1', 'OLD', NULL, '2029-01-01');" +
                 "INSERT INTO [TORDENIA_LOCATION_ITEM] VALUES ('PICK1', 'A1', 10, 20, 5), ('PICK2', 'A1', 5, 20, 5);" +
                 "INSERT INTO [TORDENIA_INVE] ([ItemCode], [StorLocCode], [QualityStatusCode], [ItemTransactionalInfoKey], [Quantity]) VALUES" +

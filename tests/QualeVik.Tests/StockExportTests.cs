@@ -14,7 +14,7 @@ INSERT INTO OMRC VALUES (1, 'PLANT-A'), (2, '2355'), (3, '103005X');
 INSERT INTO OITM (ItemCode, CardCode, FirmCode) VALUES ('A1', 'P1', 1), ('B1', 'P2', 1), ('S1', 'P2', NULL), ('X1', '103005X', 1), ('X2', '103005X', 3),
     ('K1', '2355', 1), ('W1', '116010', 2), ('W2', '116010', 1);
 INSERT INTO TORDENIA_ITRI VALUES (1, 'A1', 'LOT1', NULL, '2030-05-01'), (2, 'S1', 'LOTS', NULL, '2031-01-02'), (3, 'B1', 'LB', NULL, NULL);
-INSERT INTO TORDENIA_OSE VALUES ('LOC1', 'WH1', NULL), ('LOC2', 'WH2', NULL);
+INSERT INTO TORDENIA_OSE (Code, TordeniaWhsCode, SboWhsCode) VALUES ('LOC1', 'WH1', NULL), ('LOC2', 'WH2', NULL);
 INSERT INTO TORDENIA_INVE (ItemCode, StorLocCode, QualityStatusCode, ItemTransactionalInfoKey, LogUnitIdentKey, Quantity, Uom) VALUES
     ('A1', 'LOC1', 'RELEASED', 1, NULL, 10, 'PCS'), ('A1', 'LOC2', 'RELEASED', 1, NULL, 2, 'PCS'), ('B1', 'LOC1', 'BLOCKED', 3, NULL, -4, 'PCS'),
     ('S1', 'LOC1', 'RELEASED', 2, 7, 2, 'PCS'), ('X1', 'LOC1', 'RELEASED', NULL, NULL, 1, 'PCS'), ('X2', 'LOC1', 'RELEASED', NULL, NULL, 3, 'PCS'),

@@ -71,6 +71,7 @@ CREATE TABLE [OITM] ([ItemCode] VARCHAR(50) PRIMARY KEY
     , [HasSecondBatchNumber] VARCHAR(1) DEFAULT 'N'
     , [HasBestBeforeDate] VARCHAR(1) DEFAULT 'N'
     , [CardCode] VARCHAR(15)
+    , [ShelfLife] INTEGER
 );
 CREATE TABLE [OCRD] ([CardCode] VARCHAR(15) PRIMARY KEY
     , [CardName] VARCHAR(100)
@@ -91,6 +92,7 @@ CREATE TABLE [ORDR] ([DocEntry] INTEGER PRIMARY KEY
     , [DocDueDate] DATETIME
     , [CntctCode] INTEGER
     , [U_TORDENIA_DR_COLLI] INTEGER
+    , [DocStatus] VARCHAR(1)
 );
 CREATE TABLE [RDR1] ([DocEntry] INTEGER
     , [LineNum] INTEGER
@@ -106,6 +108,10 @@ CREATE TABLE [RDR1] ([DocEntry] INTEGER
     , [U_TORDENIA_BATC] VARCHAR(254)
     , [U_TORDENIA_BBDT] VARCHAR(254)
     , [U_TORDENIA_SPNR] VARCHAR(254)
+    , [LineStatus] VARCHAR(1)
+    , [OpenQty] REAL
+    , [WhsCode] VARCHAR(8)
+    , [ShipDate] DATETIME
 );
 CREATE UNIQUE INDEX [RDR1_KEY] ON [RDR1] ([DocEntry], [LineNum]);
 CREATE TABLE [POR1] ([DocEntry] INTEGER
@@ -171,6 +177,17 @@ CREATE TABLE [OBTN] ([AbsEntry] INTEGER PRIMARY KEY
 CREATE TABLE [TORDENIA_INLD] ([InternalKey] INTEGER PRIMARY KEY
     , [ItemCode] VARCHAR(50)
     , [Quantity] REAL
+    , [BaseType] VARCHAR(20)
+    , [BaseEntry] INTEGER
+    , [BaseLine] INTEGER
+    , [CardCode] VARCHAR(15)
+    , [CardName] VARCHAR(100)
+    , [InventoryLockingLevel] VARCHAR(20)
+    , [InventoryLockStatusCode] VARCHAR(20)
+    , [ItemTransactionalInfoKey] INTEGER
+    , [LogUnitIdentKey] INTEGER
+    , [TordeniaWhsCode] VARCHAR(20)
+    , [QualityStatusCode] VARCHAR(20)
 );
 CREATE TABLE [TORDENIA_LUID] ([InternalKey] INTEGER PRIMARY KEY
     , [SSCC] VARCHAR(50)
@@ -248,6 +265,8 @@ CREATE UNIQUE INDEX [TORDENIA_ITEM_PACKING_KEY] ON [TORDENIA_ITEM_PACKING] ([Ite
 CREATE TABLE [TORDENIA_OSE] ([Code] VARCHAR(50) PRIMARY KEY
     , [TordeniaWhsCode] VARCHAR(20)
     , [SboWhsCode] VARCHAR(8)
+    , [IsLostAndFound] VARCHAR(1)
+    , [DisallowAllocation] VARCHAR(1)
 );
 -- Move-order priorities; new move orders get the default one.
 CREATE TABLE [TORDENIA_PRIORITY] ([Code] VARCHAR(20) PRIMARY KEY
