@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using Fensanix.Foundation.Data;
+using Fensanix.Foundation.Data.SqlClient;
 
 namespace Fensanix.Sbo.Logex.QualeVik
 {
@@ -29,7 +30,10 @@ namespace Fensanix.Sbo.Logex.QualeVik
         public static string GetQueryGetNumberOfColli(int docEntry, CultureInfo cultureInfo) => throw new NotImplementedException();
         public static string GetLogUnitSupplierLogisticUnitID(IEnumerable<int> luids, CultureInfo cultureInfo) => throw new NotImplementedException();
         public static string GetQueryGetSalesDeliveryHeaderData(int docEntry, CultureInfo cultureInfo) => throw new NotImplementedException();
-        public static string GetQueryGetInitator(string initiatorCode, CultureInfo cultureInfo) => throw new NotImplementedException();
+        /// <summary>The initiator (principal): the business partner with this code, its name and its two flags.</summary>
+        public static string GetQueryGetInitator(string initiatorCode, CultureInfo cultureInfo) =>
+            "SELECT [CardCode], [CardName], [U_TORDENIA_DR_MNGD_BP], [U_TORDENIA_DR_SND_SOC] FROM [OCRD] WHERE [CardCode] = " +
+            SqlCommandHelper.FormatAndEscapeColumnValue(initiatorCode, cultureInfo);
         public static string GetQueryGetSalesOrderLineData(int docEntry, int lineNum, CultureInfo cultureInfo) => throw new NotImplementedException();
         public static string GetQueryGetSalesDeliveryLineData(int docEntry, int lineNum, CultureInfo cultureInfo) => throw new NotImplementedException();
 
@@ -43,8 +47,14 @@ namespace Fensanix.Sbo.Logex.QualeVik
         public static string GetQueryGetMoveWithQualityChange(int moveDocEntry, CultureInfo cultureInfo) => throw new NotImplementedException();
         public static string GetQueryGetSerialsByItri(int? luid, CultureInfo cultureInfo, DbTool dbTool) => throw new NotImplementedException();
 
-        public static string GetDefaultContactPerson(string cardCode, CultureInfo cultureInfo) => throw new NotImplementedException();
-        public static string GetQueryGetWarehouseCodeForItem(string itemCode, DbTool dbTool) => throw new NotImplementedException();
+        /// <summary>The business partner's name, default contact person and default ship-to address (one row; no row for an unknown partner).</summary>
+        public static string GetDefaultContactPerson(string cardCode, CultureInfo cultureInfo) =>
+            "SELECT [c].[CardName], [c].[CntctPrsn], [a].[Street], [a].[City], [a].[ZipCode], [a].[Country] FROM [OCRD] [c]" +
+            " LEFT JOIN [CRD1] [a] ON [a].[CardCode] = [c].[CardCode] AND [a].[AdresType] = 'S' AND [a].[Address] = [c].[ShipToDef]" +
+            " WHERE [c].[CardCode] = " + SqlCommandHelper.FormatAndEscapeColumnValue(cardCode, cultureInfo);
+        /// <summary>The item's default warehouse (DfltWH); no row for an unknown item.</summary>
+        public static string GetQueryGetWarehouseCodeForItem(string itemCode, DbTool dbTool) =>
+            Fensanix.Sbo.Logex.Data.SboCommands.GetQueryGetWarehouseCodeForItem(itemCode, dbTool);
 
         public static string GetQueryGetPurchaseDeliveryDataFromINVD(int docEntry, int lineNum, CultureInfo cultureInfo) => throw new NotImplementedException();
 

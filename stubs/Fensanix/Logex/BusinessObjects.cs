@@ -392,11 +392,11 @@ namespace Fensanix.Sbo.Logex.Data.BusinessObjects
 
         [SboColumnDefinition("ItemCode")] public string ItemCode { get; set; }
         [SboColumnDefinition("Quantity")] public double Quantity { get; set; }
-        [SboColumnDefinition("WarehouseCode")] public string WarehouseCode { get; set; }
-        [SboColumnDefinition("BatchNumber")] public string TordeniaBatchNumber1 { get; set; }
+        [SboColumnDefinition("WhsCode")] public string WarehouseCode { get; set; }
+        [SboColumnDefinition("U_TORDENIA_BATC")] public string TordeniaBatchNumber1 { get; set; }
         /// <summary>The best-before date as the interface file gives it (text).</summary>
-        [SboColumnDefinition("BestBeforeDate")] public string BestBeforeDate { get; set; }
-        [SboColumnDefinition("SerialNumber")] public string TordeniaSerialNumber { get; set; }
+        [SboColumnDefinition("U_TORDENIA_BBDT")] public string BestBeforeDate { get; set; }
+        [SboColumnDefinition("U_TORDENIA_SENU")] public string TordeniaSerialNumber { get; set; }
 
         /// <summary>A user field of the line (column name with its U_ prefix); saved into that column of POR1.</summary>
         public object this[string userFieldName]

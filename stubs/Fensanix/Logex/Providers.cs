@@ -378,9 +378,47 @@ namespace Fensanix.Sbo.Logex.Data.Providers
     {
         public TordeniaSalesOrderProvider(TordeniaDbConnection conn) : base(conn) { }
 
-        /// <summary>Adds a sales order from its data; returns its DocEntry. The import of orders is not yet in the stand-in.</summary>
-        public int ImportSalesOrderData(SboSalesOrderData data) =>
-            throw new NotImplementedException("Importing sales orders is not yet part of the stand-in");
+        /// <summary>
+        /// Adds a sales order from its data in one transaction: ORDR (payment terms and language looked up by name),
+        /// its addresses in RDR12, its lines in RDR1 with batch and best-before date (yyyyMMdd) in the line fields the
+        /// WMS keeps them in, and the user fields of header and lines in their columns. Returns the new DocEntry.
+        /// </summary>
+        public int ImportSalesOrderData(SboSalesOrderData data)
+        {
+            using (var scope = TordeniaDbConnection.GetNewTransactionScope())
+            {
+                Execute("INSERT INTO [ORDR] ([CardCode], [CardName], [NumAtCard], [DocDate], [DocDueDate], [Comments], [LicTradNum], [TrnspCode], [CntctCode], [PartSupply], [PickRmrk], [GroupNum], [LangCode])" +
+                    " VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, (SELECT [GroupNum] FROM [OCTG] WHERE [PymntGroup] = @p11), (SELECT [Code] FROM [OLNG] WHERE [ShortName] = @p12))",
+                    data.CardCode, data.ShipTo.CardName, data.NumAtCard, DateTime.Today, data.DocDueDate, data.Comments, data.FederalTaxID,
+                    data.TransportCode == -1 ? (int?)null : data.TransportCode, data.ContactPersonCode, data.AllowMultipleDeliveries, data.PickPackRemarks, data.PaymentTerms, data.LanguageShortName);
+                int docEntry = Convert.ToInt32(Scalar("SELECT last_insert_rowid()"), CultureInfo.InvariantCulture);
+                Execute("UPDATE [ORDR] SET [DocNum] = [DocEntry] WHERE [DocEntry] = @p0", docEntry);
+                SaveUserFields("ORDR", data.UserFields, docEntry, null);
+                Execute("INSERT INTO [RDR12] ([DocEntry], [StreetS], [ZipCodeS], [CityS], [CountryS], [ContactS], [StreetB], [ZipCodeB], [CityB], [CountryB], [CardNameB], [ContactB])" +
+                    " VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11)", docEntry,
+                    data.ShipTo.Street, data.ShipTo.PostalCode, data.ShipTo.City, data.ShipTo.CountryCode, data.ShipTo.ContactName,
+                    data.BillTo.Street, data.BillTo.PostalCode, data.BillTo.City, data.BillTo.CountryCode, data.BillTo.CardName, data.BillTo.ContactName);
+                int lineNum = 0;
+                foreach (SboSalesOrderLineData line in data.Lines)
+                {
+                    Execute("INSERT INTO [RDR1] ([DocEntry], [LineNum], [ItemCode], [WhsCode], [unitMsr], [Quantity], [PriceBefDi], [DiscPrcnt], [VatGroup], [FreeTxt], [U_TORDENIA_BATC], [U_TORDENIA_BBDT])" +
+                        " VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11)",
+                        docEntry, lineNum, line.ItemCode, line.WarehouseCode, line.Uom, line.Quantity, line.UnitPrice, line.DiscPct, line.VatCode, line.FreeText,
+                        line.BatchNumber, line.BestBeforeDate?.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
+                    SaveUserFields("RDR1", line.UserFields, docEntry, lineNum++);
+                }
+                scope.Complete();
+                return docEntry;
+            }
+        }
+
+        /// <summary>Each user field into its column of the document's row (or line's row); an unknown field fails as in the ERP.</summary>
+        private void SaveUserFields(string table, TordeniaDictionary<string, object> userFields, int docEntry, int? lineNum)
+        {
+            foreach (var field in userFields)
+                Execute($"UPDATE [{table}] SET [{field.Key}] = @p0 WHERE [DocEntry] = @p1" + (lineNum == null ? "" : " AND [LineNum] = @p2"),
+                    new[] { field.Value, docEntry, lineNum }.Take(lineNum == null ? 2 : 3).ToArray());
+        }
     }
 
     // ---- Items, batches and serial numbers ----

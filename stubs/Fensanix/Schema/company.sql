@@ -62,25 +62,76 @@ CREATE TABLE [USER_PERMISSION] ([Code] VARCHAR(50) PRIMARY KEY
 -- The ERP's tables
 CREATE TABLE [OITM] ([ItemCode] VARCHAR(50) PRIMARY KEY
     , [ItemName] VARCHAR(200)
+    , [DfltWH] VARCHAR(8)
 );
 CREATE TABLE [OCRD] ([CardCode] VARCHAR(15) PRIMARY KEY
     , [CardName] VARCHAR(100)
     , [CardType] VARCHAR(1)
+    , [CntctPrsn] VARCHAR(90)
+    , [ShipToDef] VARCHAR(50)
 );
 CREATE TABLE [ORDR] ([DocEntry] INTEGER PRIMARY KEY
     , [DocNum] INTEGER
     , [CardCode] VARCHAR(15)
+    , [NumAtCard] VARCHAR(100)
+    , [DocDate] DATETIME
+    , [DocDueDate] DATETIME
+    , [CardName] VARCHAR(100)
+    , [Comments] VARCHAR(254)
+    , [LicTradNum] VARCHAR(32)
+    , [TrnspCode] INTEGER
+    , [CntctCode] INTEGER
+    , [PartSupply] VARCHAR(1)
+    , [PickRmrk] VARCHAR(254)
+    , [GroupNum] INTEGER
+    , [LangCode] INTEGER
+    , [U_TORDENIA_MOV_TIME01] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME02] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME03] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME04] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME05] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME06] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME07] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME08] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME09] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME10] VARCHAR(50)
+    , [U_MOV_CUST_CAT] VARCHAR(50)
+    , [U_CUSTFLD1] VARCHAR(254)
+    , [U_CUSTFLD2] VARCHAR(254)
+    , [U_CUSTFLD3] VARCHAR(254)
+    , [U_CUSTFLD4] VARCHAR(254)
+    , [U_CUSTFLD5] VARCHAR(254)
+    , [U_CUSTFLD6] VARCHAR(254)
+    , [U_CUSTFLD7] VARCHAR(254)
+    , [U_CUSTFLD8] VARCHAR(254)
+    , [U_CUSTFLD9] VARCHAR(254)
+    , [U_CUSTFLD10] VARCHAR(254)
 );
 CREATE TABLE [RDR1] ([DocEntry] INTEGER
     , [LineNum] INTEGER
     , [ItemCode] VARCHAR(50)
     , [Quantity] REAL
+    , [WhsCode] VARCHAR(8)
+    , [unitMsr] VARCHAR(100)
+    , [PriceBefDi] REAL
+    , [DiscPrcnt] REAL
+    , [VatGroup] VARCHAR(8)
+    , [FreeTxt] VARCHAR(100)
+    , [U_TORDENIA_BATC] VARCHAR(254)
+    , [U_TORDENIA_BBDT] VARCHAR(254)
+    , [U_TORDENIA_SPNR] VARCHAR(254)
+    , [U_TORDENIA_SHLF] INTEGER
 );
 CREATE UNIQUE INDEX [RDR1_KEY] ON [RDR1] ([DocEntry], [LineNum]);
 CREATE TABLE [POR1] ([DocEntry] INTEGER
     , [LineNum] INTEGER
     , [ItemCode] VARCHAR(50)
     , [Quantity] REAL
+    , [WhsCode] VARCHAR(8)
+    , [U_TORDENIA_BATC] VARCHAR(254)
+    , [U_TORDENIA_BBDT] VARCHAR(254)
+    , [U_TORDENIA_SENU] VARCHAR(254)
+    , [U_TORDENIA_DR_SAL_LINENUM] INTEGER
 );
 CREATE UNIQUE INDEX [POR1_KEY] ON [POR1] ([DocEntry], [LineNum]);
 CREATE TABLE [ODLN] ([DocEntry] INTEGER PRIMARY KEY
@@ -102,6 +153,65 @@ CREATE TABLE [OBTN] ([AbsEntry] INTEGER PRIMARY KEY
     , [DistNumber] VARCHAR(36)
     , [ExpDate] DATETIME
 );
+-- Ship-to (S) and bill-to (B) address of a sales order with its contact name; the bill-to party's name.
+CREATE TABLE [RDR12] ([DocEntry] INTEGER PRIMARY KEY
+    , [StreetS] VARCHAR(100)
+    , [ZipCodeS] VARCHAR(20)
+    , [CityS] VARCHAR(100)
+    , [CountryS] VARCHAR(3)
+    , [ContactS] VARCHAR(100)
+    , [StreetB] VARCHAR(100)
+    , [ZipCodeB] VARCHAR(20)
+    , [CityB] VARCHAR(100)
+    , [CountryB] VARCHAR(3)
+    , [CardNameB] VARCHAR(100)
+    , [ContactB] VARCHAR(100)
+);
+-- Business partner addresses (AdresType S = ship-to, B = bill-to), contact persons, shipping types, payment terms, languages.
+CREATE TABLE [CRD1] ([CardCode] VARCHAR(15)
+    , [Address] VARCHAR(50)
+    , [AdresType] VARCHAR(1)
+    , [Street] VARCHAR(100)
+    , [ZipCode] VARCHAR(20)
+    , [City] VARCHAR(100)
+    , [Country] VARCHAR(3)
+);
+CREATE TABLE [OCPR] ([CntctCode] INTEGER PRIMARY KEY
+    , [CardCode] VARCHAR(15)
+    , [Name] VARCHAR(50)
+);
+CREATE TABLE [OSHP] ([TrnspCode] INTEGER PRIMARY KEY
+    , [TrnspName] VARCHAR(40)
+);
+CREATE TABLE [OCTG] ([GroupNum] INTEGER PRIMARY KEY
+    , [PymntGroup] VARCHAR(100)
+);
+CREATE TABLE [OLNG] ([Code] INTEGER PRIMARY KEY
+    , [ShortName] VARCHAR(10)
+);
+-- Purchase orders (lines in POR1).
+CREATE TABLE [OPOR] ([DocEntry] INTEGER PRIMARY KEY
+    , [CardCode] VARCHAR(15)
+    , [NumAtCard] VARCHAR(100)
+    , [DocDueDate] DATETIME
+    , [Comments] VARCHAR(254)
+    , [IsInterfaced] VARCHAR(1)
+);
+-- Incoming payments (DocType Customer) and the invoice lines they pay.
+CREATE TABLE [ORCT] ([DocEntry] INTEGER PRIMARY KEY
+    , [DocType] VARCHAR(20)
+    , [CardCode] VARCHAR(15)
+    , [CardName] VARCHAR(100)
+    , [DocDate] DATETIME
+    , [DocCurrency] VARCHAR(3)
+    , [TransferDate] DATETIME
+    , [TransferSum] REAL
+    , [TransferReference] VARCHAR(254)
+);
+CREATE TABLE [RCT2] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+);
+CREATE UNIQUE INDEX [RCT2_KEY] ON [RCT2] ([DocEntry], [LineNum]);
 
 -- The WMS's tables
 CREATE TABLE [TORDENIA_INLD] ([InternalKey] INTEGER PRIMARY KEY

@@ -246,9 +246,6 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                     // empty. This happens before any payment is added to the database.
                     if (entry.Count == FileEntry.NrOfFields)
                     {
-                        // Passing null as the provider uses the current culture. A malformed date
-                        // throws and aborts the import.
-                        DateTime entryDate = DateTime.ParseExact(entry.EntryDate, Defs.DATE_FORMAT, null);
                         // The key is the row index, so lookups never hit and no two lines are
                         // merged into one payment.
                         string key = j.ToString(); //each line is an independant payment, no need to combine them!
@@ -258,6 +255,9 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                         if (string.Compare(entry.Document1, "Document1") != 0
                             && (!string.IsNullOrEmpty(entry.Account) || !string.IsNullOrEmpty(entry.KlantNr)))
                         {
+                            // Passing null as the provider uses the current culture. A malformed date
+                            // throws and aborts the import.
+                            DateTime entryDate = DateTime.ParseExact(entry.EntryDate, Defs.DATE_FORMAT, null);
                             TordeniaIncomingPayment ip;
                             //only if it wasn't cached before, create a new record
                             if (!payments.TryGetValue(key, out ip))
