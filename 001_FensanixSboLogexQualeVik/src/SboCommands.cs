@@ -201,8 +201,14 @@ namespace Fensanix.Sbo.Logex.QualeVik
             "SELECT [ItemTransactionalInfoKey] AS [ItriKey], [SerialNumber] FROM [TORDENIA_SERIAL_NUMBER] WHERE [InStock] = 'Y' AND [LogUnitIdentKey] = " +
             SqlCommandHelper.FormatAndEscapeColumnValue(luid, cultureInfo) + " ORDER BY [ItemTransactionalInfoKey], [SerialNumber]";
 
-        public static string GetDefaultContactPerson(string cardCode, CultureInfo cultureInfo) => throw new NotImplementedException();
-        public static string GetQueryGetWarehouseCodeForItem(string itemCode, DbTool dbTool) => throw new NotImplementedException();
+        /// <summary>The business partner's name, default contact person and default ship-to address (one row; no row for an unknown partner).</summary>
+        public static string GetDefaultContactPerson(string cardCode, CultureInfo cultureInfo) =>
+            "SELECT [c].[CardName], [c].[CntctPrsn], [a].[Street], [a].[City], [a].[ZipCode], [a].[Country] FROM [OCRD] [c]" +
+            " LEFT JOIN [CRD1] [a] ON [a].[CardCode] = [c].[CardCode] AND [a].[AdresType] = 'S' AND [a].[Address] = [c].[ShipToDef]" +
+            " WHERE [c].[CardCode] = " + SqlCommandHelper.FormatAndEscapeColumnValue(cardCode, cultureInfo);
+        /// <summary>The item's default warehouse (DfltWH); no row for an unknown item.</summary>
+        public static string GetQueryGetWarehouseCodeForItem(string itemCode, DbTool dbTool) =>
+            Fensanix.Sbo.Logex.Data.SboCommands.GetQueryGetWarehouseCodeForItem(itemCode, dbTool);
 
         /// <summary>The stock a purchase delivery line brought in (one row per batch and logistic unit), with its batch and WMS warehouse.</summary>
         public static string GetQueryGetPurchaseDeliveryDataFromINVD(int docEntry, int lineNum, CultureInfo cultureInfo) =>

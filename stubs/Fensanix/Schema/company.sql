@@ -72,6 +72,7 @@ CREATE TABLE [OITM] ([ItemCode] VARCHAR(50) PRIMARY KEY
     , [HasBestBeforeDate] VARCHAR(1) DEFAULT 'N'
     , [CardCode] VARCHAR(15)
     , [ShelfLife] INTEGER
+    , [DfltWH] VARCHAR(8)
 );
 CREATE TABLE [OCRD] ([CardCode] VARCHAR(15) PRIMARY KEY
     , [CardName] VARCHAR(100)
@@ -81,6 +82,7 @@ CREATE TABLE [OCRD] ([CardCode] VARCHAR(15) PRIMARY KEY
     , [frozenFor] VARCHAR(1)
     , [ListNum] INTEGER
     , [LicTradNum] VARCHAR(32)
+    , [ShipToDef] VARCHAR(50)
 );
 CREATE TABLE [ORDR] ([DocEntry] INTEGER PRIMARY KEY
     , [DocNum] INTEGER
@@ -93,6 +95,34 @@ CREATE TABLE [ORDR] ([DocEntry] INTEGER PRIMARY KEY
     , [CntctCode] INTEGER
     , [U_TORDENIA_DR_COLLI] INTEGER
     , [DocStatus] VARCHAR(1)
+    , [Comments] VARCHAR(254)
+    , [LicTradNum] VARCHAR(32)
+    , [TrnspCode] INTEGER
+    , [PartSupply] VARCHAR(1)
+    , [PickRmrk] VARCHAR(254)
+    , [GroupNum] INTEGER
+    , [LangCode] INTEGER
+    , [U_TORDENIA_MOV_TIME01] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME02] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME03] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME04] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME05] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME06] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME07] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME08] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME09] VARCHAR(50)
+    , [U_TORDENIA_MOV_TIME10] VARCHAR(50)
+    , [U_MOV_CUST_CAT] VARCHAR(50)
+    , [U_CUSTFLD1] VARCHAR(254)
+    , [U_CUSTFLD2] VARCHAR(254)
+    , [U_CUSTFLD3] VARCHAR(254)
+    , [U_CUSTFLD4] VARCHAR(254)
+    , [U_CUSTFLD5] VARCHAR(254)
+    , [U_CUSTFLD6] VARCHAR(254)
+    , [U_CUSTFLD7] VARCHAR(254)
+    , [U_CUSTFLD8] VARCHAR(254)
+    , [U_CUSTFLD9] VARCHAR(254)
+    , [U_CUSTFLD10] VARCHAR(254)
 );
 CREATE TABLE [RDR1] ([DocEntry] INTEGER
     , [LineNum] INTEGER
@@ -112,12 +142,19 @@ CREATE TABLE [RDR1] ([DocEntry] INTEGER
     , [OpenQty] REAL
     , [WhsCode] VARCHAR(8)
     , [ShipDate] DATETIME
+    , [VatGroup] VARCHAR(8)
+    , [U_TORDENIA_SHLF] INTEGER
 );
 CREATE UNIQUE INDEX [RDR1_KEY] ON [RDR1] ([DocEntry], [LineNum]);
 CREATE TABLE [POR1] ([DocEntry] INTEGER
     , [LineNum] INTEGER
     , [ItemCode] VARCHAR(50)
     , [Quantity] REAL
+    , [WhsCode] VARCHAR(8)
+    , [U_TORDENIA_BATC] VARCHAR(254)
+    , [U_TORDENIA_BBDT] VARCHAR(254)
+    , [U_TORDENIA_SENU] VARCHAR(254)
+    , [U_TORDENIA_DR_SAL_LINENUM] INTEGER
 );
 CREATE UNIQUE INDEX [POR1_KEY] ON [POR1] ([DocEntry], [LineNum]);
 CREATE TABLE [ODLN] ([DocEntry] INTEGER PRIMARY KEY
@@ -358,6 +395,9 @@ CREATE TABLE [RDR12] ([DocEntry] INTEGER PRIMARY KEY
     , [CountryS] VARCHAR(3)
     , [GlbLocNumB] VARCHAR(50)
     , [GlbLocNumS] VARCHAR(50)
+    , [ContactS] VARCHAR(100)
+    , [CardNameB] VARCHAR(100)
+    , [ContactB] VARCHAR(100)
 );
 CREATE TABLE [OCPR] ([CntctCode] INTEGER PRIMARY KEY
     , [CardCode] VARCHAR(15)
@@ -650,3 +690,29 @@ CREATE UNIQUE INDEX [CRD1_KEY] ON [CRD1] ([CardCode], [Address], [AdresType]);
 CREATE TABLE [TORDENIA_REASON] ([Code] VARCHAR(20) PRIMARY KEY
     , [Name] VARCHAR(100)
 );
+CREATE TABLE [OLNG] ([Code] INTEGER PRIMARY KEY
+    , [ShortName] VARCHAR(10)
+);
+-- Purchase orders (lines in POR1).
+CREATE TABLE [OPOR] ([DocEntry] INTEGER PRIMARY KEY
+    , [CardCode] VARCHAR(15)
+    , [NumAtCard] VARCHAR(100)
+    , [DocDueDate] DATETIME
+    , [Comments] VARCHAR(254)
+    , [IsInterfaced] VARCHAR(1)
+);
+-- Incoming payments (DocType Customer) and the invoice lines they pay.
+CREATE TABLE [ORCT] ([DocEntry] INTEGER PRIMARY KEY
+    , [DocType] VARCHAR(20)
+    , [CardCode] VARCHAR(15)
+    , [CardName] VARCHAR(100)
+    , [DocDate] DATETIME
+    , [DocCurrency] VARCHAR(3)
+    , [TransferDate] DATETIME
+    , [TransferSum] REAL
+    , [TransferReference] VARCHAR(254)
+);
+CREATE TABLE [RCT2] ([DocEntry] INTEGER
+    , [LineNum] INTEGER
+);
+CREATE UNIQUE INDEX [RCT2_KEY] ON [RCT2] ([DocEntry], [LineNum]);
