@@ -47,7 +47,7 @@ namespace Host
                 case "serialisation":
                     return Serialisation(rest);
                 default:
-                    Console.WriteLine("usage: Host addon [menu <UID>] | export <extension code> <key...> | import <extension code> <folder> | replenish [location codes...]");
+                    Console.WriteLine("usage: Host addon [menu <UID>] | export <extension code> <key...> | import <extension code> <folder|file...> | replenish [location codes...] | picklist DSP|PCF <docEntry> | awb <docEntry> | serialisation <docEntry>");
                     return 1;
             }
         }
