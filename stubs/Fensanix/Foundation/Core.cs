@@ -100,6 +100,7 @@ namespace Fensanix.Foundation.Diagnostics
                 Threshold = s_repository.LevelMap[threshold] ?? log4net.Core.Level.Warn
             };
             appender.ActivateOptions();
+            s_repository.ResetConfiguration();
             log4net.Config.BasicConfigurator.Configure(s_repository, appender);
         }
     }

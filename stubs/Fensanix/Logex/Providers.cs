@@ -648,8 +648,8 @@ namespace Fensanix.Sbo.Logex.Data.Providers
     {
         public TordeniaSerialNumberProvider(TordeniaDbConnection conn) : base(conn) { }
 
-        /// <summary>Serial numbers are kept as entered.</summary>
-        public bool AllwaysEnterInUppercase() => false;
+        /// <summary>The host's config SN_UPPER: serial numbers are always entered in upper case.</summary>
+        public bool AllwaysEnterInUppercase() => new TordeniaConfigProvider(Connection).GetBO("SN_UPPER")?.ConfigValue == "Y";
 
         /// <summary>The serial numbers among the given ones that the item already has in stock; null when there are none.</summary>
         public Collection<string> IsSerialNumberAllowed(string baseType, int? baseEntry, int? baseLine, Collection<string> serialNumbers, int? itemTransactionalInfoKey,

@@ -380,8 +380,10 @@ CREATE TABLE [TORDENIA_INTF_MONITOR_LINE] ([DocEntry] INTEGER
     , [Message] TEXT
 );
 CREATE UNIQUE INDEX [TORDENIA_INTF_MONITOR_LINE_KEY] ON [TORDENIA_INTF_MONITOR_LINE] ([DocEntry], [LineNum]);
--- The host's standard configs: IM_O_PTH is the folder of the despatch and air-waybill files.
+-- The host's standard configs: IM_O_PTH is the folder of the despatch and air-waybill files; SN_UPPER (Y/N) whether
+-- serial numbers are always entered in upper case.
 INSERT INTO [TORDENIA_CONFIG] VALUES ('IM_O_PTH', 'Output path', 'CONVSTR', 'Y', 'C:\Fensanix\Interface\Out');
+INSERT INTO [TORDENIA_CONFIG] VALUES ('SN_UPPER', 'Serial numbers always in upper case', 'CONVBOOL', 'Y', 'N');
 CREATE TABLE [RDR12] ([DocEntry] INTEGER PRIMARY KEY
     , [StreetB] VARCHAR(100)
     , [StreetS] VARCHAR(100)
