@@ -346,7 +346,7 @@ namespace Fensanix.Sbo.Logex.Data.Providers
             if (batchNumbers != null)
                 filter.In("[i].[BatchNumber]", batchNumbers);
             if (bestBeforeDate != null)
-                filter.Condition($"date([i].[BestBeforeDate]) = '{bestBeforeDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}'");
+                filter.Equal("date([i].[BestBeforeDate])", bestBeforeDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             if (logisticUnitIdentKeys != null)
                 filter.In("[v].[LogUnitIdentKey]", logisticUnitIdentKeys.Cast<object>());
             if (qualityStatusCodes != null)
@@ -638,7 +638,7 @@ namespace Fensanix.Sbo.Logex.Data.Providers
             if (bestBeforeDate == null)
                 filter.Condition("[BestBeforeDate] IS NULL");
             else
-                filter.Condition($"date([BestBeforeDate]) = '{bestBeforeDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}'");
+                filter.Equal("date([BestBeforeDate])", bestBeforeDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             return SystemInt32Convertor.ObjectToIntOrNull(Scalar($"SELECT [InternalKey] FROM [TORDENIA_ITRI]{filter.Where} ORDER BY [InternalKey]", filter.Values));
         }
     }
