@@ -207,13 +207,14 @@ namespace Fensanix.Sbo.Logex.Data.DataObjects.Interfacing
         }
     }
 
-    // ---- sales invoice ----
+    // ---- sales invoice and credit note ----
 
-    public class SboSalesInvoiceData
+    /// <summary>The header of a sales invoice or credit note, with its lines.</summary>
+    public abstract class SboSalesDocumentData<TLine>
     {
-        public SboSalesInvoiceData()
+        protected SboSalesDocumentData()
         {
-            Lines = new Collection<SboSalesInvoiceLineData>();
+            Lines = new Collection<TLine>();
             UserFields = new TordeniaDictionary<string, object>();
             ShipTo = new SboDocumentAddressData();
             BillTo = new SboDocumentAddressData();
@@ -234,7 +235,11 @@ namespace Fensanix.Sbo.Logex.Data.DataObjects.Interfacing
         public SboDocumentAddressData ShipTo { get; set; }
         public SboDocumentAddressData BillTo { get; set; }
         public TordeniaDictionary<string, object> UserFields { get; set; }
-        public Collection<SboSalesInvoiceLineData> Lines { get; set; }
+        public Collection<TLine> Lines { get; set; }
+    }
+
+    public class SboSalesInvoiceData : SboSalesDocumentData<SboSalesInvoiceLineData>
+    {
     }
 
     public class SboSalesInvoiceLineData
@@ -269,68 +274,16 @@ namespace Fensanix.Sbo.Logex.Data.DataObjects.Interfacing
         }
     }
 
-    // ---- sales credit note ----
-
-    public class SboSalesCreditNoteData
+    public class SboSalesCreditNoteData : SboSalesDocumentData<SboSalesCreditNoteLineData>
     {
-        public SboSalesCreditNoteData()
-        {
-            Lines = new Collection<SboSalesCreditNoteLineData>();
-            UserFields = new TordeniaDictionary<string, object>();
-            ShipTo = new SboDocumentAddressData();
-            BillTo = new SboDocumentAddressData();
-        }
-
-        public int DocEntry { get; set; }
-        public int DocNum { get; set; }
-        public DateTime DocDate { get; set; }
-        public DateTime DocDueDate { get; set; }
-        public string NumAtCard { get; set; }
-        public string FederalTaxID { get; set; }
-        public string DocCur { get; set; }
-        public string PaymentGroup { get; set; }
-        public string Comments { get; set; }
-        public double DocTotal { get; set; }
-        public double VatSum { get; set; }
-        public double DiscSum { get; set; }
-        public SboDocumentAddressData ShipTo { get; set; }
-        public SboDocumentAddressData BillTo { get; set; }
-        public TordeniaDictionary<string, object> UserFields { get; set; }
-        public Collection<SboSalesCreditNoteLineData> Lines { get; set; }
     }
 
-    public class SboSalesCreditNoteLineData
+    public class SboSalesCreditNoteLineData : SboSalesInvoiceLineData
     {
-        public SboSalesCreditNoteLineData()
-        {
-            UserFields = new TordeniaDictionary<string, object>();
-        }
-
-        public int LineNr { get; set; }
-        public string ItemCode { get; set; }
-        public string ItemDescr { get; set; }
-        public string Uom { get; set; }
-        public double Quantity { get; set; }
-        public double PriceBeforeDiscount { get; set; }
-        public double DiscPct { get; set; }
-        public double UnitPriceWithDiscount { get; set; }
-        public double VatPct { get; set; }
-        public double LineTotal { get; set; }
-        public double LineVat { get; set; }
-        public string BaseRef { get; set; }
-        public int BaseEntry { get; set; }
-        public int BaseLine { get; set; }
         /// <summary>True for a line that moves no stock (e.g. a price-only credit).</summary>
         public bool NoInvtryMv { get; set; }
-        public TordeniaDictionary<string, object> UserFields { get; set; }
 
-        /// <summary>A copy of the line with its own user-field dictionary.</summary>
-        public SboSalesCreditNoteLineData DeepCopy()
-        {
-            SboSalesCreditNoteLineData copy = (SboSalesCreditNoteLineData)MemberwiseClone();
-            copy.UserFields = new TordeniaDictionary<string, object>(UserFields);
-            return copy;
-        }
+        public new SboSalesCreditNoteLineData DeepCopy() => (SboSalesCreditNoteLineData)base.DeepCopy();
     }
 
     // ---- sales delivery (also the pick-list data) ----
