@@ -140,7 +140,7 @@ namespace Host
                         exported = ((ISboWarehouseTransferInterface)instance).Export(int.Parse(args[1]), out bytes, out fileName, conn);
                         break;
                     case "ISBOSR":
-                        exported = ((ISboSalesReturnInterface)instance).Export(new Fensanix.Sbo.Logex.Data.DataObjects.Interfacing.SboSalesReturnData { DocEntry = int.Parse(args[1]) }, out bytes, out fileName, conn);
+                        exported = ((ISboSalesReturnInterface)instance).Export(Load<SboSalesReturnData>(args[1], conn), out bytes, out fileName, conn);
                         break;
                     case "ISBOSR2":
                         exported = ((ISboSalesReturn2Interface)instance).Export(int.Parse(args[1]), out bytes, out fileName, conn);
