@@ -23,7 +23,27 @@ namespace Host
         public static string ConnectionString =>
             Environment.GetEnvironmentVariable("FENSANIX_CONNECTION") ?? "Server=localhost;CompanyDB=SBODemo_US;DBCultureInfo=en-US";
 
+        private const string Usage = "usage: Host addon [menu <UID>] | export <extension code> <key...> | import <extension code> <folder|file...> | replenish [location codes...] | picklist DSP|PCF <docEntry> | awb <docEntry> | serialisation <docEntry>";
+
+        /// <summary>Runs one command; a mistake on the command line prints one line (the usage line when an argument is missing) and gives 1.</summary>
         public static int Main(string[] args)
+        {
+            try
+            {
+                return Run(args);
+            }
+            catch (IndexOutOfRangeException)
+            {
+                Console.WriteLine(Usage);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"error: {ex.Message}");
+            }
+            return 1;
+        }
+
+        private static int Run(string[] args)
         {
             string[] rest = args.Skip(1).ToArray();
             switch (args.FirstOrDefault())
@@ -47,7 +67,7 @@ namespace Host
                 case "serialisation":
                     return Serialisation(rest);
                 default:
-                    Console.WriteLine("usage: Host addon [menu <UID>] | export <extension code> <key...> | import <extension code> <folder|file...> | replenish [location codes...] | picklist DSP|PCF <docEntry> | awb <docEntry> | serialisation <docEntry>");
+                    Console.WriteLine(Usage);
                     return 1;
             }
         }

@@ -20,7 +20,7 @@ namespace SAPbouiCOM
         {
             MenuItem item = FindMenuItem(uid);
             if (item == null)
-                throw new ArgumentException($"There is no menu entry '{uid}'.", nameof(uid));
+                throw new ArgumentException($"There is no menu entry '{uid}'.");
             MenuPicked?.Invoke(item);
         }
     }
