@@ -104,7 +104,10 @@ namespace Fensanix.Sbo.Logex.QualeVik
         /// <summary>The due date of the sales orders with this customer reference, the first order first.</summary>
         public static string GetQueryGetScheduledDate(string numAtCard, CultureInfo cultureInfo) =>
             "SELECT [DocDueDate] FROM [ORDR] WHERE [NumAtCard] = " + SqlCommandHelper.FormatAndEscapeColumnValue(numAtCard, cultureInfo) + " ORDER BY [DocEntry]";
-        public static string GetQueryGetNumberOfColli(int docEntry, CultureInfo cultureInfo) => throw new NotImplementedException();
+        /// <summary>The number of logistic units the delivery's lines were shipped on (each line's U_TORDENIA_LUID list), as DestLogUnitIdentKey.</summary>
+        public static string GetQueryGetNumberOfColli(int docEntry, CultureInfo cultureInfo) =>
+            "SELECT COUNT(DISTINCT [u].[InternalKey]) AS [DestLogUnitIdentKey] FROM [TORDENIA_LUID] [u] INNER JOIN [DLN1] [l]" +
+            " ON '|' || [l].[U_TORDENIA_LUID] || '|' LIKE '%|' || [u].[InternalKey] || '|%' WHERE [l].[DocEntry] = " + SqlCommandHelper.FormatAndEscapeColumnValue(docEntry, cultureInfo);
         /// <summary>The supplier's pallet ID of each of the logistic units.</summary>
         public static string GetLogUnitSupplierLogisticUnitID(IEnumerable<int> luids, CultureInfo cultureInfo) =>
             "SELECT [InternalKey], [SupplierLogisticUnitID] FROM [TORDENIA_LUID] WHERE [InternalKey] IN (" +

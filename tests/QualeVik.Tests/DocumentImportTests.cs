@@ -96,6 +96,8 @@ namespace QualeVik.Tests
             // Line 0 takes the item's default warehouse; batch and expiry are kept in the WMS line fields.
             Assert.Equal("0|A|01|pc|2.5|4|LOT1|20260131|10|90|;1|B|05||1|0|||20||fragile",
                 Rows("SELECT [LineNum], [ItemCode], [WhsCode], [unitMsr], [Quantity], [PriceBefDi], [U_TORDENIA_BATC], [U_TORDENIA_BBDT], [U_TORDENIA_DR_SAL_LINENUM], [U_TORDENIA_SHLF], [U_TORDENIA_DR_COMMENTS] FROM [RDR1] ORDER BY [LineNum]"));
+            // Stored open, as the ERP stores a new order, so batch allocation finds it.
+            Assert.Equal("O|O|2.5|2025-03-10;O|O|1|2025-03-10", Rows("SELECT [h].[DocStatus], [l].[LineStatus], [l].[OpenQty], [l].[ShipDate] FROM [RDR1] [l] INNER JOIN [ORDR] [h] ON [h].[DocEntry] = [l].[DocEntry] ORDER BY [l].[LineNum]"));
         }
 
         [Fact]

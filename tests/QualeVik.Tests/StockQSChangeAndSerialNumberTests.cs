@@ -86,6 +86,17 @@ namespace QualeVik.Tests
             Assert.False(File.Exists(Path.Combine(m_dir, "in", "QYST_2.xml")));
         }
 
+        [Fact]
+        public void LockedStockIsLeftOutSoAFileForAllOfItIsRejected()
+        {
+            Sql(m_db, "INSERT INTO [TORDENIA_INLD] ([ItemCode], [Quantity], [ItemTransactionalInfoKey], [QualityStatusCode]) VALUES ('A2', 2, 2, 'RELEASED')");
+            QystFile("QYST_3.xml", string.Format(Line, "A2", "3", "", "B2"));
+
+            Assert.Contains("requested quantity 3 does not match inventory quantity 1", Import("DRL_ISQS", Path.Combine(m_dir, "in")));
+
+            Assert.Equal(0L, Sql(m_db, "SELECT (SELECT COUNT(*) FROM [TORDENIA_MVHE]) + (SELECT COUNT(*) FROM [TORDENIA_INVE] WHERE [QualityStatusCode] <> 'RELEASED')"));
+        }
+
         private string SerialImport(string csv)
         {
             string path = Path.Combine(m_dir, "serials.csv");
@@ -102,6 +113,14 @@ namespace QualeVik.Tests
             Assert.Equal("SN1 3 i1 i2 Y|SN2 3 Y|SN3 3 x y Y", Sql(m_db, "SELECT group_concat([s].[SerialNumber] || ' ' || [s].[ItemTransactionalInfoKey] || ' ' ||" +
                 " COALESCE(NULLIF([s].[Information1], '') || ' ' || [s].[Information2] || ' ', '') || [s].[InStock], '|') FROM [TORDENIA_SERIAL_NUMBER] [s]" +
                 " INNER JOIN [TORDENIA_SERIAL_NUMBER_LINK] [l] ON [l].[SerialKey] = [s].[InternalKey] AND [l].[BaseType] = '20' AND [l].[BaseEntry] = 7 AND [l].[BaseLine] = 0"));
+        }
+
+        [Fact]
+        public void QuotedFieldHoldingASeparatorKeepsItsFields()
+        {
+            Assert.Contains("serials.csv: True", SerialImport("\"SN1\",\"SB\",\"Info, with comma\",\"x\"\nSN2,SB,,\nSN3,SB,,"));
+
+            Assert.Equal("Info, with comma|x", Sql(m_db, "SELECT [Information1] || '|' || [Information2] FROM [TORDENIA_SERIAL_NUMBER] WHERE [SerialNumber] = 'SN1'"));
         }
 
         [Fact]

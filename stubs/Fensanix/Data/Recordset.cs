@@ -25,7 +25,7 @@ namespace Fensanix.Foundation.Data.Sbo.BusinessObjects
 
     /// <summary>
     /// A query result held in memory. As in the ERP's own recordset, reading after the last row still gives the
-    /// last row's values.
+    /// last row's values; reading a field of a recordset without rows fails.
     /// </summary>
     public class SboRecordsetWrapper : ISboRecordset
     {
@@ -67,7 +67,7 @@ namespace Fensanix.Foundation.Data.Sbo.BusinessObjects
         public void MoveFirst() => m_position = 0;
 
         public object this[int fieldIndex] =>
-            m_rows.Count == 0 ? null : m_rows[Math.Min(m_position, m_rows.Count - 1)][fieldIndex];
+            m_rows.Count == 0 ? throw new InvalidOperationException("The recordset has no rows.") : m_rows[Math.Min(m_position, m_rows.Count - 1)][fieldIndex];
 
         public object this[string fieldName]
         {

@@ -294,24 +294,7 @@ namespace Fensanix.Sbo.Logex.Data.Providers
                 : rows.OrderBy(r => r.BestBeforeDate ?? DateTime.MaxValue);
             rows = ordered.ThenBy(r => r.StorLocCode, StringComparer.Ordinal).ThenBy(r => r.LogUnitIdentKey ?? int.MaxValue).ThenBy(r => r.InternalKey).ToList();
 
-            var lockings = new SboQueryFilter().Equal("[ItemCode]", p.ItemCode);
-            if (p.TordeniaWarehouseCode != null)
-                lockings.Equal("[TordeniaWhsCode]", p.TordeniaWarehouseCode);
-            using (ISboRecordset rs = Query("SELECT * FROM [TORDENIA_INLD]" + lockings.Where + " ORDER BY CASE WHEN [LogUnitIdentKey] IS NULL THEN 1 ELSE 0 END, [InternalKey]", lockings.Values))
-            {
-                for (; !rs.EoF; rs.MoveNext())
-                {
-                    double locked = rs.GetTypedValue<double>("Quantity");
-                    int? luid = rs.GetTypedValue<int?>("LogUnitIdentKey");
-                    foreach (FreeStockRow row in rows.Where(r => r.ItemTransactionalInfoKey == rs.GetTypedValue<int?>("ItemTransactionalInfoKey")
-                        && r.QualityStatusCode == rs.GetTypedValue<string>("QualityStatusCode") && (luid == null || r.LogUnitIdentKey == luid)))
-                    {
-                        double taken = Math.Min(locked, row.Quantity);
-                        row.Quantity = SboQuantity.Add(row.Quantity, -taken);
-                        locked = SboQuantity.Add(locked, -taken);
-                    }
-                }
-            }
+            DeductLockings(rows, new[] { p.ItemCode }, p.TordeniaWarehouseCode);
 
             Func<FreeStockRow, string> groupKey;
             switch (p.GroupingLevel)
@@ -330,8 +313,36 @@ namespace Fensanix.Sbo.Logex.Data.Providers
         }
 
         /// <summary>
+        /// Takes the lockings (TORDENIA_INLD) of the items (all when null) in the warehouse (all when null) from the stock
+        /// rows: one on a logistic unit from that unit's rows, one without from the batch's rows in their order.
+        /// </summary>
+        private void DeductLockings(List<FreeStockRow> rows, IEnumerable<string> itemCodes, string tordeniaWhsCode)
+        {
+            var lockings = new SboQueryFilter();
+            if (itemCodes != null)
+                lockings.In("[ItemCode]", itemCodes);
+            if (tordeniaWhsCode != null)
+                lockings.Equal("[TordeniaWhsCode]", tordeniaWhsCode);
+            using (ISboRecordset rs = Query("SELECT * FROM [TORDENIA_INLD]" + lockings.Where + " ORDER BY CASE WHEN [LogUnitIdentKey] IS NULL THEN 1 ELSE 0 END, [InternalKey]", lockings.Values))
+            {
+                for (; !rs.EoF; rs.MoveNext())
+                {
+                    double locked = rs.GetTypedValue<double>("Quantity");
+                    int? luid = rs.GetTypedValue<int?>("LogUnitIdentKey");
+                    foreach (FreeStockRow row in rows.Where(r => r.ItemCode == rs.GetTypedValue<string>("ItemCode") && r.ItemTransactionalInfoKey == rs.GetTypedValue<int?>("ItemTransactionalInfoKey")
+                        && r.QualityStatusCode == rs.GetTypedValue<string>("QualityStatusCode") && (luid == null || r.LogUnitIdentKey == luid)))
+                    {
+                        double taken = Math.Min(locked, row.Quantity);
+                        row.Quantity = SboQuantity.Add(row.Quantity, -taken);
+                        locked = SboQuantity.Add(locked, -taken);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// Stock rows of the given warehouse, location, items, batches, best-before date, logistic units and statuses (a null
-        /// filter takes all), first expiring first. The stand-in keeps no lockings, so no stock is left out as locked.
+        /// filter takes all), first expiring first; without locked stock, the lockings are taken off as for free stock.
         /// </summary>
         public TordeniaInventoryView GetInventoryForFEFO(string tordeniaWhsCode, string storLocCode, Collection<string> itemCodes, Collection<string> batchNumbers,
             DateTime? bestBeforeDate, Collection<int> logisticUnitIdentKeys, string[] qualityStatusCodes, string orderBy, bool includeLockedStock)
@@ -351,11 +362,25 @@ namespace Fensanix.Sbo.Logex.Data.Providers
                 filter.In("[v].[LogUnitIdentKey]", logisticUnitIdentKeys.Cast<object>());
             if (qualityStatusCodes != null)
                 filter.In("[v].[QualityStatusCode]", qualityStatusCodes);
-            return Query<TordeniaInventoryView>("SELECT [v].[ItemCode], [m].[ItemName], [v].[StorLocCode], [v].[QualityStatusCode], [i].[BatchNumber]," +
+            var view = Query<TordeniaInventoryView>("SELECT [v].[ItemCode], [m].[ItemName], [v].[StorLocCode], [v].[QualityStatusCode], [i].[BatchNumber]," +
                 " [v].[ItemTransactionalInfoKey] AS [ItemTransactionalKey], [v].[LogUnitIdentKey] AS [LUID], [v].[Quantity], [v].[Uom]" +
                 " FROM [TORDENIA_INVE] [v] LEFT JOIN [TORDENIA_ITRI] [i] ON [i].[InternalKey] = [v].[ItemTransactionalInfoKey]" +
                 " LEFT JOIN [OITM] [m] ON [m].[ItemCode] = [v].[ItemCode] LEFT JOIN [TORDENIA_OSE] [o] ON [o].[Code] = [v].[StorLocCode]" + filter.Where +
                 " ORDER BY CASE WHEN [i].[BestBeforeDate] IS NULL THEN 1 ELSE 0 END, [i].[BestBeforeDate], [v].[InternalKey]", filter.Values);
+            if (includeLockedStock)
+                return view;
+            var rows = new List<FreeStockRow>();
+            var values = new List<object[]>();
+            for (; !view.EoF; view.MoveNext())
+            {
+                rows.Add(new FreeStockRow { ItemCode = view.ItemCode, ItemTransactionalInfoKey = view.ItemTransactionalKey, QualityStatusCode = view.QualityStatusCode, LogUnitIdentKey = view.LUID, Quantity = view.Quantity });
+                values.Add(Enumerable.Range(0, view.FieldCount).Select(i => view[i]).ToArray());
+            }
+            DeductLockings(rows, itemCodes, tordeniaWhsCode);
+            var free = new TordeniaInventoryView();
+            free.Load(Enumerable.Range(0, view.FieldCount).Select(view.GetFieldName), values.Select((row, i) => { row[7] = rows[i].Quantity; return row; })
+                .Where((row, i) => SboQuantity.Compare(rows[i].Quantity, 0) > 0));
+            return free;
         }
 
         /// <summary>The logistic unit holds only this item, exactly the given quantity of it.</summary>
@@ -540,8 +565,8 @@ namespace Fensanix.Sbo.Logex.Data.Providers
         {
             using (var scope = TordeniaDbConnection.GetNewTransactionScope())
             {
-                Execute("INSERT INTO [ORDR] ([CardCode], [CardName], [NumAtCard], [DocDate], [DocDueDate], [Comments], [LicTradNum], [TrnspCode], [CntctCode], [PartSupply], [PickRmrk], [GroupNum], [LangCode])" +
-                    " VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, (SELECT [GroupNum] FROM [OCTG] WHERE [PymntGroup] = @p11), (SELECT [Code] FROM [OLNG] WHERE [ShortName] = @p12))",
+                Execute("INSERT INTO [ORDR] ([CardCode], [CardName], [NumAtCard], [DocDate], [DocDueDate], [Comments], [LicTradNum], [TrnspCode], [CntctCode], [PartSupply], [PickRmrk], [GroupNum], [LangCode], [DocStatus])" +
+                    " VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, (SELECT [GroupNum] FROM [OCTG] WHERE [PymntGroup] = @p11), (SELECT [Code] FROM [OLNG] WHERE [ShortName] = @p12), 'O')",
                     data.CardCode, data.ShipTo.CardName, data.NumAtCard, DateTime.Today, data.DocDueDate, data.Comments, data.FederalTaxID,
                     data.TransportCode == -1 ? (int?)null : data.TransportCode, data.ContactPersonCode, data.AllowMultipleDeliveries, data.PickPackRemarks, data.PaymentTerms, data.LanguageShortName);
                 int docEntry = Convert.ToInt32(Scalar("SELECT last_insert_rowid()"), CultureInfo.InvariantCulture);
@@ -554,10 +579,10 @@ namespace Fensanix.Sbo.Logex.Data.Providers
                 int lineNum = 0;
                 foreach (SboSalesOrderLineData line in data.Lines)
                 {
-                    Execute("INSERT INTO [RDR1] ([DocEntry], [LineNum], [ItemCode], [WhsCode], [unitMsr], [Quantity], [PriceBefDi], [DiscPrcnt], [VatGroup], [FreeTxt], [U_TORDENIA_BATC], [U_TORDENIA_BBDT])" +
-                        " VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11)",
+                    Execute("INSERT INTO [RDR1] ([DocEntry], [LineNum], [ItemCode], [WhsCode], [unitMsr], [Quantity], [PriceBefDi], [DiscPrcnt], [VatGroup], [FreeTxt], [U_TORDENIA_BATC], [U_TORDENIA_BBDT], [LineStatus], [OpenQty], [ShipDate])" +
+                        " VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11, 'O', @p5, @p12)",
                         docEntry, lineNum, line.ItemCode, line.WarehouseCode, line.Uom, line.Quantity, line.UnitPrice, line.DiscPct, line.VatCode, line.FreeText,
-                        line.BatchNumber, line.BestBeforeDate?.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
+                        line.BatchNumber, line.BestBeforeDate?.ToString("yyyyMMdd", CultureInfo.InvariantCulture), data.DocDueDate);
                     SaveUserFields("RDR1", line.UserFields, docEntry, lineNum++);
                 }
                 scope.Complete();

@@ -203,7 +203,7 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                     {
                         string[] values = fileLines[fileLineIndex].Split(new[] { "\",\"", "','", "\";\"", "';'" }, StringSplitOptions.None);
 
-                        if (values.Length >= 1)
+                        if (values.Length == 1)
                         {
                             values = fileLines[fileLineIndex].Split(new char[] { ',', ';' });
                         }
