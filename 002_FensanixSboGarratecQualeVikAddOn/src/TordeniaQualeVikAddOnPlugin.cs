@@ -85,7 +85,7 @@ namespace Fensanix.Sbo.Garratec.QualeVik.AddOnPlugin
 
             // The new entry is added only when the "TORDENIA_0031" submenu exists; otherwise nothing is
             // added and no error is raised.
-            MenuItem modulesMenuItem = rootMenuItem.SubMenus.Item("TORDENIA_0031");
+            MenuItem modulesMenuItem = rootMenuItem.SubMenus.Exists("TORDENIA_0031") ? rootMenuItem.SubMenus.Item("TORDENIA_0031") : null;
 
             if (modulesMenuItem != null)
             {

@@ -35,12 +35,12 @@ namespace SAPbouiCOM
 
         public int Count => m_items.Count;
 
-        /// <summary>The direct entry with this UID, or null when there is none.</summary>
-        public MenuItem Item(string uid) => m_items.FirstOrDefault(m => m.UID == uid);
+        /// <summary>The direct entry with this UID; an error when there is none (Exists tells first).</summary>
+        public MenuItem Item(string uid) => m_items.FirstOrDefault(m => m.UID == uid) ?? throw new ArgumentException($"There is no menu entry '{uid}'.");
 
         public MenuItem Item(int index) => m_items[index];
 
-        public bool Exists(string uid) => Item(uid) != null;
+        public bool Exists(string uid) => m_items.Any(m => m.UID == uid);
 
         /// <summary>Adds an entry at the position (clamped to the end); a UID already on this level is an error.</summary>
         public MenuItem Add(string uid, string caption, BoMenuType type, int position)

@@ -56,8 +56,7 @@ namespace QualeVik.Tests
             StockDocument("OIGE", "IGE1", "60");
             XElement root = Export("DRL_IPDI", @"^STU_StockTransacties_101_\d{16}\.XML$");
             Assert.Equal("stockUpdate", root.Name);
-            // The warehouse and plant come from the last row for every line (read after the loop).
-            Assert.Equal(new[] { "P1|20250301|A|5|20250101|pc|B1|OK||DM|QN|W2||Plant B", "P2|20250301|B|4|20260531|kg|LOT7|OK||SD|QN|W2||Plant B" }, Lists(root));
+            Assert.Equal(new[] { "P1|20250301|A|5|20250101|pc|B1|OK||DM|QN|W1||Plant A", "P2|20250301|B|4|20260531|kg|LOT7|OK||SD|QN|W2||Plant B" }, Lists(root));
         }
 
         [Fact]
@@ -66,7 +65,7 @@ namespace QualeVik.Tests
             StockDocument("OIGN", "IGN1", "59");
             XElement root = Export("DRL_IPDR", @"^STU_StockTransacties_101_\d{16}\.XML$");
             Assert.Equal("stockUpdate", root.Name);
-            Assert.Equal(new[] { "P1|20250301|A|5|20250101|pc|B1||OK|DM|QP|W2||Plant B", "P2|20250301|B|4|20260531|kg|LOT7||OK|SD|QP|W2||Plant B" }, Lists(root));
+            Assert.Equal(new[] { "P1|20250301|A|5|20250101|pc|B1||OK|DM|QP|W1||Plant A", "P2|20250301|B|4|20260531|kg|LOT7||OK|SD|QP|W2||Plant B" }, Lists(root));
         }
 
         [Fact]
@@ -77,6 +76,26 @@ namespace QualeVik.Tests
             XElement root = Export("DRL_WHST", @"^STU_Magazijnverplaatsing_101_\d{16}\.XML$");
             Assert.Equal("stockUpdate", root.Name);
             Assert.Equal(new[] { "P1|20250301|A|5|20250101|pc|B1|OK|OK|DM||W2|W1|Plant A", "P2|20250301|B|4|20260531|kg|LOT7|OK|OK|SD||W2|W2|Plant B" }, Lists(root));
+        }
+
+        /// <summary>
+        /// Items A and C of P1, both "Apple": a split quantity with one batch and date for the line and a repeated status; a split
+        /// into two batches with one date and one status; and the same split batch and date for C and for A.
+        /// </summary>
+        [Theory]
+        [InlineData("OIGE", "IGE1", "DRL_IPDI")]
+        [InlineData("OIGN", "IGN1", "DRL_IPDR")]
+        [InlineData("OWTR", "WTR1", "DRL_WHST")]
+        public void SplitFieldsWithOneValueOrARepeatedKeyGiveEachPartOnce(string header, string lines, string code)
+        {
+            Sql(m_db, "INSERT INTO [OITM] ([ItemCode], [CardCode], [FirmCode]) VALUES ('C', 'P1', 1);" + $"INSERT INTO [{header}] VALUES (1, 101, '2025-03-01');" +
+                $"INSERT INTO [{lines}] ([DocEntry], [LineNum], [ItemCode], [Dscription], [Quantity], [unitMsr], [WhsCode], [U_TORDENIA_QUAN], [U_TORDENIA_BATC], [U_TORDENIA_BBDT], [U_TORDENIA_QYSC])" +
+                " VALUES (1, 0, 'A', 'Apple', 4, 'pc', '01', '1|3', NULL, NULL, 'OK|OK'), (1, 1, 'A', 'Apple', 2, 'pc', '01', '1.5|0.5', 'X1|X2', '20250101', 'OK')," +
+                " (1, 2, 'C', 'Apple', 3, 'pc', '01', '1|2', 'X1|X1', '20250102|20250102', 'OK|OK'), (1, 3, 'A', 'Apple', 3, 'pc', '01', '1|2', 'X1|X1', '20250102|20250102', 'OK|OK')");
+            XElement root = Export(code, "^STU_");
+            Assert.Equal(new[] { "A|0.5|X2|", "A|1.5|X1|", "A|3|X1|20250102", "A|4||", "C|3|X1|20250102" }, root.Descendants("stockUpdateLine")
+                .Select(l => string.Join("|", new[] { "sku", "quantity", "batch", "expiryDate" }.Select(e => l.Element(e).Value))).OrderBy(v => v, System.StringComparer.Ordinal));
+            Assert.All(root.Descendants("stockUpdateLine"), l => Assert.StartsWith("OK", l.Element("oldStatus").Value + l.Element("newStatus").Value));
         }
 
         [Fact]
@@ -104,7 +123,7 @@ namespace QualeVik.Tests
             SalesReturn();
             XElement root = Export("DRL_ISRT", @"^ROC_RETURN_404_\d{16}\.XML$");
             Assert.Equal("SalesOrderConfirmation", root.Name);
-            Assert.Equal("R-9|P1|20250305|C1|404|20250304|95|5|21|121|back", Leaves(root.Element("SalesOrderHeader")));
+            Assert.Equal("R-9|P1|20250305|C1|404|20250304|100|5|21|121|back", Leaves(root.Element("SalesOrderHeader")));
             Assert.Equal(new[] { "1|2|A|pc|5|B1|20250101|20|10|18|90|21|18.9|Apple", "2||B|kg|4|||10|0|10|40|21|8.4|Bean" },
                 root.Element("SalesOrderLineList").Elements("SalesOrderLine").Select(Leaves));
         }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -49,30 +50,32 @@ namespace QualeVik.Tests
         private const string Link = "INSERT INTO [TORDENIA_SERIAL_NUMBER_LINK] ([SerialKey], [BaseType], [BaseEntry], [BaseLine]) VALUES ";
 
         private const string Delivery = "INSERT INTO [ODLN] ([DocEntry], [DocNum], [CardCode], [CardName], [NumAtCard], [DocDate], [TrnspCode], [U_TORDENIA_DR_IMSC]," +
-            " [U_TORDENIA_DR_IMSN], [U_TORDENIA_DR_COLLI], [U_MOV_SIS_TRACKNR], [U_TORDENIA_MOV_TXT01]) VALUES (1, 601, 'C1', 'Customer', 'PO7', '2025-03-04', 2, 'P1', 'Principal', 3, 'TR1', 't1')";
+            " [U_TORDENIA_DR_IMSN], [U_TORDENIA_DR_COLLI], [U_MOV_SIS_TRACKNR], [U_TORDENIA_MOV_TXT01], [U_TORDENIA_MOV_TXT05]) VALUES (1, 601, 'C1', 'Customer', 'PO7', '2025-03-04', 2, 'P1', 'Principal', 3, 'TR1', 't1', 't5')";
         private const string DeliveryLines = "INSERT INTO [DLN1] ([DocEntry], [LineNum], [ItemCode], [Dscription], [Quantity], [U_TORDENIA_QUAN], [U_TORDENIA_BATC], [U_TORDENIA_BAT2]," +
             " [U_TORDENIA_BBDT], [U_TORDENIA_LUID], [U_TORDENIA_DR_SAL_LINENUM], [U_TORDENIA_DR_BAT_LINENUM], [KitLineNum], [BaseType], [BaseEntry], [BaseLine]) VALUES ";
         private const string Order = "INSERT INTO [ORDR] ([DocEntry], [DocNum], [CardCode], [NumAtCard], [DocDate], [DocDueDate], [U_TORDENIA_DR_IMSC]) VALUES (1, 901, 'C1', 'PO7', '2025-03-01', '2025-03-05', 'P1')";
 
         [Fact]
-        public void PurchaseDeliveryMergesLinesWithTheirSerialsAndStopsWhenTheVendorExportsAtPutAway()
+        public void PurchaseDeliveryMergesLinesOfOneItemAndWarehouseWithTheirSerialsAndStopsWhenTheVendorExportsAtPutAway()
         {
             Setup("INSERT INTO [OCRD] ([CardCode]) VALUES ('V1')",
                 "INSERT INTO [OMRC] ([FirmCode], [FirmName]) VALUES (3, 'Maker')",
-                "INSERT INTO [OITM] ([ItemCode], [FirmCode]) VALUES ('I1', 3)",
+                "INSERT INTO [OITM] ([ItemCode], [FirmCode]) VALUES ('I1', 3), ('I2', 3)",
                 "INSERT INTO [OPDN] ([DocEntry], [DocNum], [CardCode], [NumAtCard], [DocDate]) VALUES (1, 501, 'V1', 'ASN9', '2025-03-01')",
                 "INSERT INTO [PDN1] ([DocEntry], [LineNum], [ItemCode], [Dscription], [Quantity], [WhsCode], [U_TORDENIA_QUAN], [U_TORDENIA_BATC], [U_TORDENIA_BAT2]," +
                 " [U_TORDENIA_BBDT], [U_TORDENIA_QYSC], [U_TORDENIA_DR_SAL_LINENUM]) VALUES (1, 0, 'I1', 'Widget', 5, 'W1', '2|3', 'B1|B2', '|', '20250101|20250201', 'OK|OK', 10)," +
-                " (1, 1, 'I1', 'Widget', 4, 'W1', '4', 'B1', '', '20250101', 'OK', 10)",
+                " (1, 1, 'I1', 'Widget', 4, 'W1', '4', 'B1', '', '20250101', 'OK', 10), (1, 2, 'I2', 'Widget', 2, 'W2', '2', 'B1', '', '20250101', 'OK', 10)",
                 Serial + "(1, 'S1', 'I1', NULL, NULL), (2, 'S2', 'I1', NULL, NULL)", Link + "(1, '20', 1, 0), (2, '20', 1, 1)");
 
             XElement root = Export("DRL_IPDL", "PGR_501");
             Assert.Equal("purchaseGoodsReceipt", root.Name.LocalName);
             Assert.Equal("ASN9/V1/20250301", string.Join("/", new[] { "orderNumber", "localPrincipalID", "receiptDate" }.Select(e => root.Descendants(e).Single().Value)));
-            Assert.Equal(new[] { "6", "3" }, Values(root, "receiptLine", "quantity"));
-            Assert.Equal(new[] { "B1", "B2" }, Values(root, "receiptLine", "batch"));
-            Assert.Equal(new[] { "S1,S2", "S1" }, Values(root, "receiptLine", "SerialNumberList"));
-            Assert.Equal(new[] { "Maker", "Maker" }, Values(root, "receiptLine", "vendorCode"));
+            Assert.Equal(new[] { "I1", "I2", "I1" }, Values(root, "receiptLine", "sku"));
+            Assert.Equal(new[] { "6", "2", "3" }, Values(root, "receiptLine", "quantity"));
+            Assert.Equal(new[] { "W1", "W2", "W1" }, Values(root, "receiptLine", "warehouseCode"));
+            Assert.Equal(new[] { "B1", "B1", "B2" }, Values(root, "receiptLine", "batch"));
+            Assert.Equal(new[] { "S1,S2", "", "S1" }, Values(root, "receiptLine", "SerialNumberList"));
+            Assert.Equal(new[] { "Maker", "Maker", "Maker" }, Values(root, "receiptLine", "vendorCode"));
 
             Exec("UPDATE [OCRD] SET [U_TORDENIA_MOV_EPGR] = 'Y'");
             Assert.Null(Export("DRL_IPDL", "PGR_501"));
@@ -90,7 +93,7 @@ namespace QualeVik.Tests
 
             XElement root = Export("DRL_IRDR", "DSP_601");
             Assert.Equal("despatchConfirmation", root.Name.LocalName);
-            Assert.Equal("20250305/20250304/3/TR1/t1", string.Join("/", new[] { "scheduledDeliveryDate", "despatchDate", "numberOfPackages", "trackingNumber", "TextField5" }
+            Assert.Equal("20250305/20250304/3/TR1/t1/t5", string.Join("/", new[] { "scheduledDeliveryDate", "despatchDate", "numberOfPackages", "trackingNumber", "TextField1", "TextField5" }
                 .Select(e => root.Descendants(e).Single().Value)));
             Assert.Equal(new[] { "6", "3" }, Values(root, "despatchLine", "quantity"));
             Assert.Equal(new[] { "X", "Y" }, Values(root, "despatchLine", "batch"));
@@ -152,7 +155,7 @@ namespace QualeVik.Tests
                 $"INSERT INTO [INV1] {InvoiceLines}) VALUES (1, 0, 'A', 'Apple', 6, 10, 10, 60, 21, 12.6, 15, 1, 0, '601', '2|3|1', 'X|X|Y', '20250101|20250101|', 'OK|OK|OK')");
 
             XElement root = Export("DRL_ISIN", "INV_701");
-            Assert.Equal("INV/95/Billtown/Ann/Town/30 days/BE123", string.Join("/", new[] { "InvoiceType", "TotalNetto", "BillTo/city", "BillTo/contactName", "ShipTo/city", "PaymentTerms", "clientVAT" }
+            Assert.Equal("INV/100/Billtown/Ann/Town/30 days/BE123", string.Join("/", new[] { "InvoiceType", "TotalNetto", "BillTo/city", "BillTo/contactName", "ShipTo/city", "PaymentTerms", "clientVAT" }
                 .Select(e => root.Element("InvoiceHeader").XPathSelectElement(e).Value)));
             XElement[] lines = root.Descendants("InvoiceLine").OrderBy(l => l.Element("Batch").Value).ToArray();
             Assert.Equal(new[] { "X/5/50/10.5/601/0/1/3", "Y/1/10/2.1/601/0/1/3" }, lines.Select(l => string.Join("/",
@@ -168,12 +171,34 @@ namespace QualeVik.Tests
                 " (1, 1, 'A', 'Apple', 3, 10, 10, 30, 21, 6.3, NULL, NULL, NULL, NULL, '3', 'X', '20250101', 'DAMAGED', 'Y')");
 
             XElement root = Export("DRL_ISCN", "INV_701");
-            Assert.Equal("CN", root.Descendants("InvoiceType").Single().Value);
+            Assert.Equal("CN/100", root.Descendants("InvoiceType").Single().Value + "/" + root.Descendants("TotalNetto").Single().Value);
             Assert.Equal(new[] { "X", null }, Values(root, "InvoiceLine", "Batch"));
             Assert.Equal(new[] { "DAMAGED", "RETURNED" }, Values(root, "InvoiceLine", "QualityStatus"));
             Assert.Equal(new[] { "4.2", "6.3" }, Values(root, "InvoiceLine", "LineVAT"));
             Assert.Equal(new[] { "1/0/1/3", "///" }, root.Descendants("InvoiceLine").Select(l => string.Join("/",
                 new[] { "DeliveryNoteNumber", "DeliveryNoteLineNumber", "OrderNumber", "OrderLineNumber" }.Select(e => l.Element(e).Value))));
+        }
+
+        [Fact]
+        public void QuantitiesKeepTheirDecimalPointUnderACommaDatabaseCulture()
+        {
+            Environment.SetEnvironmentVariable("FENSANIX_CONNECTION", "Server=localhost;CompanyDB=SBODemo_US;DBCultureInfo=nl-NL");
+            try
+            {
+                Setup(Customer, Order, "INSERT INTO [RDR1] ([DocEntry], [LineNum], [ItemCode], [Quantity]) VALUES (1, 0, 'A', 2.5)", Delivery,
+                    DeliveryLines + "(1, 0, 'A', 'Apple', 2.5, NULL, NULL, NULL, NULL, NULL, 1, 1, NULL, NULL, NULL, NULL)");
+                Assert.Equal(new[] { "2.5" }, Values(Export("DRL_ISOR", "SOC_901"), "SalesOrderLine", "quantity"));
+                Assert.Equal(new[] { "2.5" }, Values(Export("DRL_IRDR", "DSP_601"), "despatchLine", "quantity"));
+                foreach (string[] billing in new[] { new[] { "OINV", "INV12", "INV1", "DRL_ISIN" }, new[] { "ORIN", "RIN12", "RIN1", "DRL_ISCN" } })
+                {
+                    Setup(Customer, Billing(billing[0], billing[1]), $"INSERT INTO [{billing[2]}] {InvoiceLines}) VALUES (1, 0, 'A', 'Apple', 2.5, 10, 10, 25, 21, 5.25, NULL, NULL, NULL, NULL, NULL, 'X', NULL, 'OK')");
+                    Assert.Equal(new[] { "2.5" }, Values(Export(billing[3], "INV_701"), "InvoiceLine", "Quantity"));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("FENSANIX_CONNECTION", null);
+            }
         }
 
         [Fact]

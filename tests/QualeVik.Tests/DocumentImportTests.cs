@@ -143,6 +143,14 @@ namespace QualeVik.Tests
         }
 
         [Fact]
+        public void LastLineEndingInAnEmptyFieldWithoutANewlineIsBooked()
+        {
+            Input("bank.csv", "bank.csv", ";0\nTotal;;;;;;;230.25;EUR;;;;;;;;;;;;\n", ";");
+            Assert.EndsWith("bank.csv: 0", Import("DRL_IIPY").Trim());
+            Assert.Equal("2", Rows("SELECT COUNT(*) FROM [ORCT]"));
+        }
+
+        [Fact]
         public void PaymentLineWithAnotherColumnCountRejectsTheWholeFile()
         {
             Input("bank.csv", "bank.csv", "Customer Two;1002;", "Customer Two;1002;extra;");

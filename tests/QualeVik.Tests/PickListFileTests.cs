@@ -12,7 +12,7 @@ namespace QualeVik.Tests
     public class PickListFileTests
     {
         // Order 1 (lines 10 and 20) picked on pick list 5: item A on two pick list lines (2 + 1, serials S1 S2 and S3;
-        // S4 sits on another logistic unit than the move line), item B 3 boxes of 2 in batch B1; delivery 9.
+        // S4 sits on another logistic unit than the move line; S1 has a batch key without batch number), item B 3 boxes of 2 in batch B1; delivery 9.
         private const string Data = @"
 INSERT INTO OCRD (CardCode, CardName) VALUES ('C1', 'Customer One');
 INSERT INTO ORDR (DocEntry, DocNum, CardCode, CardName, NumAtCard, DocDate, DocDueDate, U_TORDENIA_DR_IMSC, U_TORDENIA_DR_COLLI, U_TORDENIA_MOV_TRAC, U_TORDENIA_MOV_TXT01)
@@ -20,11 +20,11 @@ INSERT INTO ORDR (DocEntry, DocNum, CardCode, CardName, NumAtCard, DocDate, DocD
 INSERT INTO RDR1 (DocEntry, LineNum, ItemCode, FreeTxt, U_TORDENIA_DR_SAL_LINENUM, U_TORDENIA_DR_BAT_LINENUM) VALUES (1, 0, 'A', 'free A', 10, 1), (1, 1, 'B', NULL, 20, 1);
 INSERT INTO TORDENIA_PLPL (DocEntry, LineNum, BaseType, BaseEntry, BaseLine) VALUES (1, 0, '17', 1, 0), (1, 1, '17', 1, 0), (1, 2, '17', 1, 1);
 INSERT INTO TORDENIA_PLLI (DocEntry, LineNum, BaseEntry, BaseLine, ItemCode) VALUES (5, 0, 1, 0, 'A'), (5, 1, 1, 1, 'A'), (5, 2, 1, 2, 'B');
-INSERT INTO TORDENIA_ITRI (InternalKey, ItemCode, BatchNumber, BestBeforeDate) VALUES (1, 'B', 'B1', '2027-01-31');
+INSERT INTO TORDENIA_ITRI (InternalKey, ItemCode, BatchNumber, BestBeforeDate) VALUES (1, 'B', 'B1', '2027-01-31'), (2, 'A', NULL, NULL);
 INSERT INTO TORDENIA_MVLI (DocEntry, LineNum, ItemCode, Dscription, Quantity, QuantityPerUom, Uom, ItemTransactionalInfoKey, DestLogUnitIdentKey)
   VALUES (7, 0, 'A', 'Item A', 2, 1, 'PCS', NULL, 1), (7, 1, 'A', 'Item A', 1, 1, 'PCS', NULL, NULL), (7, 2, 'B', 'Item B', 3, 2, 'BOX', 1, NULL);
 INSERT INTO TORDENIA_LPLM VALUES (5, 0, 7, 0), (5, 1, 7, 1), (5, 2, 7, 2);
-INSERT INTO TORDENIA_SERIAL_NUMBER (InternalKey, SerialNumber, ItemCode, LogUnitIdentKey) VALUES (1, 'S1', 'A', NULL), (2, 'S2', 'A', 1), (3, 'S3', 'A', NULL), (4, 'S4', 'A', 2);
+INSERT INTO TORDENIA_SERIAL_NUMBER (InternalKey, SerialNumber, ItemCode, LogUnitIdentKey, ItemTransactionalInfoKey) VALUES (1, 'S1', 'A', NULL, 2), (2, 'S2', 'A', 1, NULL), (3, 'S3', 'A', NULL, NULL), (4, 'S4', 'A', 2, NULL);
 INSERT INTO TORDENIA_SERIAL_NUMBER_LINK (SerialKey, BaseType, BaseEntry, BaseLine) VALUES (1, 'TORDENIA_PLHE', 5, 0), (2, 'TORDENIA_PLHE', 5, 0), (3, 'TORDENIA_PLHE', 5, 1), (4, 'TORDENIA_PLHE', 5, 0);
 INSERT INTO ODLN (DocEntry, DocNum, CardCode, NumAtCard, DocDate, DocDueDate, U_TORDENIA_DR_IMSC, U_TORDENIA_MOV_TXT01, U_TORDENIA_MOV_TXT02, U_TORDENIA_MOV_TXT04, U_TORDENIA_MOV_TXT05)
   VALUES (9, 109, 'C1', 'PO-9', '2026-03-01', '2026-03-03', 'IM1', '1', '4.5', 'DHL', 'JD0001');";

@@ -62,6 +62,23 @@ namespace QualeVik.Tests
         }
 
         [Fact]
+        public void StockTakenEarlierInTheRunOrKeptByACutBackLineIsNotClaimedAgain()
+        {
+            string db = Company();
+            // PICK1 (its own 3 now of the later batch) takes all 17 of the earliest batch on BULK2; PICK2 (2 of min 5) gets the later batch.
+            Sql(db, "UPDATE [TORDENIA_INVE] SET [Quantity] = 17 WHERE [StorLocCode] = 'BULK2'; UPDATE [TORDENIA_INVE] SET [Quantity] = 2 WHERE [StorLocCode] = 'PICK2';" +
+                "UPDATE [TORDENIA_INVE] SET [ItemTransactionalInfoKey] = 1 WHERE [StorLocCode] = 'PICK1'");
+            Host.Program.Replenish(new string[0]);
+            Assert.Equal("1:NN:17.0:2:BULK2>PICK1 2:NN:18.0:1:BULK1>PICK2", Lines(db));
+
+            // BULK2 now holds 10: PICK1's open line is cut back to them, so a new order of PICK2 finds none there.
+            Sql(db, "DELETE FROM [TORDENIA_MOLI] WHERE [DocEntry] = 2; DELETE FROM [TORDENIA_MOHE] WHERE [DocEntry] = 2; UPDATE [TORDENIA_INVE] SET [Quantity] = 10 WHERE [StorLocCode] = 'BULK2';" +
+                "UPDATE [TORDENIA_LOCATION_ITEM] SET [MinQuantity] = 40, [MaxQuantity] = 50 WHERE [StorLocCode] = 'PICK1'");
+            Host.Program.Replenish(new string[0]);
+            Assert.Equal("1:NN:10.0:2:BULK2>PICK1 2:NN:18.0:1:BULK1>PICK2", Lines(db));
+        }
+
+        [Fact]
         public void FailingLocationIsLoggedAndTheOthersGetOrdersFromUnblockedLocations()
         {
             string db = Company();

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -110,6 +111,28 @@ INSERT INTO CRD1 VALUES ('C1', 'Main', 'B', 'Main St', '12', 'Town', '1000', 'NL
             Assert.Equal(new[] { "7", "8" }, Values(plant[1], "quantity"));
             Assert.Equal(new[] { "103005X", "PLANT-A" }, Values(plant[0], "plantId"));
             Assert.Equal(new[] { "" }, Values(plant[2], "whsCode"));
+        }
+
+        [Fact]
+        public void StockQuantitiesKeepTheirDecimalPointUnderACommaCulture()
+        {
+            string folder = Company(Stock + "UPDATE TORDENIA_INVE SET Quantity = 1.5 WHERE ItemCode = 'X2';" +
+                "INSERT INTO TORDENIA_MVLI (DocEntry, LineNum, ItemCode, Quantity, Uom, ItemTransactionalInfoKey, SrcQualityStatusCode, DestQualityStatusCode, SrcStorLocCode)" +
+                " VALUES (2, 0, 'A1', 3.5, 'PCS', 1, 'RELEASED', 'BLOCKED', 'LOC1');");
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("nl-NL");
+            try
+            {
+                Host.Program.Export(new[] { "DRL_ISDR" });
+                Host.Program.Export(new[] { "DRL_ISDR", "move", "2" });
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            string[] names;
+            Assert.Equal(new[] { "1.5" }, Values(Files(folder, "STK_2", out names)[0], "quantity"));
+            Assert.Equal(new[] { "3.5" }, Values(Files(folder, "STU_", out names).Single(), "quantity"));
         }
 
         [Fact]

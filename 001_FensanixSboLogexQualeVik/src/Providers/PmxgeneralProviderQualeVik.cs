@@ -255,8 +255,8 @@ namespace Fensanix.Sbo.Logex.QualeVik.Providers
 
         /// <summary>
         /// Groups the serial numbers linked to the pick list by base line and then by batch number.
-        /// Serials with no item transactional info (ItriKey is null) go under the empty-string
-        /// batch key. Serials with no base line are left out.
+        /// Serials with no item transactional info (ItriKey is null) or no batch number go under
+        /// the empty-string batch key. Serials with no base line are left out.
         /// </summary>
         private TordeniaDictionary<int, TordeniaDictionary<string, Collection<SerialNumberInfo>>> GetSerialNumbersByLineNumAndBatchNr(Int32 docEntry, TordeniaDbConnection conn)
         {
@@ -275,11 +275,9 @@ namespace Fensanix.Sbo.Logex.QualeVik.Providers
                             dicSerials.Add(nfo.BaseLine.Value, new TordeniaDictionary<string, Collection<SerialNumberInfo>>());
                         }
 
-                        // Whether the empty-string bucket is used depends on ItriKey, not on
-                        // BatchNumber. A serial with a transactional key and a null batch number
-                        // is therefore stored under BatchNumber as it stands, and the lookup in
-                        // CreateDSPOrPCFFile may not find it.
-                        if (nfo.ItriKey == null)
+                        // Serials without a batch number, with or without a transactional key,
+                        // go under the empty-string bucket, where CreateDSPOrPCFFile looks them up.
+                        if (nfo.ItriKey == null || String.IsNullOrEmpty(nfo.BatchNumber))
                         {
                             if (!dicSerials[nfo.BaseLine.Value].ContainsKey(String.Empty))
                             {
@@ -608,9 +606,8 @@ namespace Fensanix.Sbo.Logex.QualeVik.Providers
 
                 var_fields = xmlDoc.CreateElement("quantity");
                 var_lines.AppendChild(var_fields);
-                // The quantity is formatted with the database culture, so the decimal separator
-                // follows that culture rather than the invariant one.
-                var_fields.AppendChild(xmlDoc.CreateTextNode(Convert.ToString(val.Quantity, conn.DbCultureInfo)));
+                // The quantity is written in the XML invariant format, whatever the database culture.
+                var_fields.AppendChild(xmlDoc.CreateTextNode(XmlConvert.ToString(val.Quantity)));
 
                 var_fields = xmlDoc.CreateElement("batch");
                 var_lines.AppendChild(var_fields);

@@ -338,6 +338,10 @@ namespace Fensanix.Sbo.Logex.QualeVik.Providers
                                                             newlockingDetailIds.Add(Convert.ToInt32(luProvider.AddBO(ild)));
                                                         }
                                                     }
+                                                    if (inventoryLockings != null)
+                                                    {
+                                                        inventoryLockings.Dispose();
+                                                    }
                                                     remainingQuantity -= quantityToCreateLocking;
                                                     // An exact equality test on doubles. If subtraction
                                                     // leaves a tiny residue, the loop goes on to later
@@ -428,12 +432,11 @@ namespace Fensanix.Sbo.Logex.QualeVik.Providers
         /// <returns>A list of storage locations.</returns>
         private Collection<string> GetDisallowedLocationsForOrderByLevelLUID()
         {
-            // The list is cached in a static field for the life of the process. Later changes to
-            // the table are not picked up until restart, and the lazy fill is not guarded against
-            // concurrent first calls.
+            // The list is cached in a static field for the life of the process, once it is read
+            // whole. Later changes to the table are not picked up until restart.
             if (s_listOfDisallowedLocations == null)
             {
-                s_listOfDisallowedLocations = new Collection<string>();
+                Collection<string> listOfDisallowedLocations = new Collection<string>();
                 string commandText = SboCommands.GetQueryGetDisallowedLocationsForOrderByLevelLUID();
 
                 using (ISboRecordset oRs = SboRecordsetHelper.RunQuery(s_log, commandText, Connection))
@@ -443,14 +446,15 @@ namespace Fensanix.Sbo.Logex.QualeVik.Providers
                         string code = oRs.GetTypedValue<string>("Code");
                         // Duplicate codes from the query are dropped, so each location appears
                         // once.
-                        if (!s_listOfDisallowedLocations.Contains(code))
+                        if (!listOfDisallowedLocations.Contains(code))
                         {
-                            s_listOfDisallowedLocations.Add(code);
+                            listOfDisallowedLocations.Add(code);
                         }
 
                         oRs.MoveNext();
                     }
                 }
+                s_listOfDisallowedLocations = listOfDisallowedLocations;
             }
 
             return s_listOfDisallowedLocations;

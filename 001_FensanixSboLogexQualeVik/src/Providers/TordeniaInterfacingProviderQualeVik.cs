@@ -198,9 +198,8 @@ namespace Fensanix.Sbo.Logex.QualeVik.Providers
                             foreach (String rfColName in data.Columns.Cast<DataColumn>().Where(x => x.ColumnName.StartsWith(Definitions.REF_PREFIX)).Select(x => x.ColumnName).ToArray())
                             {
 
-                                // Replace strips the prefix from the whole name, so R_Code becomes
-                                // element Code.
-                                var node = xmlDoc.CreateElement(rfColName.Replace(Definitions.REF_PREFIX, String.Empty));
+                                // The leading prefix is cut off, so R_Code becomes element Code.
+                                var node = xmlDoc.CreateElement(rfColName.Substring(Definitions.REF_PREFIX.Length));
                                 reference.AppendChild(node);
                                 node.AppendChild(xmlDoc.CreateTextNode(Convert.ToString(data.Rows[0][rfColName])));
                             }
@@ -214,7 +213,7 @@ namespace Fensanix.Sbo.Logex.QualeVik.Providers
 
                                 foreach (String lineColName in data.Columns.Cast<DataColumn>().Where(x => x.ColumnName.StartsWith(Definitions.LINE_PREFIX)).Select(x => x.ColumnName).ToArray())
                                 {
-                                    var node = xmlDoc.CreateElement(lineColName.Replace(Definitions.LINE_PREFIX, String.Empty));
+                                    var node = xmlDoc.CreateElement(lineColName.Substring(Definitions.LINE_PREFIX.Length));
                                     line.AppendChild(node);
                                     node.AppendChild(xmlDoc.CreateTextNode(Convert.ToString(row[lineColName])));
                                 }

@@ -12,7 +12,7 @@ namespace Fensanix.Foundation.SboGui.Utilities
         /// </summary>
         public static MenuItem AddMenuItem(Application application, MenuItem parent, string uid, string caption, BoMenuType type)
         {
-            MenuItem existing = parent.SubMenus.Item(uid);
+            MenuItem existing = parent.SubMenus.Exists(uid) ? parent.SubMenus.Item(uid) : null;
             if (existing != null)
             {
                 existing.String = caption;

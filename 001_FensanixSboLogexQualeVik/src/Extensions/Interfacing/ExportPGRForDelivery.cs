@@ -25,6 +25,7 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
             public string QualityStatusCode;
             public string AsnID;
             public string FirmName;
+            public string WhsCode;
             /// <summary>
             /// One line can refer to several base lines, and each base line number may itself be
             /// null.

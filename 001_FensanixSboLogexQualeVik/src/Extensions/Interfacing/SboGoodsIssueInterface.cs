@@ -36,6 +36,8 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
             public string Uom;
             public string QualityStatusCode;
             public string ReasonCode;
+            public string TordeniaWhsCode;
+            public string PlantId;
         }
 
         private static class Definitions
@@ -100,10 +102,10 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                     string[] expDateArray = Convert.ToString(rec["U_TORDENIA_BBDT"]).Split('|');
                     string[] statusArray = Convert.ToString(rec["U_TORDENIA_QYSC"]).Split('|');
 
-                    // The number of entries in the status column sets how many output lines a row
-                    // gives. The other split arrays must have at least as many entries, or
-                    // indexing throws.
-                    for (int i = 0; i < statusArray.Length; i++)
+                    // The longer of the status and quantity columns sets how many output lines a row
+                    // gives; a single status applies to every part. The other split arrays must
+                    // have at least as many entries, or indexing throws.
+                    for (int i = 0; i < Math.Max(statusArray.Length, qtys.Length); i++)
                     {
                         string itemDescr = Convert.ToString(rec["Dscription"]);
                         // Split quantities are parsed with the invariant culture, so "1.5" means
@@ -116,13 +118,13 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                                                    itemDescr,
                                                    expDateArray.Length > 1 ? expDateArray[i] : "",
                                                    batchArray.Length > 1 ? batchArray[i] : "",
-                                                   statusArray[i],
+                                                   statusArray[statusArray.Length > 1 ? i : 0],
                                                    lineNum);
 
 
-                        // A repeated key is merged only when quantity, batch and expiry are all
-                        // split. Otherwise Add below throws on the duplicate key.
-                        if (dictLineDataToLineNum.ContainsKey(key) && qtys.Length > 1 && batchArray.Length > 1 && expDateArray.Length > 1)
+                        // A repeated key is merged when the quantity is split, also when batch or
+                        // expiry is not.
+                        if (dictLineDataToLineNum.ContainsKey(key) && qtys.Length > 1)
                         {
                             dictLineDataToLineNum[key].Quantity += qty;
                         }
@@ -139,7 +141,7 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                             lineData.BestBeforeDate = expDateArray.Length > 1 ? String.IsNullOrEmpty(expDateArray[i]) ? rec.GetTypedValue<DateTime?>("ExpDate").HasValue ? rec.GetTypedValue<DateTime?>("ExpDate").Value.ToString(Definitions.DATE_FORMAT) : "" : expDateArray[i] : rec.GetTypedValue<DateTime?>("ExpDate").HasValue ? rec.GetTypedValue<DateTime?>("ExpDate").Value.ToString(Definitions.DATE_FORMAT) : "";
                             lineData.Quantity = qty;
                             lineData.Uom = Convert.ToString(rec["unitMsr"]);
-                            lineData.QualityStatusCode = statusArray[i];
+                            lineData.QualityStatusCode = statusArray[statusArray.Length > 1 ? i : 0];
 
                             string reasonCode = Convert.ToString(rec["U_TORDENIA_RSNC"]);
                             if (string.IsNullOrEmpty(reasonCode))
@@ -149,6 +151,8 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                             }
 
                             lineData.ReasonCode = reasonCode;
+                            lineData.TordeniaWhsCode = rec.GetTypedValue<string>("TordeniaWhsCode");
+                            lineData.PlantId = rec.GetTypedValue<string>("FirmName");
 
                             dictLineDataToLineNum.Add(key, lineData);
                         }
@@ -224,16 +228,14 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
 
                         currElement = xmlDoc.CreateElement("fromStorageLocation");
                         stockUpdateLineElement.AppendChild(currElement);
-                        // rec has already reached EoF at this point. TordeniaWhsCode and FirmName are
-                        // read after the loop, not taken per line.
-                        currElement.AppendChild(xmlDoc.CreateTextNode(rec.GetTypedValue<string>("TordeniaWhsCode")));
+                        currElement.AppendChild(xmlDoc.CreateTextNode(lineData.TordeniaWhsCode));
 
                         currElement = xmlDoc.CreateElement("toStorageLocation");
                         stockUpdateLineElement.AppendChild(currElement);
 
                         currElement = xmlDoc.CreateElement("plantId");
                         stockUpdateLineElement.AppendChild(currElement);
-                        currElement.AppendChild(xmlDoc.CreateTextNode(rec.GetTypedValue<string>("FirmName")));
+                        currElement.AppendChild(xmlDoc.CreateTextNode(lineData.PlantId));
                     }
                 }
             }

@@ -28,6 +28,8 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
             public string Uom;
             public string QualityStatusCode;
             public string ReasonCode;
+            public string TordeniaWhsCode;
+            public string PlantId;
         }
 
         private static readonly ILog s_log = LogProvider.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
@@ -76,13 +78,11 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
 
 
                         // A part that has only one entry is keyed as empty, so unsplit rows key on
-                        // item, status and line number. The quality array is always indexed, so it
-                        // needs as many entries as there are quantities.
-                        string key = string.Format("{0}/{1}/{2}/{3}/{4}/{5}", itemDescr, expDates.Length > 1 ? expDates[i] : "", batches.Length > 1 ? batches[i] : "", qualities[i],itemcode, Linenum);
-                        // Entries are summed only when quantity, batch and date are all split.
-                        // Otherwise a repeated key reaches Add on the same dictionary, which is
-                        // expected to reject a duplicate.
-                        if (supplierLines.ContainsKey(key) && qties.Length > 1 && batches.Length > 1 && expDates.Length > 1)
+                        // item, status and line number. A single quality applies to every part.
+                        string key = string.Format("{0}/{1}/{2}/{3}/{4}/{5}", itemDescr, expDates.Length > 1 ? expDates[i] : "", batches.Length > 1 ? batches[i] : "", qualities[qualities.Length > 1 ? i : 0],itemcode, Linenum);
+                        // Entries with a repeated key are summed, also when batch or date is not
+                        // split.
+                        if (supplierLines.ContainsKey(key) && qties.Length > 1)
                         {
                             supplierLines[key].Quantity += quantity;
                         }
@@ -96,15 +96,18 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                             line.BatchNr = (batches.Length > 1 ? (string.IsNullOrEmpty(batches[i]) ? Convert.ToString(rs["DistNumber"]) : batches[i]) : Convert.ToString(rs["DistNumber"]));
                             // The expiry date follows the batch rule. It comes from ExpDate
                             // formatted as yyyyMMdd, or is empty when ExpDate is null. It uses the
-                            // split date only when the batch entry itself is non-empty.
-                            line.BestBeforeDate = (batches.Length > 1 ? (string.IsNullOrEmpty(batches[i]) ? rs.GetTypedValue<DateTime?>("ExpDate").HasValue ? rs.GetTypedValue<DateTime?>("ExpDate").Value.ToString("yyyyMMdd") : "" : expDates[i]) : (rs.GetTypedValue<DateTime?>("ExpDate").HasValue ? rs.GetTypedValue<DateTime?>("ExpDate").Value.ToString("yyyyMMdd") : ""));
+                            // split date only when the dates are split and the batch entry itself is
+                            // non-empty.
+                            line.BestBeforeDate = (batches.Length > 1 && expDates.Length > 1 ? (string.IsNullOrEmpty(batches[i]) ? rs.GetTypedValue<DateTime?>("ExpDate").HasValue ? rs.GetTypedValue<DateTime?>("ExpDate").Value.ToString("yyyyMMdd") : "" : expDates[i]) : (rs.GetTypedValue<DateTime?>("ExpDate").HasValue ? rs.GetTypedValue<DateTime?>("ExpDate").Value.ToString("yyyyMMdd") : ""));
                             line.Quantity = quantity;
                             line.Uom = Convert.ToString(rs["unitMsr"]);
-                            line.QualityStatusCode = qualities[i];
+                            line.QualityStatusCode = qualities[qualities.Length > 1 ? i : 0];
                             string reason_code = Convert.ToString(rs["U_TORDENIA_RSNC"]);
                             // A missing reason code defaults to "SD".
                             if (string.IsNullOrEmpty(reason_code)) reason_code = "SD";
                             line.ReasonCode = reason_code;
+                            line.TordeniaWhsCode = rs.GetTypedValue<string>("TordeniaWhsCode");
+                            line.PlantId = rs.GetTypedValue<string>("FirmName");
                             supplierLines.Add(key, line);
                         }
                     }
@@ -194,10 +197,7 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                         {
                             XmlElement p = doc.CreateElement("fromStorageLocation");
                             xmlLine.AppendChild(p);
-                            // The recordset has already been read to the end at this point, so the
-                            // warehouse and plant come from wherever the cursor stopped, not from
-                            // the line being written.
-                            p.AppendChild(doc.CreateTextNode(rs.GetTypedValue<string>("TordeniaWhsCode")));
+                            p.AppendChild(doc.CreateTextNode(line.TordeniaWhsCode));
                         }
                         {
                             XmlElement p = doc.CreateElement("toStorageLocation");
@@ -206,7 +206,7 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                         {
                             XmlElement p = doc.CreateElement("plantId");
                             xmlLine.AppendChild(p);
-                            p.AppendChild(doc.CreateTextNode(rs.GetTypedValue<string>("FirmName")));
+                            p.AppendChild(doc.CreateTextNode(line.PlantId));
                         }
                     }
                 }

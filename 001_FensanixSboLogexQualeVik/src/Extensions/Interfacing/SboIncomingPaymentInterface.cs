@@ -223,8 +223,8 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                 }
             }
 
-            // A last line with no trailing newline is flushed here.
-            if (i > prevSep)
+            // A last line with no trailing newline is flushed here, with an empty last field too.
+            if (i > prevSep || (i > 0 && contents[i - 1] == Defs.CSV_FIELD_SEPARATOR))
             {
                 current.Add(contents.Substring(prevSep, i - prevSep));
             }

@@ -175,8 +175,8 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                         // culture. For example, "2.5|3" gives 2.5 and 3. With a single part, the
                         // line quantity is used instead and the stored part is ignored.
                         double quantity = batchQuantity.Length > 1 ? Convert.ToDouble(batchQuantity[batchIndex], CultureInfo.InvariantCulture) : Convert.ToDouble(rs["Quantity"]);
-                        // item description, best before date, batch number, quality status, asn line id
-                        string lineKey = String.Format("{0}/{1}/{2}/{3}/{4}", itemDescr, bestBeforeDates[batchIndex], batches[batchIndex], qualityStatuses[batchIndex], Convert.ToString(rs["U_TORDENIA_DR_SAL_LINENUM"]));
+                        // item description, best before date, batch number, quality status, asn line id, item code, warehouse
+                        string lineKey = String.Format("{0}/{1}/{2}/{3}/{4}/{5}/{6}", itemDescr, bestBeforeDates[batchIndex], batches[batchIndex], qualityStatuses[batchIndex], Convert.ToString(rs["U_TORDENIA_DR_SAL_LINENUM"]), rs["ItemCode"], rs["WhsCode"]);
 
                         // if already exit, sum up
                         if (linesDictionary.ContainsKey(lineKey))
@@ -205,6 +205,7 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                                 Uom = Convert.ToString(rs["unitMsr"]),
                                 QualityStatusCode = qualityStatuses[batchIndex],
                                 FirmName = Convert.ToString(rs["FirmName"]),
+                                WhsCode = Convert.ToString(rs["WhsCode"]),
                             };
                             lineData.BaseLines.Add(Convert.ToInt32(rs["LineNum"]));
                             // The ASN line id is already part of the key, so every row merged into
@@ -240,7 +241,7 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                     // ****** WAREHOUSE CODE
                     XmlElement receiptWarehouseCode = doc.CreateElement("warehouseCode");
                     receiptLine.AppendChild(receiptWarehouseCode);
-                    receiptWarehouseCode.AppendChild(doc.CreateTextNode(Convert.ToString(rs["WhsCode"])));
+                    receiptWarehouseCode.AppendChild(doc.CreateTextNode(lineData.WhsCode));
                     // ****** BATCH
                     XmlElement batch = doc.CreateElement("batch");
                     receiptLine.AppendChild(batch);

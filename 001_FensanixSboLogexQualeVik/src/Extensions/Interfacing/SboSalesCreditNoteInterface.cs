@@ -128,9 +128,9 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
 
                 unitElement = xdoc.CreateElement("TotalNetto");
                 headerElement.AppendChild(unitElement);
-                // Net is gross less VAT less the header discount. For example, a total of 121 with
-                // VAT 21 and discount 5 gives 95.
-                unitElement.AppendChild(xdoc.CreateTextNode(XmlConvert.ToString((data.DocTotal - data.VatSum - data.DiscSum))));
+                // Net is gross less VAT; the document total has the header discount taken off
+                // already. For example, a total of 121 with VAT 21 and discount 5 gives 100.
+                unitElement.AppendChild(xdoc.CreateTextNode(XmlConvert.ToString((data.DocTotal - data.VatSum))));
                 unitElement = xdoc.CreateElement("TotalDiscount");
                 headerElement.AppendChild(unitElement);
                 unitElement.AppendChild(xdoc.CreateTextNode(XmlConvert.ToString(data.DiscSum)));
@@ -176,10 +176,8 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                     lineSubElement.AppendChild(xdoc.CreateTextNode(line.Uom));
                     lineSubElement = xdoc.CreateElement("Quantity");
                     lineElement.AppendChild(lineSubElement);
-                    // Quantity is formatted with the database culture, while prices and totals use
-                    // XmlConvert, which is culture-invariant. Under a comma-decimal culture,
-                    // Quantity can therefore read 2,5 while prices read 2.5.
-                    lineSubElement.AppendChild(xdoc.CreateTextNode(Convert.ToString(line.Quantity, conn.DbCultureInfo)));
+                    // Quantity, prices and totals all use XmlConvert, which is culture-invariant.
+                    lineSubElement.AppendChild(xdoc.CreateTextNode(XmlConvert.ToString(line.Quantity)));
                     // A batch field with no '|' splits into one part and counts as a single batch;
                     // any '|' means several batches, so Batch and ExpiryDate are left empty and
                     // QualityStatus falls back to the default. A null field converts to "" and

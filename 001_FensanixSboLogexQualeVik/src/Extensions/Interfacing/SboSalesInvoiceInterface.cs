@@ -136,10 +136,10 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
 
                 doc_header_element = doc.CreateElement("TotalNetto");
                 doc_header.AppendChild(doc_header_element);
-                // Net is the gross total minus VAT and minus discount. For example, 121 - 21 - 0
-                // gives 100.
+                // Net is the gross total minus VAT; the header discount is off the gross total
+                // already. For example, 121 - 21 gives 100.
                 doc_header_element.AppendChild(doc.CreateTextNode(
-                    XmlConvert.ToString((data.DocTotal - data.VatSum - data.DiscSum))));
+                    XmlConvert.ToString((data.DocTotal - data.VatSum))));
 
                 doc_header_element = doc.CreateElement("TotalDiscount");
                 doc_header.AppendChild(doc_header_element);
@@ -228,10 +228,8 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
 
                     xml_claim_item = doc.CreateElement("Quantity");
                     claim_list_item.AppendChild(xml_claim_item);
-                    // Quantity uses the database culture, while the other numbers use XmlConvert's
-                    // culture-free form, so the decimal separator can differ from the other
-                    // numbers.
-                    xml_claim_item.AppendChild(doc.CreateTextNode(Convert.ToString(line.Quantity, conn.DbCultureInfo)));
+                    // Quantity uses XmlConvert's culture-free form, as the other numbers do.
+                    xml_claim_item.AppendChild(doc.CreateTextNode(XmlConvert.ToString(line.Quantity)));
 
                     xml_claim_item = doc.CreateElement("Batch");
                     claim_list_item.AppendChild(xml_claim_item);

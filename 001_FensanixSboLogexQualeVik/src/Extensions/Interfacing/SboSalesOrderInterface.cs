@@ -331,9 +331,8 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
 
                 dolNode = xmlDoc.CreateElement("quantity");
                 soLineNode.AppendChild(dolNode);
-                // Unlike the amounts, quantity is formatted with the database culture, so its
-                // decimal separator can differ from the one used for prices in the same file.
-                dolNode.AppendChild(xmlDoc.CreateTextNode(Convert.ToString(line.Quantity, conn.DbCultureInfo)));
+                // Like the amounts, quantity is written culture-invariant.
+                dolNode.AppendChild(xmlDoc.CreateTextNode(XmlConvert.ToString(line.Quantity)));
 
                 dolNode = xmlDoc.CreateElement("batch");
                 soLineNode.AppendChild(dolNode);

@@ -93,9 +93,9 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
         Double orderDiscount = sboRecordset.GetTypedValue<Double>("DiscSum");
         Double orderVATOrigin = sboRecordset.GetTypedValue<Double>("VatSum");
         Double orderTotalOrigin = sboRecordset.GetTypedValue<Double>("DocTotal");
-        // Net total is taken as document total minus VAT minus discount, e.g. DocTotal 121, VatSum
-        // 21, DiscSum 5 gives 95.
-        Double orderTotalNetto = orderTotalOrigin - orderVATOrigin - orderDiscount;
+        // Net total is document total minus VAT, the discount being off the total already, e.g.
+        // DocTotal 121, VatSum 21, DiscSum 5 gives 100.
+        Double orderTotalNetto = orderTotalOrigin - orderVATOrigin;
 
         tmpNode = xmlDocument.CreateElement("TotalNetto");
         despatchHeader.AppendChild(tmpNode);

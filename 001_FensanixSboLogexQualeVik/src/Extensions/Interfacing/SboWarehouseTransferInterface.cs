@@ -92,19 +92,18 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                     string[] quanStr = Convert.ToString(rec["U_TORDENIA_QUAN"]).Split('|');
                     string[] batcStr = Convert.ToString(rec["U_TORDENIA_BATC"]).Split('|');
                     string[] bbdtStr = Convert.ToString(rec["U_TORDENIA_BBDT"]).Split('|');
-                    // The quality status is always read by index, so it must have at least as many
-                    // parts as the quantity field or an index exception is thrown.
+                    // A quality status with one value applies to every part.
                     string[] qysCStr = Convert.ToString(rec["U_TORDENIA_QYSC"]).Split('|');
                     for (int i = 0; i < quanStr.Length; i++)
                     {
                         string itemDescr = Convert.ToString(rec["Dscription"]);
                         double quantity = quanStr.Length > 1 ? Convert.ToDouble(quanStr[i], CultureInfo.InvariantCulture) : Convert.ToDouble(rec["Quantity"]);
-                        // Lines with the same description, expiry, batch and status for one
-                        // partner share a key, so they are merged.
-                        string key = string.Format("{0}/{1}/{2}/{3}", itemDescr, bbdtStr.Length > 1 ? bbdtStr[i] : "", batcStr.Length > 1 ? batcStr[i] : "", qysCStr[i]);
-                        // Quantities are only added together when quantity, batch and expiry are
-                        // all split; otherwise Add throws on a duplicate key.
-                        if (dataByCard.ContainsKey(key) && quanStr.Length > 1 && batcStr.Length > 1 && bbdtStr.Length > 1)
+                        // Lines with the same description, expiry, batch, status, item and
+                        // warehouses for one partner share a key, so they are merged; an unsplit
+                        // expiry or batch is keyed on the row's own.
+                        string key = string.Format("{0}/{1}/{2}/{3}/{4}/{5}/{6}", itemDescr, bbdtStr.Length > 1 ? bbdtStr[i] : Convert.ToString(rec["ExpDate"]), batcStr.Length > 1 ? batcStr[i] : Convert.ToString(rec["DistNumber"]),
+                                                   qysCStr[qysCStr.Length > 1 ? i : 0], rec["ItemCode"], rec[fromWhsColumn], rec[toWhsColumn]);
+                        if (dataByCard.ContainsKey(key))
                         {
                             dataByCard[key].Quantity += quantity;
                         }
@@ -123,7 +122,7 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                             lineData.Quantity = quantity;
 
                             lineData.Uom = Convert.ToString(rec["unitMsr"]);
-                            lineData.QualityStatusCode = qysCStr[i];
+                            lineData.QualityStatusCode = qysCStr[qysCStr.Length > 1 ? i : 0];
 
                             string reasonCode = Convert.ToString(rec["U_TORDENIA_RSNC"]); //SD
                             if (string.IsNullOrEmpty(reasonCode))

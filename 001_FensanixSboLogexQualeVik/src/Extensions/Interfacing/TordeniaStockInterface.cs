@@ -154,7 +154,7 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                     }
 
                     double dblQuant = rs.GetTypedValue<double>("Quantity");
-                    string theQuant = Convert.ToString(rs.GetTypedValue<double>("Quantity"));
+                    string theQuant = XmlConvert.ToString(rs.GetTypedValue<double>("Quantity"));
 
                     // Only positive quantities produce a line. A partner whose rows are all zero
                     // or negative still gets a file, with an empty stockLevelLineList.
@@ -470,11 +470,11 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                         string asnId = Convert.ToString(rs["U_TORDENIA_DR_SAL_LINENUM"]);
 
                         // Lines of the goods receipt that share item, description, best-before
-                        // date, batch and ASN line are merged into one, and their quantities are
+                        // date, batch, internal batch and ASN line are merged into one, and their quantities are
                         // summed. For example, two rows of 5 and 3 for the same key become one
                         // receiptLine with quantity 8. Because deliveryLines is sorted, receipt
                         // lines come out in key order, not in query order.
-                        string lineKey = string.Format("{0}/{1}/{2}/{3}/{4}/{5}", itemCode, description, bestBeforeDate, batchNumber, batchNumber, asnId);
+                        string lineKey = string.Format("{0}/{1}/{2}/{3}/{4}/{5}", itemCode, description, bestBeforeDate, batchNumber, internalBatchNumber, asnId);
                         if (deliveryLines.ContainsKey(lineKey))
                         {
                             deliveryLines[lineKey].Quantity += quantity;
@@ -657,7 +657,7 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
 
                         elementWithText1 = doc.CreateElement("quantity");
                         lineNode.AppendChild(elementWithText1);
-                        elementWithText1.AppendChild(doc.CreateTextNode(Convert.ToString(rs.GetTypedValue<double>("Quantity"))));
+                        elementWithText1.AppendChild(doc.CreateTextNode(XmlConvert.ToString(rs.GetTypedValue<double>("Quantity"))));
 
                         elementWithText1 = doc.CreateElement("expiryDate");
                         lineNode.AppendChild(elementWithText1);

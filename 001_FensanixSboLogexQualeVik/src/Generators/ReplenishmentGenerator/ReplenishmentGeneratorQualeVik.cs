@@ -118,13 +118,15 @@ namespace Fensanix.Sbo.Logex.QualeVik.Generators.ReplenishmentGenerator
 
         /// <summary>
         /// Adds or adjusts lines on one move order until either quantity or qtyToReachMinimum is
-        /// used up, and returns the updated used-stock totals for the next location.
+        /// used up, and returns the updated used-stock totals for the next location (a copy, so a
+        /// failing order leaves the caller's totals as they were).
         /// </summary>
         private TordeniaDictionary<string, double> MakeReplenishOrder(double quantity, 
                                                                  string itemCode, string destinationLocation, double replenishQuantity, Collection<string> qualityStatusCodes, 
                                                                  Collection<int> listOfLockedLUID, TordeniaDictionary<string, double> listOfUsedStock, string orderBy, 
                                                                  double maxQuantity, int? itriKey, double qtyToReachMinimum)
         {
+            listOfUsedStock = new TordeniaDictionary<string, double>(listOfUsedStock);
             using (TransactionScope scope = TordeniaDbConnection.GetNewTransactionScope())
             {
                 Connection.EnlistTransaction(Transaction.Current);
@@ -186,8 +188,8 @@ namespace Fensanix.Sbo.Logex.QualeVik.Generators.ReplenishmentGenerator
                             string previousBatchNumber = null;
                             while (!inventoryRecords.EoF)
                             {
-                                // Only rows of the first batch seen are used; once the batch
-                                // number changes, the remaining rows are skipped without being
+                                // Only rows of the first batch that gives stock are used; once the
+                                // batch number changes, the remaining rows are skipped without being
                                 // counted, so one order never mixes batches.
                                 if (previousBatchNumber == inventoryRecords.BatchNumber || previousBatchNumber == null)
                                 {
@@ -217,6 +219,7 @@ namespace Fensanix.Sbo.Logex.QualeVik.Generators.ReplenishmentGenerator
 
                                         if (availableQuantityOnLUID > 0)
                                         {
+                                            previousBatchNumber = inventoryRecords.BatchNumber;
                                             TordeniaMoveOrderLine line = GetMoveOrderLine(replenishOrder
                                                                                     , inventoryRecords.ItemTransactionalKey
                                                                                     , inventoryRecords.LUID
@@ -254,8 +257,8 @@ namespace Fensanix.Sbo.Logex.QualeVik.Generators.ReplenishmentGenerator
                                             {
                                                 // An existing line that asks more than is now free
                                                 // is cut back to the free quantity, and the excess
-                                                // is returned to the need and to the used-stock
-                                                // total, e.g. line 10, free 6 gives delta 4.
+                                                // is returned to the need, e.g. line 10, free 6 gives
+                                                // delta 4. The line's whole quantity counts as used.
                                                 if (line.Quantity >= availableQuantityOnLUID)
                                                 {
                                                     double delta = line.Quantity - availableQuantityOnLUID;
@@ -264,8 +267,8 @@ namespace Fensanix.Sbo.Logex.QualeVik.Generators.ReplenishmentGenerator
 													    tordeniaMoveOrderProvider.ChangeQuantity(availableQuantityOnLUID, line);
                                                         quantityLeftToTransfer += delta;
                                                         qtyToReachMinimum += delta;
-                                                        listOfUsedStock[key] -= delta;
                                                     }
+                                                    listOfUsedStock[key] += line.Quantity;
                                                 }
                                                 else
                                                 {
@@ -276,7 +279,7 @@ namespace Fensanix.Sbo.Logex.QualeVik.Generators.ReplenishmentGenerator
                                                     tordeniaMoveOrderProvider.ChangeQuantity(Math.Min(availableQuantityOnLUID, quantityLeftToTransfer + oldQuantity), line);
                                                     quantityLeftToTransfer -= (line.Quantity - oldQuantity);
                                                     qtyToReachMinimum -= (line.Quantity - oldQuantity);
-                                                    listOfUsedStock[key] += (line.Quantity - oldQuantity);
+                                                    listOfUsedStock[key] += line.Quantity;
                                                 }
 											    //batch is now handled in trigger.
 
@@ -308,7 +311,6 @@ namespace Fensanix.Sbo.Logex.QualeVik.Generators.ReplenishmentGenerator
                                     {
                                         break;
                                     }
-                                    previousBatchNumber = inventoryRecords.BatchNumber;
                                 }
                                 inventoryRecords.MoveNext();
                             }

@@ -209,8 +209,7 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                 //Textfield5
                 LineNode = doc.CreateElement("TextField5");
                 despatchHeader.AppendChild(LineNode);
-                // TextField5 is filled from U_TORDENIA_MOV_TXT01, the same field as TextField1.
-                LineText = doc.CreateTextNode(Convert.ToString(data.UserFields["U_TORDENIA_MOV_TXT01"]));
+                LineText = doc.CreateTextNode(Convert.ToString(data.UserFields["U_TORDENIA_MOV_TXT05"]));
                 LineNode.AppendChild(LineText);
 
                 //Textfield6
@@ -495,9 +494,8 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                     //quantity
                     despatchLineSingle = doc.CreateElement("quantity");
                     despatchLine.AppendChild(despatchLineSingle);
-                    // The quantity is written in the database culture, so the decimal separator
-                    // follows that culture rather than the XML invariant format.
-                    despatchLineSingleText = doc.CreateTextNode(Convert.ToString(dictLine.Quantity, conn.DbCultureInfo));
+                    // The quantity is written in the XML invariant format, whatever the database culture.
+                    despatchLineSingleText = doc.CreateTextNode(XmlConvert.ToString(dictLine.Quantity));
                     despatchLineSingle.AppendChild(despatchLineSingleText);
 
                     //batch
