@@ -470,8 +470,8 @@ namespace Fensanix.Sbo.Logex.QualeVik.Extensions.Interfacing
                         string asnId = Convert.ToString(rs["U_TORDENIA_DR_SAL_LINENUM"]);
 
                         // Lines of the goods receipt that share item, description, best-before
-                        // date, batch, internal batch and ASN line are merged into one, and their quantities are
-                        // summed. For example, two rows of 5 and 3 for the same key become one
+                        // date, batch, internal batch and ASN line are merged into one, and their
+                        // quantities are summed. For example, two rows of 5 and 3 for the same key become one
                         // receiptLine with quantity 8. Because deliveryLines is sorted, receipt
                         // lines come out in key order, not in query order.
                         string lineKey = string.Format("{0}/{1}/{2}/{3}/{4}/{5}", itemCode, description, bestBeforeDate, batchNumber, internalBatchNumber, asnId);
