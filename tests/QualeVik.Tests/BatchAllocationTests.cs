@@ -11,7 +11,7 @@ using static QualeVik.Tests.InstallerTests;
 
 namespace QualeVik.Tests
 {
-    /// <summary>Jobs J2 (add-on start) and J3 (batch allocation behind the form's button) and the allocation rules.</summary>
+    /// <summary>The add-on start, the batch allocation behind the form's button and the allocation rules.</summary>
     public class BatchAllocationTests
     {
         [Fact]

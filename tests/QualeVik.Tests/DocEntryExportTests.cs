@@ -6,7 +6,7 @@ using static QualeVik.Tests.InstallerTests;
 
 namespace QualeVik.Tests
 {
-    /// <summary>Jobs J5-J9: the goods issue, goods receipt, warehouse transfer and sales return exports, as the host calls them.</summary>
+    /// <summary>The goods issue, goods receipt, warehouse transfer and sales return exports, as the host calls them.</summary>
     public class DocEntryExportTests
     {
         private readonly string m_db = NewDataDir();

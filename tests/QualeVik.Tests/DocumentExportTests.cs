@@ -7,7 +7,7 @@ using Xunit;
 
 namespace QualeVik.Tests
 {
-    /// <summary>Jobs J10-J15: document exports that take a data object, through the host stand-in's export command.</summary>
+    /// <summary>Document exports that take a data object, through the host stand-in's export command.</summary>
     public class DocumentExportTests
     {
         private string m_db;

@@ -16,7 +16,7 @@ using static QualeVik.Tests.InstallerTests;
 
 namespace QualeVik.Tests
 {
-    /// <summary>Jobs J19-J21: the sales order, purchase order and incoming payment imports, as the host calls them.</summary>
+    /// <summary>The sales order, purchase order and incoming payment imports, as the host calls them.</summary>
     public class DocumentImportTests
     {
         private readonly string m_db = NewDataDir();

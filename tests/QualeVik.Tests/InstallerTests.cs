@@ -6,7 +6,7 @@ using Xunit;
 
 namespace QualeVik.Tests
 {
-    /// <summary>Job J1: the installer program run as it is started, on a fresh company database.</summary>
+    /// <summary>The installer program run as it is started, on a fresh company database.</summary>
     public class InstallerTests
     {
         private const string Views = "'TORDENIA_MOV_LOCATIONS_TO_REPLENISH', 'TORDENIA_MOV_ALTERNATE_PACKING', 'TORDENIA_MOV_COMPONENT_SALES_DELIVERY_ITEM'";

@@ -8,7 +8,7 @@ using static QualeVik.Tests.InstallerTests;
 
 namespace QualeVik.Tests
 {
-    /// <summary>Jobs J24-J26: the pick-list despatch, air-waybill and serialisation files the WMS host asks for.</summary>
+    /// <summary>The pick-list despatch, air-waybill and serialisation files the WMS host asks for.</summary>
     public class PickListFileTests
     {
         // Order 1 (lines 10 and 20) picked on pick list 5: item A on two pick list lines (2 + 1, serials S1 S2 and S3;

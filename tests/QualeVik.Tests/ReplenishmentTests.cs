@@ -4,7 +4,7 @@ using static QualeVik.Tests.InstallerTests;
 
 namespace QualeVik.Tests
 {
-    /// <summary>Job J4: the replenishment generator MOV_RPGE run as the host runs it.</summary>
+    /// <summary>The replenishment generator MOV_RPGE run as the host runs it.</summary>
     public class ReplenishmentTests
     {
         /// <summary>

@@ -7,7 +7,7 @@ using static QualeVik.Tests.InstallerTests;
 
 namespace QualeVik.Tests
 {
-    /// <summary>Jobs J16-J18: business partner, stock and stock-move exports as the host starts them.</summary>
+    /// <summary>Business partner, stock and stock-move exports as the host starts them.</summary>
     public class StockExportTests
     {
         private const string Stock = @"

@@ -5,7 +5,7 @@ using static QualeVik.Tests.InstallerTests;
 
 namespace QualeVik.Tests
 {
-    /// <summary>Jobs J22 (quality-status change import DRL_ISQS) and J23 (serial numbers for a purchase delivery line, DRL_ISN).</summary>
+    /// <summary>The quality-status change import DRL_ISQS and the serial numbers for a purchase delivery line, DRL_ISN.</summary>
     public class StockQSChangeAndSerialNumberTests
     {
         private const string Line = "<stockUpdateLine><sku>{0}</sku><quantity>{1}</quantity><expiryDate>{2}</expiryDate><batch>{3}</batch>" +
