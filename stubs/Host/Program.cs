@@ -1,4 +1,4 @@
-// Stand-in of the host programs: does only their part in starting the project's code (see ARCHITECTURE.md).
+// Stand-in of the host programs: does only their part in starting the project's code.
 using System;
 using System.IO;
 using System.Linq;
